@@ -1,0 +1,1342 @@
+/*
+ * Builds and lays out the main window's controls, menus, tabs and tray icon.
+ */
+using System.Collections.Generic;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace zenrelin.ModbusSimulator
+{
+    partial class MainForm
+    {
+        /// <summary>
+        /// Layout is suspended while properties are set, then resumed once at the end.
+        /// </summary>
+        void InitializeComponent()
+        {
+            this.components = new System.ComponentModel.Container();
+            var resources = new System.ComponentModel.ComponentResourceManager(typeof(MainForm));
+            _topBar = new Panel();
+            _numNode = new NumericUpDown();
+            _cboBaud = new ComboBox();
+            _lblProtocol = new Label();
+            _cboProtocol = new ComboBox();
+            _lblPort = new Label();
+            _numPort = new NumericUpDown();
+            _lblSerial = new Label();
+            _cboSerial = new ComboBox();
+            _lblBaud = new Label();
+            _lblNode = new Label();
+            _btnStart = new Button();
+            _btnNewProj = new Button();
+            _btnOpenProj = new Button();
+            _btnSave = new Button();
+            _btnSaveAsProj = new Button();
+            _linkBox = new GroupBox();
+            _lblLinkHint = new Label();
+            _menu = new MenuStrip();
+            _mnuProject = new ToolStripMenuItem();
+            _mnuNewProject = new ToolStripMenuItem();
+            _mnuOpenProject = new ToolStripMenuItem();
+            _mnuSaveProject = new ToolStripMenuItem();
+            _mnuSaveProjectAs = new ToolStripMenuItem();
+            _mnuSepProj1 = new ToolStripSeparator();
+            _mnuRecent = new ToolStripMenuItem();
+            _mnuOpenProjectFolder = new ToolStripMenuItem();
+            _mnuSepProj2 = new ToolStripSeparator();
+            _mnuExit = new ToolStripMenuItem();
+            _mnuDebug = new ToolStripMenuItem();
+            _mnuQuickStart = new ToolStripMenuItem();
+            _mnuSelfTest = new ToolStripMenuItem();
+            _mnuHelp = new ToolStripMenuItem();
+            _mnuContact = new ToolStripMenuItem();
+            _mnuAbout = new ToolStripMenuItem();
+            _tabs = new TabControl();
+            _tabOverview = new TabPage();
+            _pageOverview = new Panel();
+            _lstEvents = new ListBox();
+            _eventTitle = new Label();
+            _chart = new PictureBox();
+            _chartTitle = new Label();
+            _cards = new Panel();
+            _card0 = new Panel();
+            _cardValue0 = new Label();
+            _cardTitle0 = new Label();
+            _card1 = new Panel();
+            _cardValue1 = new Label();
+            _cardTitle1 = new Label();
+            _card5 = new Panel();
+            _cardValue5 = new Label();
+            _cardTitle5 = new Label();
+            _card2 = new Panel();
+            _cardValue2 = new Label();
+            _cardTitle2 = new Label();
+            _card3 = new Panel();
+            _cardValue3 = new Label();
+            _cardTitle3 = new Label();
+            _card4 = new Panel();
+            _cardValue4 = new Label();
+            _cardTitle4 = new Label();
+            _stateCard = new Panel();
+            _btnDisconnectAll = new Button();
+            _btnQuickClear = new Button();
+            _lblRunState = new Label();
+            _lblRunDetail = new Label();
+            _tabHex = new TabPage();
+            _hex = new HexEditorControl();
+            _tabWatch = new TabPage();
+            _watch = new WatchControl();
+            _tabLogic = new TabPage();
+            _logic = new LogicEditorControl();
+            _tabRules = new TabPage();
+            _rules = new RuleEditorControl();
+            _tabPackets = new TabPage();
+            _packets = new PacketLogControl();
+            _tabClients = new TabPage();
+            _clients = new ClientListControl();
+            _tabLog = new TabPage();
+            _pageLog = new Panel();
+            _txtLog = new TextBox();
+            _logBar = new Panel();
+            _btnLogClear = new Button();
+            _btnLogExport = new Button();
+            _btnLogOpenFolder = new Button();
+            _lblLogHint = new Label();
+            _tabSettings = new TabPage();
+            _pageSettings = new Panel();
+            _btnSaveNow = new Button();
+            _settingsTitle = new Label();
+            _settingsBox = new Panel();
+            _chkAutoStart = new CheckBox();
+            _chkVerbose = new CheckBox();
+            _chkMinimizeTray = new CheckBox();
+            _chkAutoRefresh = new CheckBox();
+            _chkStringPadding = new CheckBox();
+            _lblStringEnc = new Label();
+            _cboStringEnc = new ComboBox();
+            _chkPacketLog = new CheckBox();
+            _lblRefresh = new Label();
+            _numRefresh = new NumericUpDown();
+            _lblMaxLog = new Label();
+            _numMaxLog = new NumericUpDown();
+            _cfgTitle = new Label();
+            _btnResetCfg = new Button();
+            _lblConfigPath = new Label();
+            _settingsNote = new Label();
+            _statusStrip = new StatusStrip();
+            _sslState = new ToolStripStatusLabel();
+            _sep1 = new ToolStripSeparator();
+            _sslEndpoint = new ToolStripStatusLabel();
+            _sep2 = new ToolStripSeparator();
+            _sslClients = new ToolStripStatusLabel();
+            _sep3 = new ToolStripSeparator();
+            _sslRequests = new ToolStripStatusLabel();
+            _sep4 = new ToolStripSeparator();
+            _sslRw = new ToolStripStatusLabel();
+            _sep5 = new ToolStripSeparator();
+            _sslBytes = new ToolStripStatusLabel();
+            _sep6 = new ToolStripSeparator();
+            _sslUptime = new ToolStripStatusLabel();
+            _sep7 = new ToolStripSeparator();
+            _sslHint = new ToolStripStatusLabel();
+            _tray = new NotifyIcon(this.components);
+            _trayMenu = new ContextMenuStrip(this.components);
+            _trayShow = new ToolStripMenuItem();
+            _trayToggle = new ToolStripMenuItem();
+            _traySep = new ToolStripSeparator();
+            _trayExit = new ToolStripMenuItem();
+            _topBar.SuspendLayout();
+            ((System.ComponentModel.ISupportInitialize)(_numNode)).BeginInit();
+            ((System.ComponentModel.ISupportInitialize)(_numPort)).BeginInit();
+            _linkBox.SuspendLayout();
+            _menu.SuspendLayout();
+            _tabs.SuspendLayout();
+            _tabOverview.SuspendLayout();
+            _pageOverview.SuspendLayout();
+            ((System.ComponentModel.ISupportInitialize)(_chart)).BeginInit();
+            _cards.SuspendLayout();
+            _card0.SuspendLayout();
+            _card1.SuspendLayout();
+            _card5.SuspendLayout();
+            _card2.SuspendLayout();
+            _card3.SuspendLayout();
+            _card4.SuspendLayout();
+            _stateCard.SuspendLayout();
+            _tabHex.SuspendLayout();
+            _tabWatch.SuspendLayout();
+            _tabLogic.SuspendLayout();
+            _tabRules.SuspendLayout();
+            _tabPackets.SuspendLayout();
+            _tabClients.SuspendLayout();
+            _tabLog.SuspendLayout();
+            _pageLog.SuspendLayout();
+            _logBar.SuspendLayout();
+            _tabSettings.SuspendLayout();
+            _pageSettings.SuspendLayout();
+            _settingsBox.SuspendLayout();
+            ((System.ComponentModel.ISupportInitialize)(_numRefresh)).BeginInit();
+            ((System.ComponentModel.ISupportInitialize)(_numMaxLog)).BeginInit();
+            _statusStrip.SuspendLayout();
+            _trayMenu.SuspendLayout();
+            this.SuspendLayout();
+
+            _topBar.AutoScroll = true;
+            _topBar.BackColor = Color.FromArgb(247, 249, 252);
+            _topBar.Controls.Add(this._numNode);
+            _topBar.Controls.Add(this._cboBaud);
+            _topBar.Controls.Add(this._lblProtocol);
+            _topBar.Controls.Add(this._cboProtocol);
+            _topBar.Controls.Add(this._lblPort);
+            _topBar.Controls.Add(this._numPort);
+            _topBar.Controls.Add(this._lblSerial);
+            _topBar.Controls.Add(this._cboSerial);
+            _topBar.Controls.Add(this._lblBaud);
+            _topBar.Controls.Add(this._lblNode);
+            _topBar.Controls.Add(this._btnStart);
+            _topBar.Controls.Add(this._btnNewProj);
+            _topBar.Controls.Add(this._btnOpenProj);
+            _topBar.Controls.Add(this._btnSave);
+            _topBar.Controls.Add(this._btnSaveAsProj);
+            _topBar.Dock = DockStyle.Top;
+            _topBar.Location = new Point(0, 25);
+            _topBar.Name = "_topBar";
+            _topBar.Padding = new Padding(10, 6, 10, 4);
+            _topBar.Size = new Size(1071, 58);
+            _topBar.TabIndex = 2;
+
+            _numNode.Location = new Point(465, 15);
+            _numNode.Maximum = new decimal(new int[] { 247, 0, 0, 0 });
+            _numNode.Minimum = new decimal(new int[] { 1, 0, 0, 0 });
+            _numNode.Name = "_numNode";
+            _numNode.Size = new Size(50, 23);
+            _numNode.TabIndex = 7;
+            _numNode.Value = new decimal(new int[] { 1, 0, 0, 0 });
+            _numNode.Visible = false;
+
+            _cboBaud.DropDownStyle = ComboBoxStyle.DropDownList;
+            _cboBaud.Items.AddRange(new object[] { "9600", "19200", "38400", "57600", "115200" });
+            _cboBaud.Location = new Point(343, 15);
+            _cboBaud.Name = "_cboBaud";
+            _cboBaud.Size = new Size(64, 25);
+            _cboBaud.TabIndex = 5;
+            _cboBaud.Visible = false;
+
+            _lblProtocol.AutoSize = true;
+            _lblProtocol.Location = new Point(13, 19);
+            _lblProtocol.Name = "_lblProtocol";
+            _lblProtocol.Size = new Size(32, 17);
+            _lblProtocol.TabIndex = 11;
+            _lblProtocol.Text = "协议";
+            _lblProtocol.TextAlign = ContentAlignment.MiddleLeft;
+
+            _cboProtocol.DropDownStyle = ComboBoxStyle.DropDownList;
+            _cboProtocol.Items.AddRange(new object[] { "TCP/IP", "RTU over TCP", "Serial RTU" });
+            _cboProtocol.Location = new Point(51, 15);
+            _cboProtocol.Name = "_cboProtocol";
+            _cboProtocol.Size = new Size(111, 25);
+            _cboProtocol.TabIndex = 12;
+
+            _lblPort.AutoSize = true;
+            _lblPort.Location = new Point(173, 19);
+            _lblPort.Margin = new Padding(4, 6, 2, 2);
+            _lblPort.Name = "_lblPort";
+            _lblPort.Size = new Size(32, 17);
+            _lblPort.TabIndex = 3;
+            _lblPort.Text = "端口";
+            _lblPort.TextAlign = ContentAlignment.MiddleLeft;
+
+            _numPort.Location = new Point(209, 15);
+            _numPort.Margin = new Padding(2, 5, 4, 2);
+            _numPort.Maximum = new decimal(new int[] { 65535, 0, 0, 0 });
+            _numPort.Minimum = new decimal(new int[] { 1, 0, 0, 0 });
+            _numPort.Name = "_numPort";
+            _numPort.Size = new Size(78, 23);
+            _numPort.TabIndex = 4;
+            _numPort.Value = new decimal(new int[] { 502, 0, 0, 0 });
+
+            _lblSerial.AutoSize = true;
+            _lblSerial.Location = new Point(173, 19);
+            _lblSerial.Name = "_lblSerial";
+            _lblSerial.Size = new Size(32, 17);
+            _lblSerial.TabIndex = 2;
+            _lblSerial.Text = "串口";
+            _lblSerial.TextAlign = ContentAlignment.MiddleLeft;
+            _lblSerial.Visible = false;
+
+            _cboSerial.Location = new Point(209, 15);
+            _cboSerial.Name = "_cboSerial";
+            _cboSerial.Size = new Size(78, 25);
+            _cboSerial.TabIndex = 3;
+            _cboSerial.Visible = false;
+
+            _lblBaud.AutoSize = true;
+            _lblBaud.Location = new Point(297, 19);
+            _lblBaud.Name = "_lblBaud";
+            _lblBaud.Size = new Size(44, 17);
+            _lblBaud.TabIndex = 4;
+            _lblBaud.Text = "波特率";
+            _lblBaud.TextAlign = ContentAlignment.MiddleLeft;
+            _lblBaud.Visible = false;
+
+            _lblNode.AutoSize = true;
+            _lblNode.Location = new Point(418, 19);
+            _lblNode.Name = "_lblNode";
+            _lblNode.Size = new Size(44, 17);
+            _lblNode.TabIndex = 6;
+            _lblNode.Text = "节点号";
+            _lblNode.TextAlign = ContentAlignment.MiddleLeft;
+            _lblNode.Visible = false;
+
+            _btnStart.BackColor = Color.FromArgb(42, 108, 178);
+            _btnStart.Cursor = Cursors.Hand;
+            _btnStart.FlatAppearance.BorderColor = Color.FromArgb(42, 108, 178);
+            _btnStart.FlatStyle = FlatStyle.Flat;
+            _btnStart.Font = new Font("Segoe UI", 10F, FontStyle.Bold);
+            _btnStart.ForeColor = Color.White;
+            _btnStart.Location = new Point(533, 11);
+            _btnStart.Margin = new Padding(12, 4, 8, 2);
+            _btnStart.Name = "_btnStart";
+            _btnStart.Size = new Size(113, 34);
+            _btnStart.TabIndex = 6;
+            _btnStart.Text = "▶ 运行";
+            _btnStart.UseVisualStyleBackColor = false;
+
+            _btnNewProj.BackColor = Color.White;
+            _btnNewProj.Cursor = Cursors.Hand;
+            _btnNewProj.FlatAppearance.BorderColor = Color.FromArgb(220, 226, 234);
+            _btnNewProj.FlatStyle = FlatStyle.Flat;
+            _btnNewProj.ForeColor = Color.FromArgb(38, 46, 58);
+            _btnNewProj.Image = ((Image)(resources.GetObject("_btnNewProj.Image")));
+            _btnNewProj.ImageAlign = ContentAlignment.MiddleLeft;
+            _btnNewProj.Location = new Point(655, 12);
+            _btnNewProj.Margin = new Padding(2, 4, 4, 2);
+            _btnNewProj.Name = "_btnNewProj";
+            _btnNewProj.Size = new Size(90, 32);
+            _btnNewProj.TabIndex = 7;
+            _btnNewProj.Text = "新建";
+            _btnNewProj.TextImageRelation = TextImageRelation.ImageBeforeText;
+            _btnNewProj.UseVisualStyleBackColor = false;
+
+            _btnOpenProj.BackColor = Color.White;
+            _btnOpenProj.Cursor = Cursors.Hand;
+            _btnOpenProj.FlatAppearance.BorderColor = Color.FromArgb(220, 226, 234);
+            _btnOpenProj.FlatStyle = FlatStyle.Flat;
+            _btnOpenProj.ForeColor = Color.FromArgb(38, 46, 58);
+            _btnOpenProj.Image = ((Image)(resources.GetObject("_btnOpenProj.Image")));
+            _btnOpenProj.ImageAlign = ContentAlignment.MiddleLeft;
+            _btnOpenProj.Location = new Point(756, 12);
+            _btnOpenProj.Margin = new Padding(2, 4, 4, 2);
+            _btnOpenProj.Name = "_btnOpenProj";
+            _btnOpenProj.Size = new Size(90, 32);
+            _btnOpenProj.TabIndex = 8;
+            _btnOpenProj.Text = "打开";
+            _btnOpenProj.TextImageRelation = TextImageRelation.ImageBeforeText;
+            _btnOpenProj.UseVisualStyleBackColor = false;
+
+            _btnSave.BackColor = Color.White;
+            _btnSave.Cursor = Cursors.Hand;
+            _btnSave.FlatAppearance.BorderColor = Color.FromArgb(220, 226, 234);
+            _btnSave.FlatStyle = FlatStyle.Flat;
+            _btnSave.ForeColor = Color.FromArgb(38, 46, 58);
+            _btnSave.Image = ((Image)(resources.GetObject("_btnSave.Image")));
+            _btnSave.ImageAlign = ContentAlignment.MiddleLeft;
+            _btnSave.Location = new Point(858, 12);
+            _btnSave.Margin = new Padding(2, 4, 4, 2);
+            _btnSave.Name = "_btnSave";
+            _btnSave.Size = new Size(90, 32);
+            _btnSave.TabIndex = 9;
+            _btnSave.Text = "保存";
+            _btnSave.TextImageRelation = TextImageRelation.ImageBeforeText;
+            _btnSave.UseVisualStyleBackColor = false;
+
+            _btnSaveAsProj.BackColor = Color.White;
+            _btnSaveAsProj.Cursor = Cursors.Hand;
+            _btnSaveAsProj.FlatAppearance.BorderColor = Color.FromArgb(220, 226, 234);
+            _btnSaveAsProj.FlatStyle = FlatStyle.Flat;
+            _btnSaveAsProj.ForeColor = Color.FromArgb(38, 46, 58);
+            _btnSaveAsProj.Image = ((Image)(resources.GetObject("_btnSaveAsProj.Image")));
+            _btnSaveAsProj.ImageAlign = ContentAlignment.MiddleLeft;
+            _btnSaveAsProj.Location = new Point(963, 12);
+            _btnSaveAsProj.Margin = new Padding(2, 4, 4, 2);
+            _btnSaveAsProj.Name = "_btnSaveAsProj";
+            _btnSaveAsProj.Size = new Size(90, 32);
+            _btnSaveAsProj.TabIndex = 10;
+            _btnSaveAsProj.Text = "另存为";
+            _btnSaveAsProj.TextImageRelation = TextImageRelation.ImageBeforeText;
+            _btnSaveAsProj.UseVisualStyleBackColor = false;
+
+            _linkBox.Controls.Add(this._lblLinkHint);
+            _linkBox.Location = new Point(730, 82);
+            _linkBox.Name = "_linkBox";
+            _linkBox.Size = new Size(296, 244);
+            _linkBox.TabIndex = 2;
+            _linkBox.TabStop = false;
+            _linkBox.Text = "链路与通信";
+
+            _lblLinkHint.ForeColor = Color.FromArgb(110, 120, 135);
+            _lblLinkHint.Location = new Point(16, 34);
+            _lblLinkHint.Name = "_lblLinkHint";
+            _lblLinkHint.Size = new Size(260, 170);
+            _lblLinkHint.TabIndex = 8;
+            _lblLinkHint.Text = "TCP 模式为多客户端监听；RTU over TCP 为单链路。";
+
+            _menu.BackColor = Color.White;
+            _menu.Font = new Font("Segoe UI", 9F);
+            _menu.Items.AddRange(new ToolStripItem[] { _mnuProject, _mnuDebug, _mnuHelp });
+            _menu.Location = new Point(0, 0);
+            _menu.Name = "_menu";
+            _menu.Padding = new Padding(8, 2, 0, 2);
+            _menu.Size = new Size(1071, 25);
+            _menu.TabIndex = 0;
+
+            _mnuProject.DropDownItems.AddRange(new ToolStripItem[] {
+            _mnuNewProject, _mnuOpenProject, _mnuSaveProject, _mnuSaveProjectAs,
+            _mnuSepProj1, _mnuRecent, _mnuOpenProjectFolder, _mnuSepProj2, _mnuExit});
+            _mnuProject.Name = "_mnuProject";
+            _mnuProject.Size = new Size(59, 21);
+            _mnuProject.Text = "项目";
+
+            _mnuNewProject.Name = "_mnuNewProject";
+            _mnuNewProject.ShortcutKeys = Keys.Control | Keys.N;
+            _mnuNewProject.Size = new Size(224, 22);
+            _mnuNewProject.Text = "新建";
+
+            _mnuOpenProject.Name = "_mnuOpenProject";
+            _mnuOpenProject.ShortcutKeys = Keys.Control | Keys.O;
+            _mnuOpenProject.Size = new Size(224, 22);
+            _mnuOpenProject.Text = "打开...";
+
+            _mnuSaveProject.Name = "_mnuSaveProject";
+            _mnuSaveProject.ShortcutKeys = Keys.Control | Keys.S;
+            _mnuSaveProject.Size = new Size(224, 22);
+            _mnuSaveProject.Text = "保存";
+
+            _mnuSaveProjectAs.Name = "_mnuSaveProjectAs";
+            _mnuSaveProjectAs.ShortcutKeys = Keys.Control | Keys.Shift | Keys.S;
+            _mnuSaveProjectAs.Size = new Size(224, 22);
+            _mnuSaveProjectAs.Text = "另存为...";
+
+            _mnuSepProj1.Name = "_mnuSepProj1";
+            _mnuSepProj1.Size = new Size(221, 6);
+
+            _mnuRecent.Name = "_mnuRecent";
+            _mnuRecent.Size = new Size(224, 22);
+            _mnuRecent.Text = "最近项目";
+
+            _mnuOpenProjectFolder.Name = "_mnuOpenProjectFolder";
+            _mnuOpenProjectFolder.Size = new Size(224, 22);
+            _mnuOpenProjectFolder.Text = "打开项目所在文件夹";
+
+            _mnuSepProj2.Name = "_mnuSepProj2";
+            _mnuSepProj2.Size = new Size(221, 6);
+
+            _mnuExit.Name = "_mnuExit";
+            _mnuExit.Size = new Size(224, 22);
+            _mnuExit.Text = "退出";
+
+            _mnuDebug.DropDownItems.AddRange(new ToolStripItem[] {
+            _mnuQuickStart, _mnuSelfTest});
+            _mnuDebug.Name = "_mnuDebug";
+            _mnuDebug.Size = new Size(61, 21);
+            _mnuDebug.Text = "调试";
+
+            _mnuQuickStart.Name = "_mnuQuickStart";
+            _mnuQuickStart.Size = new Size(149, 22);
+            _mnuQuickStart.Text = "快速开始";
+            _mnuQuickStart.Click += MnuQuickStart_Click;
+
+            _mnuSelfTest.Name = "_mnuSelfTest";
+            _mnuSelfTest.Size = new Size(149, 22);
+            _mnuSelfTest.Text = "链路自检";
+
+            _mnuHelp.DropDownItems.AddRange(new ToolStripItem[] {
+            _mnuContact, _mnuAbout});
+            _mnuHelp.Name = "_mnuHelp";
+            _mnuHelp.Size = new Size(61, 21);
+            _mnuHelp.Text = "帮助";
+
+            _mnuContact.Name = "_mnuContact";
+            _mnuContact.Size = new Size(136, 22);
+            _mnuContact.Text = "作者联系方式";
+            _mnuContact.Click += MnuContact_Click;
+
+            _mnuAbout.Name = "_mnuAbout";
+            _mnuAbout.Size = new Size(136, 22);
+            _mnuAbout.Text = "关于";
+
+            _tabs.Controls.Add(this._tabOverview);
+            _tabs.Controls.Add(this._tabHex);
+            _tabs.Controls.Add(this._tabWatch);
+            _tabs.Controls.Add(this._tabLogic);
+            _tabs.Controls.Add(this._tabRules);
+            _tabs.Controls.Add(this._tabPackets);
+            _tabs.Controls.Add(this._tabClients);
+            _tabs.Controls.Add(this._tabLog);
+            _tabs.Controls.Add(this._tabSettings);
+            _tabs.Dock = DockStyle.Fill;
+            _tabs.Location = new Point(0, 83);
+            _tabs.Name = "_tabs";
+            _tabs.Padding = new Point(14, 5);
+            _tabs.SelectedIndex = 0;
+            _tabs.Size = new Size(1071, 720);
+            _tabs.TabIndex = 1;
+
+            _tabOverview.BackColor = Color.White;
+            _tabOverview.Controls.Add(this._pageOverview);
+            _tabOverview.Location = new Point(4, 30);
+            _tabOverview.Name = "_tabOverview";
+            _tabOverview.Size = new Size(1063, 686);
+            _tabOverview.TabIndex = 0;
+            _tabOverview.Text = "概览";
+
+            _pageOverview.AutoScroll = true;
+            _pageOverview.BackColor = Color.White;
+            _pageOverview.Controls.Add(this._lstEvents);
+            _pageOverview.Controls.Add(this._eventTitle);
+            _pageOverview.Controls.Add(this._chart);
+            _pageOverview.Controls.Add(this._chartTitle);
+            _pageOverview.Controls.Add(this._cards);
+            _pageOverview.Controls.Add(this._stateCard);
+            _pageOverview.Dock = DockStyle.Fill;
+            _pageOverview.Location = new Point(0, 0);
+            _pageOverview.Name = "_pageOverview";
+            _pageOverview.Padding = new Padding(12);
+            _pageOverview.Size = new Size(1063, 686);
+            _pageOverview.TabIndex = 0;
+
+            _lstEvents.BackColor = Color.White;
+            _lstEvents.BorderStyle = BorderStyle.FixedSingle;
+            _lstEvents.Dock = DockStyle.Fill;
+            _lstEvents.DrawMode = DrawMode.OwnerDrawVariable;
+            _lstEvents.Font = new Font("Segoe UI", 10F);
+            _lstEvents.IntegralHeight = false;
+            _lstEvents.ItemHeight = 26;
+            _lstEvents.Location = new Point(12, 406);
+            _lstEvents.Name = "_lstEvents";
+            _lstEvents.SelectionMode = SelectionMode.MultiExtended;
+            _lstEvents.Size = new Size(1039, 268);
+            _lstEvents.TabIndex = 0;
+
+            _eventTitle.Dock = DockStyle.Top;
+            _eventTitle.Font = new Font("Segoe UI", 9F, FontStyle.Bold);
+            _eventTitle.ForeColor = Color.FromArgb(42, 108, 178);
+            _eventTitle.Location = new Point(12, 378);
+            _eventTitle.Name = "_eventTitle";
+            _eventTitle.Padding = new Padding(8, 8, 0, 0);
+            _eventTitle.Size = new Size(1039, 28);
+            _eventTitle.TabIndex = 1;
+            _eventTitle.Text = "事件(每 20 秒)";
+
+            _chart.BackColor = Color.White;
+            _chart.Dock = DockStyle.Top;
+            _chart.Location = new Point(12, 238);
+            _chart.Name = "_chart";
+            _chart.Size = new Size(1039, 140);
+            _chart.TabIndex = 2;
+            _chart.TabStop = false;
+
+            _chartTitle.Dock = DockStyle.Top;
+            _chartTitle.Font = new Font("Segoe UI", 9F, FontStyle.Bold);
+            _chartTitle.ForeColor = Color.FromArgb(42, 108, 178);
+            _chartTitle.Location = new Point(12, 210);
+            _chartTitle.Name = "_chartTitle";
+            _chartTitle.Padding = new Padding(8, 8, 0, 0);
+            _chartTitle.Size = new Size(1039, 28);
+            _chartTitle.TabIndex = 3;
+            _chartTitle.Text = "状态统计(运行时约每 5 秒新增一点)";
+
+            _cards.AutoScroll = true;
+            _cards.Controls.Add(this._card0);
+            _cards.Controls.Add(this._card1);
+            _cards.Controls.Add(this._card5);
+            _cards.Controls.Add(this._card2);
+            _cards.Controls.Add(this._card3);
+            _cards.Controls.Add(this._card4);
+            _cards.Dock = DockStyle.Top;
+            _cards.Location = new Point(12, 98);
+            _cards.Name = "_cards";
+            _cards.Padding = new Padding(0, 12, 0, 6);
+            _cards.Size = new Size(1039, 112);
+            _cards.TabIndex = 4;
+
+            _card0.BackColor = Color.White;
+            _card0.BorderStyle = BorderStyle.FixedSingle;
+            _card0.Controls.Add(this._cardValue0);
+            _card0.Controls.Add(this._cardTitle0);
+            _card0.Location = new Point(16, 18);
+            _card0.Margin = new Padding(8);
+            _card0.Name = "_card0";
+            _card0.Size = new Size(150, 78);
+            _card0.TabIndex = 0;
+            _cardValue0.Dock = DockStyle.Fill;
+            _cardValue0.Font = new Font("Segoe UI", 18F, FontStyle.Bold);
+            _cardValue0.ForeColor = Color.FromArgb(42, 108, 178);
+            _cardValue0.Location = new Point(0, 38);
+            _cardValue0.Name = "_cardValue0";
+            _cardValue0.Size = new Size(148, 38);
+            _cardValue0.TabIndex = 1;
+            _cardValue0.Text = "—";
+            _cardValue0.TextAlign = ContentAlignment.TopCenter;
+            _cardTitle0.Dock = DockStyle.Top;
+            _cardTitle0.Font = new Font("Segoe UI", 8.5F);
+            _cardTitle0.ForeColor = Color.FromArgb(110, 120, 135);
+            _cardTitle0.Location = new Point(0, 0);
+            _cardTitle0.Name = "_cardTitle0";
+            _cardTitle0.Size = new Size(148, 38);
+            _cardTitle0.TabIndex = 0;
+            _cardTitle0.Text = "峰值连接数";
+            _cardTitle0.TextAlign = ContentAlignment.MiddleCenter;
+
+            _card1.BackColor = Color.White;
+            _card1.BorderStyle = BorderStyle.FixedSingle;
+            _card1.Controls.Add(this._cardValue1);
+            _card1.Controls.Add(this._cardTitle1);
+            _card1.Location = new Point(183, 18);
+            _card1.Margin = new Padding(8);
+            _card1.Name = "_card1";
+            _card1.Size = new Size(150, 78);
+            _card1.TabIndex = 1;
+            _cardValue1.Dock = DockStyle.Fill;
+            _cardValue1.Font = new Font("Segoe UI", 18F, FontStyle.Bold);
+            _cardValue1.ForeColor = Color.FromArgb(42, 108, 178);
+            _cardValue1.Location = new Point(0, 38);
+            _cardValue1.Name = "_cardValue1";
+            _cardValue1.Size = new Size(148, 38);
+            _cardValue1.TabIndex = 1;
+            _cardValue1.Text = "—";
+            _cardValue1.TextAlign = ContentAlignment.TopCenter;
+            _cardTitle1.Dock = DockStyle.Top;
+            _cardTitle1.Font = new Font("Segoe UI", 8.5F);
+            _cardTitle1.ForeColor = Color.FromArgb(110, 120, 135);
+            _cardTitle1.Location = new Point(0, 0);
+            _cardTitle1.Name = "_cardTitle1";
+            _cardTitle1.Size = new Size(148, 38);
+            _cardTitle1.TabIndex = 0;
+            _cardTitle1.Text = "请求数(总)";
+            _cardTitle1.TextAlign = ContentAlignment.MiddleCenter;
+
+            _card5.BackColor = Color.White;
+            _card5.BorderStyle = BorderStyle.FixedSingle;
+            _card5.Controls.Add(this._cardValue5);
+            _card5.Controls.Add(this._cardTitle5);
+            _card5.Location = new Point(851, 18);
+            _card5.Margin = new Padding(8);
+            _card5.Name = "_card5";
+            _card5.Size = new Size(150, 78);
+            _card5.TabIndex = 5;
+            _cardValue5.Dock = DockStyle.Fill;
+            _cardValue5.Font = new Font("Segoe UI", 18F, FontStyle.Bold);
+            _cardValue5.ForeColor = Color.FromArgb(42, 108, 178);
+            _cardValue5.Location = new Point(0, 38);
+            _cardValue5.Name = "_cardValue5";
+            _cardValue5.Size = new Size(148, 38);
+            _cardValue5.TabIndex = 1;
+            _cardValue5.Text = "—";
+            _cardValue5.TextAlign = ContentAlignment.TopCenter;
+            _cardTitle5.Dock = DockStyle.Top;
+            _cardTitle5.Font = new Font("Segoe UI", 8.5F);
+            _cardTitle5.ForeColor = Color.FromArgb(110, 120, 135);
+            _cardTitle5.Location = new Point(0, 0);
+            _cardTitle5.Name = "_cardTitle5";
+            _cardTitle5.Size = new Size(148, 38);
+            _cardTitle5.TabIndex = 0;
+            _cardTitle5.Text = "累计数据量";
+            _cardTitle5.TextAlign = ContentAlignment.MiddleCenter;
+
+            _card2.BackColor = Color.White;
+            _card2.BorderStyle = BorderStyle.FixedSingle;
+            _card2.Controls.Add(this._cardValue2);
+            _card2.Controls.Add(this._cardTitle2);
+            _card2.Location = new Point(350, 18);
+            _card2.Margin = new Padding(8);
+            _card2.Name = "_card2";
+            _card2.Size = new Size(150, 78);
+            _card2.TabIndex = 2;
+            _cardValue2.Dock = DockStyle.Fill;
+            _cardValue2.Font = new Font("Segoe UI", 18F, FontStyle.Bold);
+            _cardValue2.ForeColor = Color.FromArgb(42, 108, 178);
+            _cardValue2.Location = new Point(0, 38);
+            _cardValue2.Name = "_cardValue2";
+            _cardValue2.Size = new Size(148, 38);
+            _cardValue2.TabIndex = 1;
+            _cardValue2.Text = "—";
+            _cardValue2.TextAlign = ContentAlignment.TopCenter;
+            _cardTitle2.Dock = DockStyle.Top;
+            _cardTitle2.Font = new Font("Segoe UI", 8.5F);
+            _cardTitle2.ForeColor = Color.FromArgb(110, 120, 135);
+            _cardTitle2.Location = new Point(0, 0);
+            _cardTitle2.Name = "_cardTitle2";
+            _cardTitle2.Size = new Size(148, 38);
+            _cardTitle2.TabIndex = 0;
+            _cardTitle2.Text = "读请求数";
+            _cardTitle2.TextAlign = ContentAlignment.MiddleCenter;
+
+            _card3.BackColor = Color.White;
+            _card3.BorderStyle = BorderStyle.FixedSingle;
+            _card3.Controls.Add(this._cardValue3);
+            _card3.Controls.Add(this._cardTitle3);
+            _card3.Location = new Point(517, 18);
+            _card3.Margin = new Padding(8);
+            _card3.Name = "_card3";
+            _card3.Size = new Size(150, 78);
+            _card3.TabIndex = 3;
+            _cardValue3.Dock = DockStyle.Fill;
+            _cardValue3.Font = new Font("Segoe UI", 18F, FontStyle.Bold);
+            _cardValue3.ForeColor = Color.FromArgb(42, 108, 178);
+            _cardValue3.Location = new Point(0, 38);
+            _cardValue3.Name = "_cardValue3";
+            _cardValue3.Size = new Size(148, 38);
+            _cardValue3.TabIndex = 1;
+            _cardValue3.Text = "—";
+            _cardValue3.TextAlign = ContentAlignment.TopCenter;
+            _cardTitle3.Dock = DockStyle.Top;
+            _cardTitle3.Font = new Font("Segoe UI", 8.5F);
+            _cardTitle3.ForeColor = Color.FromArgb(110, 120, 135);
+            _cardTitle3.Location = new Point(0, 0);
+            _cardTitle3.Name = "_cardTitle3";
+            _cardTitle3.Size = new Size(148, 38);
+            _cardTitle3.TabIndex = 0;
+            _cardTitle3.Text = "写请求数";
+            _cardTitle3.TextAlign = ContentAlignment.MiddleCenter;
+
+            _card4.BackColor = Color.White;
+            _card4.BorderStyle = BorderStyle.FixedSingle;
+            _card4.Controls.Add(this._cardValue4);
+            _card4.Controls.Add(this._cardTitle4);
+            _card4.Location = new Point(684, 18);
+            _card4.Margin = new Padding(8);
+            _card4.Name = "_card4";
+            _card4.Size = new Size(150, 78);
+            _card4.TabIndex = 4;
+            _cardValue4.Dock = DockStyle.Fill;
+            _cardValue4.Font = new Font("Segoe UI", 18F, FontStyle.Bold);
+            _cardValue4.ForeColor = Color.FromArgb(42, 108, 178);
+            _cardValue4.Location = new Point(0, 38);
+            _cardValue4.Name = "_cardValue4";
+            _cardValue4.Size = new Size(148, 38);
+            _cardValue4.TabIndex = 1;
+            _cardValue4.Text = "—";
+            _cardValue4.TextAlign = ContentAlignment.TopCenter;
+            _cardTitle4.Dock = DockStyle.Top;
+            _cardTitle4.Font = new Font("Segoe UI", 8.5F);
+            _cardTitle4.ForeColor = Color.FromArgb(110, 120, 135);
+            _cardTitle4.Location = new Point(0, 0);
+            _cardTitle4.Name = "_cardTitle4";
+            _cardTitle4.Size = new Size(148, 38);
+            _cardTitle4.TabIndex = 0;
+            _cardTitle4.Text = "异常数";
+            _cardTitle4.TextAlign = ContentAlignment.MiddleCenter;
+
+            _stateCard.BackColor = Color.FromArgb(232, 241, 252);
+            _stateCard.Controls.Add(this._btnDisconnectAll);
+            _stateCard.Controls.Add(this._btnQuickClear);
+            _stateCard.Controls.Add(this._lblRunState);
+            _stateCard.Controls.Add(this._lblRunDetail);
+            _stateCard.Dock = DockStyle.Top;
+            _stateCard.Location = new Point(12, 12);
+            _stateCard.Name = "_stateCard";
+            _stateCard.Padding = new Padding(16, 12, 16, 12);
+            _stateCard.Size = new Size(1039, 86);
+            _stateCard.TabIndex = 5;
+
+            _btnDisconnectAll.BackColor = Color.White;
+            _btnDisconnectAll.Cursor = Cursors.Hand;
+            _btnDisconnectAll.FlatAppearance.BorderColor = Color.FromArgb(220, 226, 234);
+            _btnDisconnectAll.FlatStyle = FlatStyle.Flat;
+            _btnDisconnectAll.ForeColor = Color.FromArgb(190, 55, 50);
+            _btnDisconnectAll.Location = new Point(718, 24);
+            _btnDisconnectAll.Margin = new Padding(2, 4, 4, 2);
+            _btnDisconnectAll.Name = "_btnDisconnectAll";
+            _btnDisconnectAll.Size = new Size(126, 41);
+            _btnDisconnectAll.TabIndex = 0;
+            _btnDisconnectAll.Text = "全部断开";
+            _btnDisconnectAll.UseVisualStyleBackColor = false;
+
+            _btnQuickClear.BackColor = Color.White;
+            _btnQuickClear.Cursor = Cursors.Hand;
+            _btnQuickClear.FlatAppearance.BorderColor = Color.FromArgb(220, 226, 234);
+            _btnQuickClear.FlatStyle = FlatStyle.Flat;
+            _btnQuickClear.ForeColor = Color.FromArgb(38, 46, 58);
+            _btnQuickClear.Location = new Point(872, 24);
+            _btnQuickClear.Margin = new Padding(2, 4, 4, 2);
+            _btnQuickClear.Name = "_btnQuickClear";
+            _btnQuickClear.Size = new Size(126, 41);
+            _btnQuickClear.TabIndex = 1;
+            _btnQuickClear.Text = "快速清空数据";
+            _btnQuickClear.UseVisualStyleBackColor = false;
+
+            _lblRunState.Font = new Font("Segoe UI", 13F, FontStyle.Bold);
+            _lblRunState.ForeColor = Color.FromArgb(42, 108, 178);
+            _lblRunState.Location = new Point(16, 12);
+            _lblRunState.Name = "_lblRunState";
+            _lblRunState.Size = new Size(300, 30);
+            _lblRunState.TabIndex = 0;
+            _lblRunState.Text = "○ 未运行";
+
+            _lblRunDetail.ForeColor = Color.FromArgb(38, 46, 58);
+            _lblRunDetail.Location = new Point(13, 46);
+            _lblRunDetail.Name = "_lblRunDetail";
+            _lblRunDetail.Size = new Size(700, 26);
+            _lblRunDetail.TabIndex = 1;
+            _lblRunDetail.Text = "";
+            _lblRunDetail.TextAlign = ContentAlignment.MiddleLeft;
+
+            _tabHex.BackColor = Color.White;
+            _tabHex.Controls.Add(this._hex);
+            _tabHex.Location = new Point(4, 30);
+            _tabHex.Name = "_tabHex";
+            _tabHex.Size = new Size(1063, 686);
+            _tabHex.TabIndex = 1;
+            _tabHex.Text = "十六进制数据";
+
+            _hex.AutoRefresh = true;
+            _hex.BackColor = Color.White;
+            _hex.DbNumber = 1;
+            _hex.Dock = DockStyle.Fill;
+            _hex.Location = new Point(0, 0);
+            _hex.Name = "_hex";
+            _hex.Offset = 0;
+            _hex.Size = new Size(1063, 686);
+            _hex.TabIndex = 0;
+            _hex.WordOrder = MbWordOrder.ABCD;
+
+            _tabWatch.BackColor = Color.White;
+            _tabWatch.Controls.Add(this._watch);
+            _tabWatch.Location = new Point(4, 30);
+            _tabWatch.Name = "_tabWatch";
+            _tabWatch.Size = new Size(1063, 686);
+            _tabWatch.TabIndex = 2;
+            _tabWatch.Text = "数据区监控";
+
+            _watch.BackColor = Color.White;
+            _watch.Dock = DockStyle.Fill;
+            _watch.Location = new Point(0, 0);
+            _watch.Name = "_watch";
+            _watch.Size = new Size(1063, 686);
+            _watch.TabIndex = 0;
+
+            _tabLogic.BackColor = Color.White;
+            _tabLogic.Controls.Add(this._logic);
+            _tabLogic.Location = new Point(4, 30);
+            _tabLogic.Name = "_tabLogic";
+            _tabLogic.Size = new Size(1063, 686);
+            _tabLogic.TabIndex = 3;
+            _tabLogic.Text = "用户逻辑";
+
+            _logic.BackColor = Color.White;
+            _logic.Dock = DockStyle.Fill;
+            _logic.Location = new Point(0, 0);
+            _logic.Name = "_logic";
+            _logic.Size = new Size(1063, 686);
+            _logic.TabIndex = 0;
+
+            _tabRules.BackColor = Color.White;
+            _tabRules.Controls.Add(this._rules);
+            _tabRules.Location = new Point(4, 30);
+            _tabRules.Name = "_tabRules";
+            _tabRules.Size = new Size(1063, 686);
+            _tabRules.TabIndex = 4;
+            _tabRules.Text = "规则";
+
+            _rules.BackColor = Color.White;
+            _rules.Dock = DockStyle.Fill;
+            _rules.Location = new Point(0, 0);
+            _rules.Name = "_rules";
+            _rules.Size = new Size(1063, 686);
+            _rules.TabIndex = 0;
+            _rules.WatchSource = null;
+
+            _tabPackets.BackColor = Color.White;
+            _tabPackets.Controls.Add(this._packets);
+            _tabPackets.Location = new Point(4, 30);
+            _tabPackets.Name = "_tabPackets";
+            _tabPackets.Size = new Size(1063, 686);
+            _tabPackets.TabIndex = 5;
+            _tabPackets.Text = "通讯包日志";
+
+            _packets.BackColor = Color.White;
+            _packets.Dock = DockStyle.Fill;
+            _packets.Location = new Point(0, 0);
+            _packets.MaxLines = 2000;
+            _packets.Name = "_packets";
+            _packets.Size = new Size(1063, 686);
+            _packets.TabIndex = 0;
+
+            _tabClients.BackColor = Color.White;
+            _tabClients.Controls.Add(this._clients);
+            _tabClients.Location = new Point(4, 30);
+            _tabClients.Name = "_tabClients";
+            _tabClients.Size = new Size(1063, 686);
+            _tabClients.TabIndex = 6;
+            _tabClients.Text = "客户端状态";
+
+            _clients.BackColor = Color.White;
+            _clients.Dock = DockStyle.Fill;
+            _clients.Location = new Point(0, 0);
+            _clients.Name = "_clients";
+            _clients.Size = new Size(1063, 686);
+            _clients.TabIndex = 0;
+
+            _tabLog.BackColor = Color.White;
+            _tabLog.Controls.Add(this._pageLog);
+            _tabLog.Location = new Point(4, 30);
+            _tabLog.Name = "_tabLog";
+            _tabLog.Size = new Size(1063, 686);
+            _tabLog.TabIndex = 7;
+            _tabLog.Text = "服务日志";
+
+            _pageLog.BackColor = Color.White;
+            _pageLog.Controls.Add(this._txtLog);
+            _pageLog.Controls.Add(this._logBar);
+            _pageLog.Dock = DockStyle.Fill;
+            _pageLog.Location = new Point(0, 0);
+            _pageLog.Name = "_pageLog";
+            _pageLog.Size = new Size(1063, 686);
+            _pageLog.TabIndex = 0;
+
+            _txtLog.BackColor = Color.White;
+            _txtLog.BorderStyle = BorderStyle.None;
+            _txtLog.Dock = DockStyle.Fill;
+            _txtLog.Font = new Font("Consolas", 9F);
+            _txtLog.Location = new Point(0, 38);
+            _txtLog.Multiline = true;
+            _txtLog.Name = "_txtLog";
+            _txtLog.ReadOnly = true;
+            _txtLog.ScrollBars = ScrollBars.Both;
+            _txtLog.Size = new Size(1063, 648);
+            _txtLog.TabIndex = 0;
+            _txtLog.WordWrap = false;
+
+            _logBar.AutoScroll = true;
+            _logBar.BackColor = Color.FromArgb(247, 249, 252);
+            _logBar.Controls.Add(this._btnLogClear);
+            _logBar.Controls.Add(this._btnLogExport);
+            _logBar.Controls.Add(this._btnLogOpenFolder);
+            _logBar.Controls.Add(this._lblLogHint);
+            _logBar.Dock = DockStyle.Top;
+            _logBar.Location = new Point(0, 0);
+            _logBar.Name = "_logBar";
+            _logBar.Padding = new Padding(6, 2, 6, 2);
+            _logBar.Size = new Size(1063, 38);
+            _logBar.TabIndex = 1;
+
+            _btnLogClear.BackColor = Color.White;
+            _btnLogClear.Cursor = Cursors.Hand;
+            _btnLogClear.FlatAppearance.BorderColor = Color.FromArgb(220, 226, 234);
+            _btnLogClear.FlatStyle = FlatStyle.Flat;
+            _btnLogClear.ForeColor = Color.FromArgb(38, 46, 58);
+            _btnLogClear.Location = new Point(8, 6);
+            _btnLogClear.Margin = new Padding(2, 4, 4, 2);
+            _btnLogClear.Name = "_btnLogClear";
+            _btnLogClear.Size = new Size(80, 27);
+            _btnLogClear.TabIndex = 0;
+            _btnLogClear.Text = "清空日志";
+            _btnLogClear.UseVisualStyleBackColor = false;
+
+            _btnLogExport.BackColor = Color.White;
+            _btnLogExport.Cursor = Cursors.Hand;
+            _btnLogExport.FlatAppearance.BorderColor = Color.FromArgb(220, 226, 234);
+            _btnLogExport.FlatStyle = FlatStyle.Flat;
+            _btnLogExport.ForeColor = Color.FromArgb(38, 46, 58);
+            _btnLogExport.Location = new Point(94, 6);
+            _btnLogExport.Margin = new Padding(2, 4, 4, 2);
+            _btnLogExport.Name = "_btnLogExport";
+            _btnLogExport.Size = new Size(80, 27);
+            _btnLogExport.TabIndex = 1;
+            _btnLogExport.Text = "导出...";
+            _btnLogExport.UseVisualStyleBackColor = false;
+
+            _btnLogOpenFolder.BackColor = Color.White;
+            _btnLogOpenFolder.Cursor = Cursors.Hand;
+            _btnLogOpenFolder.FlatAppearance.BorderColor = Color.FromArgb(220, 226, 234);
+            _btnLogOpenFolder.FlatStyle = FlatStyle.Flat;
+            _btnLogOpenFolder.ForeColor = Color.FromArgb(38, 46, 58);
+            _btnLogOpenFolder.Location = new Point(180, 6);
+            _btnLogOpenFolder.Margin = new Padding(2, 4, 4, 2);
+            _btnLogOpenFolder.Name = "_btnLogOpenFolder";
+            _btnLogOpenFolder.Size = new Size(100, 27);
+            _btnLogOpenFolder.TabIndex = 2;
+            _btnLogOpenFolder.Text = "打开日志目录";
+            _btnLogOpenFolder.UseVisualStyleBackColor = false;
+
+            _lblLogHint.ForeColor = Color.FromArgb(38, 46, 58);
+            _lblLogHint.Location = new Point(288, 8);
+            _lblLogHint.Margin = new Padding(4, 6, 2, 2);
+            _lblLogHint.Name = "_lblLogHint";
+            _lblLogHint.Size = new Size(480, 24);
+            _lblLogHint.TabIndex = 3;
+            _lblLogHint.Text = "自动滚动到最新消息。";
+            _lblLogHint.TextAlign = ContentAlignment.MiddleLeft;
+
+            _tabSettings.BackColor = Color.White;
+            _tabSettings.Controls.Add(this._pageSettings);
+            _tabSettings.Location = new Point(4, 30);
+            _tabSettings.Name = "_tabSettings";
+            _tabSettings.Size = new Size(1063, 686);
+            _tabSettings.TabIndex = 8;
+            _tabSettings.Text = "软件设置";
+
+            _pageSettings.AutoScroll = true;
+            _pageSettings.BackColor = Color.White;
+            _pageSettings.Controls.Add(this._btnSaveNow);
+            _pageSettings.Controls.Add(this._settingsTitle);
+            _pageSettings.Controls.Add(this._settingsBox);
+            _pageSettings.Controls.Add(this._linkBox);
+            _pageSettings.Controls.Add(this._cfgTitle);
+            _pageSettings.Controls.Add(this._btnResetCfg);
+            _pageSettings.Controls.Add(this._lblConfigPath);
+            _pageSettings.Controls.Add(this._settingsNote);
+            _pageSettings.Dock = DockStyle.Fill;
+            _pageSettings.Location = new Point(0, 0);
+            _pageSettings.Name = "_pageSettings";
+            _pageSettings.Padding = new Padding(16);
+            _pageSettings.Size = new Size(1063, 686);
+            _pageSettings.TabIndex = 0;
+
+            _btnSaveNow.BackColor = Color.FromArgb(42, 108, 178);
+            _btnSaveNow.Cursor = Cursors.Hand;
+            _btnSaveNow.FlatAppearance.BorderColor = Color.FromArgb(42, 108, 178);
+            _btnSaveNow.FlatStyle = FlatStyle.Flat;
+            _btnSaveNow.Font = new Font("Segoe UI", 9F, FontStyle.Bold);
+            _btnSaveNow.ForeColor = Color.White;
+            _btnSaveNow.Location = new Point(16, 392);
+            _btnSaveNow.Margin = new Padding(2, 4, 4, 2);
+            _btnSaveNow.Name = "_btnSaveNow";
+            _btnSaveNow.Size = new Size(110, 27);
+            _btnSaveNow.TabIndex = 0;
+            _btnSaveNow.Text = "保存配置";
+            _btnSaveNow.UseVisualStyleBackColor = false;
+
+            _settingsTitle.Dock = DockStyle.Top;
+            _settingsTitle.Font = new Font("Segoe UI", 9F, FontStyle.Bold);
+            _settingsTitle.ForeColor = Color.FromArgb(42, 108, 178);
+            _settingsTitle.Location = new Point(16, 16);
+            _settingsTitle.Name = "_settingsTitle";
+            _settingsTitle.Padding = new Padding(8, 8, 0, 0);
+            _settingsTitle.Size = new Size(1031, 28);
+            _settingsTitle.TabIndex = 0;
+            _settingsTitle.Text = "行为设置";
+
+            _settingsBox.BackColor = Color.White;
+            _settingsBox.BorderStyle = BorderStyle.FixedSingle;
+            _settingsBox.Controls.Add(this._chkAutoStart);
+            _settingsBox.Controls.Add(this._chkVerbose);
+            _settingsBox.Controls.Add(this._chkMinimizeTray);
+            _settingsBox.Controls.Add(this._chkAutoRefresh);
+            _settingsBox.Controls.Add(this._chkStringPadding);
+            _settingsBox.Controls.Add(this._lblStringEnc);
+            _settingsBox.Controls.Add(this._cboStringEnc);
+            _settingsBox.Controls.Add(this._chkPacketLog);
+            _settingsBox.Controls.Add(this._lblRefresh);
+            _settingsBox.Controls.Add(this._numRefresh);
+            _settingsBox.Controls.Add(this._lblMaxLog);
+            _settingsBox.Controls.Add(this._numMaxLog);
+            _settingsBox.Location = new Point(16, 82);
+            _settingsBox.Name = "_settingsBox";
+            _settingsBox.Padding = new Padding(14);
+            _settingsBox.Size = new Size(700, 254);
+            _settingsBox.TabIndex = 1;
+
+            _chkAutoStart.AutoSize = true;
+            _chkAutoStart.ForeColor = Color.FromArgb(38, 46, 58);
+            _chkAutoStart.Location = new Point(10, 14);
+            _chkAutoStart.Margin = new Padding(6, 8, 6, 2);
+            _chkAutoStart.Name = "_chkAutoStart";
+            _chkAutoStart.Size = new Size(159, 21);
+            _chkAutoStart.TabIndex = 0;
+            _chkAutoStart.Text = "启动软件后自动开始运行";
+
+            _chkVerbose.AutoSize = true;
+            _chkVerbose.ForeColor = Color.FromArgb(38, 46, 58);
+            _chkVerbose.Location = new Point(10, 44);
+            _chkVerbose.Margin = new Padding(6, 8, 6, 2);
+            _chkVerbose.Name = "_chkVerbose";
+            _chkVerbose.Size = new Size(291, 21);
+            _chkVerbose.TabIndex = 1;
+            _chkVerbose.Text = "记录详细原始数据通讯报文 (影响性能)";
+
+            _chkMinimizeTray.AutoSize = true;
+            _chkMinimizeTray.ForeColor = Color.FromArgb(38, 46, 58);
+            _chkMinimizeTray.Location = new Point(10, 74);
+            _chkMinimizeTray.Margin = new Padding(6, 8, 6, 2);
+            _chkMinimizeTray.Name = "_chkMinimizeTray";
+            _chkMinimizeTray.Size = new Size(159, 21);
+            _chkMinimizeTray.TabIndex = 2;
+            _chkMinimizeTray.Text = "最小化到系统托盘";
+
+            _chkAutoRefresh.AutoSize = true;
+            _chkAutoRefresh.Checked = true;
+            _chkAutoRefresh.CheckState = CheckState.Checked;
+            _chkAutoRefresh.ForeColor = Color.FromArgb(38, 46, 58);
+            _chkAutoRefresh.Location = new Point(10, 104);
+            _chkAutoRefresh.Margin = new Padding(6, 8, 6, 2);
+            _chkAutoRefresh.Name = "_chkAutoRefresh";
+            _chkAutoRefresh.Size = new Size(123, 21);
+            _chkAutoRefresh.TabIndex = 3;
+            _chkAutoRefresh.Text = "自动刷新十六进制";
+
+            _chkStringPadding.AutoSize = true;
+            _chkStringPadding.ForeColor = Color.FromArgb(38, 46, 58);
+            _chkStringPadding.Location = new Point(10, 134);
+            _chkStringPadding.Margin = new Padding(6, 8, 6, 2);
+            _chkStringPadding.Name = "_chkStringPadding";
+            _chkStringPadding.Size = new Size(329, 21);
+            _chkStringPadding.TabIndex = 4;
+            _chkStringPadding.Text = "字符串区按实际长度补位(0x00)";
+
+            _lblStringEnc.AutoSize = true;
+            _lblStringEnc.ForeColor = Color.FromArgb(38, 46, 58);
+            _lblStringEnc.Location = new Point(412, 138);
+            _lblStringEnc.Name = "_lblStringEnc";
+            _lblStringEnc.Size = new Size(68, 17);
+            _lblStringEnc.TabIndex = 7;
+            _lblStringEnc.Text = "字符串编码";
+
+            _cboStringEnc.DropDownStyle = ComboBoxStyle.DropDownList;
+            _cboStringEnc.Font = new Font("Segoe UI", 9F);
+            _cboStringEnc.Items.AddRange(new object[] { "ASCII", "UTF8" });
+            _cboStringEnc.Location = new Point(496, 134);
+            _cboStringEnc.Name = "_cboStringEnc";
+            _cboStringEnc.Size = new Size(96, 25);
+            _cboStringEnc.TabIndex = 8;
+
+            _chkPacketLog.AutoSize = true;
+            _chkPacketLog.Checked = true;
+            _chkPacketLog.CheckState = CheckState.Checked;
+            _chkPacketLog.ForeColor = Color.FromArgb(38, 46, 58);
+            _chkPacketLog.Location = new Point(10, 164);
+            _chkPacketLog.Margin = new Padding(6, 8, 6, 2);
+            _chkPacketLog.Name = "_chkPacketLog";
+            _chkPacketLog.Size = new Size(351, 21);
+            _chkPacketLog.TabIndex = 5;
+            _chkPacketLog.Text = "启用通讯包日志(服务日志页签·客户端状态)";
+
+            _lblRefresh.ForeColor = Color.FromArgb(38, 46, 58);
+            _lblRefresh.Location = new Point(10, 202);
+            _lblRefresh.Margin = new Padding(4, 6, 2, 2);
+            _lblRefresh.Name = "_lblRefresh";
+            _lblRefresh.Size = new Size(130, 24);
+            _lblRefresh.TabIndex = 6;
+            _lblRefresh.Text = "刷新间隔 (ms)";
+            _lblRefresh.TextAlign = ContentAlignment.MiddleLeft;
+
+            _numRefresh.Increment = new decimal(new int[] { 100, 0, 0, 0 });
+            _numRefresh.Location = new Point(148, 200);
+            _numRefresh.Maximum = new decimal(new int[] { 5000, 0, 0, 0 });
+            _numRefresh.Minimum = new decimal(new int[] { 1, 0, 0, 0 });
+            _numRefresh.Name = "_numRefresh";
+            _numRefresh.Size = new Size(90, 23);
+            _numRefresh.TabIndex = 7;
+            _numRefresh.Value = new decimal(new int[] { 500, 0, 0, 0 });
+
+            _lblMaxLog.ForeColor = Color.FromArgb(38, 46, 58);
+            _lblMaxLog.Location = new Point(270, 202);
+            _lblMaxLog.Margin = new Padding(4, 6, 2, 2);
+            _lblMaxLog.Name = "_lblMaxLog";
+            _lblMaxLog.Size = new Size(130, 24);
+            _lblMaxLog.TabIndex = 8;
+            _lblMaxLog.Text = "日志最大条数";
+            _lblMaxLog.TextAlign = ContentAlignment.MiddleLeft;
+
+            _numMaxLog.Increment = new decimal(new int[] { 500, 0, 0, 0 });
+            _numMaxLog.Location = new Point(405, 200);
+            _numMaxLog.Maximum = new decimal(new int[] { 20000, 0, 0, 0 });
+            _numMaxLog.Minimum = new decimal(new int[] { 100, 0, 0, 0 });
+            _numMaxLog.Name = "_numMaxLog";
+            _numMaxLog.Size = new Size(90, 23);
+            _numMaxLog.TabIndex = 9;
+            _numMaxLog.Value = new decimal(new int[] { 2000, 0, 0, 0 });
+
+            _cfgTitle.Font = new Font("Segoe UI", 9F, FontStyle.Bold);
+            _cfgTitle.ForeColor = Color.FromArgb(42, 108, 178);
+            _cfgTitle.Location = new Point(16, 358);
+            _cfgTitle.Name = "_cfgTitle";
+            _cfgTitle.Size = new Size(1031, 28);
+            _cfgTitle.TabIndex = 2;
+            _cfgTitle.Text = "配置文件";
+            _cfgTitle.TextAlign = ContentAlignment.MiddleLeft;
+
+            _btnResetCfg.BackColor = Color.White;
+            _btnResetCfg.Cursor = Cursors.Hand;
+            _btnResetCfg.FlatAppearance.BorderColor = Color.FromArgb(220, 226, 234);
+            _btnResetCfg.FlatStyle = FlatStyle.Flat;
+            _btnResetCfg.ForeColor = Color.FromArgb(190, 55, 50);
+            _btnResetCfg.Location = new Point(132, 392);
+            _btnResetCfg.Margin = new Padding(2, 4, 4, 2);
+            _btnResetCfg.Name = "_btnResetCfg";
+            _btnResetCfg.Size = new Size(110, 27);
+            _btnResetCfg.TabIndex = 1;
+            _btnResetCfg.Text = "恢复默认配置";
+            _btnResetCfg.UseVisualStyleBackColor = false;
+
+            _lblConfigPath.Font = new Font("Segoe UI", 9F, FontStyle.Regular, GraphicsUnit.Point, 0);
+            _lblConfigPath.ForeColor = Color.FromArgb(110, 120, 135);
+            _lblConfigPath.Location = new Point(19, 48);
+            _lblConfigPath.Name = "_lblConfigPath";
+            _lblConfigPath.Size = new Size(900, 26);
+            _lblConfigPath.TabIndex = 3;
+            _lblConfigPath.Text = "";
+
+            _settingsNote.Font = new Font("Segoe UI", 8.5F);
+            _settingsNote.ForeColor = Color.FromArgb(110, 120, 135);
+            _settingsNote.Location = new Point(13, 447);
+            _settingsNote.Name = "_settingsNote";
+            _settingsNote.Size = new Size(900, 100);
+            _settingsNote.TabIndex = 5;
+            _settingsNote.Text = resources.GetString("_settingsNote.Text");
+
+            _statusStrip.BackColor = Color.FromArgb(247, 249, 252);
+            _statusStrip.Font = new Font("Segoe UI", 8.5F);
+            _statusStrip.Items.AddRange(new ToolStripItem[] {
+            this._sslState, this._sep1, this._sslEndpoint, this._sep2, this._sslClients, this._sep3, this._sslRequests, this._sep4,
+            this._sslRw, this._sep5, this._sslBytes, this._sep6, this._sslUptime, this._sep7, this._sslHint});
+            _statusStrip.Location = new Point(0, 803);
+            _statusStrip.Name = "_statusStrip";
+            _statusStrip.Size = new Size(1071, 23);
+            _statusStrip.SizingGrip = false;
+            _statusStrip.TabIndex = 3;
+
+            _sslState.Font = new Font("Segoe UI", 8.5F);
+            _sslState.Name = "_sslState";
+            _sslState.Size = new Size(55, 18);
+            _sslState.Text = "○ 未运行";
+            _sslState.TextAlign = ContentAlignment.MiddleLeft;
+            _sep1.Name = "_sep1";
+            _sep1.Size = new Size(6, 23);
+
+            _sslEndpoint.Font = new Font("Segoe UI", 8.5F);
+            _sslEndpoint.Name = "_sslEndpoint";
+            _sslEndpoint.Size = new Size(49, 18);
+            _sslEndpoint.Text = "监听";
+            _sslEndpoint.TextAlign = ContentAlignment.MiddleLeft;
+            _sep2.Name = "_sep2";
+            _sep2.Size = new Size(6, 23);
+
+            _sslClients.Font = new Font("Segoe UI", 8.5F);
+            _sslClients.Name = "_sslClients";
+            _sslClients.Size = new Size(55, 18);
+            _sslClients.Text = "连接数 0";
+            _sslClients.TextAlign = ContentAlignment.MiddleLeft;
+            _sep3.Name = "_sep3";
+            _sep3.Size = new Size(6, 23);
+
+            _sslRequests.Font = new Font("Segoe UI", 8.5F);
+            _sslRequests.Name = "_sslRequests";
+            _sslRequests.Size = new Size(43, 18);
+            _sslRequests.Text = "0 / s";
+            _sslRequests.TextAlign = ContentAlignment.MiddleLeft;
+            _sep4.Name = "_sep4";
+            _sep4.Size = new Size(6, 23);
+
+            _sslRw.Font = new Font("Segoe UI", 8.5F);
+            _sslRw.Name = "_sslRw";
+            _sslRw.Size = new Size(67, 18);
+            _sslRw.Text = "读 0 · 写 0";
+            _sslRw.TextAlign = ContentAlignment.MiddleLeft;
+            _sep5.Name = "_sep5";
+            _sep5.Size = new Size(6, 23);
+
+            _sslBytes.Font = new Font("Segoe UI", 8.5F);
+            _sslBytes.Name = "_sslBytes";
+            _sslBytes.Size = new Size(87, 18);
+            _sslBytes.Text = "累计数据 0 B";
+            _sslBytes.TextAlign = ContentAlignment.MiddleLeft;
+            _sep6.Name = "_sep6";
+            _sep6.Size = new Size(6, 23);
+
+            _sslUptime.Font = new Font("Segoe UI", 8.5F);
+            _sslUptime.Name = "_sslUptime";
+            _sslUptime.Size = new Size(59, 18);
+            _sslUptime.Text = "运行时间";
+            _sslUptime.TextAlign = ContentAlignment.MiddleLeft;
+            _sep7.Name = "_sep7";
+            _sep7.Size = new Size(6, 23);
+
+            _sslHint.Font = new Font("Segoe UI", 8.5F);
+            _sslHint.Name = "_sslHint";
+            _sslHint.Size = new Size(599, 18);
+            _sslHint.Spring = true;
+            _sslHint.Text = "就绪";
+            _sslHint.TextAlign = ContentAlignment.MiddleLeft;
+
+            _tray.ContextMenuStrip = _trayMenu;
+            _tray.Icon = ((System.Drawing.Icon)(resources.GetObject("_tray.Icon")));
+            _tray.Text = "pelneRia";
+            _tray.Visible = true;
+
+            _trayMenu.Font = new Font("Segoe UI", 9F);
+            _trayMenu.Items.AddRange(new ToolStripItem[] { _trayShow, _trayToggle, _traySep, _trayExit });
+            _trayMenu.Name = "_trayMenu";
+            _trayMenu.Size = new Size(162, 76);
+
+            _trayShow.Name = "_trayShow";
+            _trayShow.Size = new Size(161, 22);
+            _trayShow.Text = "显示主窗口";
+
+            _trayToggle.Name = "_trayToggle";
+            _trayToggle.Size = new Size(161, 22);
+            _trayToggle.Text = "开始/停止仿真";
+
+            _traySep.Name = "_traySep";
+            _traySep.Size = new Size(158, 6);
+
+            _trayExit.Name = "_trayExit";
+            _trayExit.Size = new Size(161, 22);
+            _trayExit.Text = "退出";
+
+            this.BackColor = Color.White;
+            this.ClientSize = new Size(1071, 826);
+            this.Controls.Add(this._tabs);
+            this.Controls.Add(this._topBar);
+            this.Controls.Add(this._statusStrip);
+            this.Controls.Add(this._menu);
+            this.Font = new Font("Segoe UI", 9F);
+            this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
+            this.KeyPreview = true;
+            this.MainMenuStrip = _menu;
+            this.Name = "MainForm";
+            this.StartPosition = FormStartPosition.CenterScreen;
+            this.Text = "pelneRia";
+            _topBar.ResumeLayout(false);
+            _topBar.PerformLayout();
+            ((System.ComponentModel.ISupportInitialize)(_numNode)).EndInit();
+            ((System.ComponentModel.ISupportInitialize)(_numPort)).EndInit();
+            _linkBox.ResumeLayout(false);
+            _menu.ResumeLayout(false);
+            _menu.PerformLayout();
+            _tabs.ResumeLayout(false);
+            _tabOverview.ResumeLayout(false);
+            _pageOverview.ResumeLayout(false);
+            ((System.ComponentModel.ISupportInitialize)(_chart)).EndInit();
+            _cards.ResumeLayout(false);
+            _card0.ResumeLayout(false);
+            _card1.ResumeLayout(false);
+            _card5.ResumeLayout(false);
+            _card2.ResumeLayout(false);
+            _card3.ResumeLayout(false);
+            _card4.ResumeLayout(false);
+            _stateCard.ResumeLayout(false);
+            _tabHex.ResumeLayout(false);
+            _tabWatch.ResumeLayout(false);
+            _tabLogic.ResumeLayout(false);
+            _tabRules.ResumeLayout(false);
+            _tabPackets.ResumeLayout(false);
+            _tabClients.ResumeLayout(false);
+            _tabLog.ResumeLayout(false);
+            _pageLog.ResumeLayout(false);
+            _pageLog.PerformLayout();
+            _logBar.ResumeLayout(false);
+            _tabSettings.ResumeLayout(false);
+            _pageSettings.ResumeLayout(false);
+            _settingsBox.ResumeLayout(false);
+            _settingsBox.PerformLayout();
+            ((System.ComponentModel.ISupportInitialize)(_numRefresh)).EndInit();
+            ((System.ComponentModel.ISupportInitialize)(_numMaxLog)).EndInit();
+            _statusStrip.ResumeLayout(false);
+            _statusStrip.PerformLayout();
+            _trayMenu.ResumeLayout(false);
+            this.ResumeLayout(false);
+            this.PerformLayout();
+        }
+    }
+}
