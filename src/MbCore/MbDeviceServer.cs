@@ -74,13 +74,13 @@ namespace zenrelin.MbCore
         {
             get => _plcType;
             // Changing the model also changes the memory profile and the MaxPoints stamped on
-            // clients recorded later. Clients already listed only pick up the new limit on their
-            // next Touch.
+            // clients recorded later; setting the model the memory already has keeps its data.
+            // Clients already listed only pick up the new limit on their next Touch.
             set
             {
                 _plcType = value;
                 _cpu.ModelText = MbProfile.DisplayName(value);
-                _memory.SetProfile(value);
+                if (_memory.PlcType != value) _memory.SetProfile(value);
             }
         }
         public SimPlcType PlcType
@@ -100,6 +100,7 @@ namespace zenrelin.MbCore
         public int DataBits { get; set; } = 8;
         public StopBits SerialStopBits { get; set; } = StopBits.One;
         public bool IsRunning => _running;
+        public bool Running => _running;
         public DateTime StartedAt { get; private set; }
         public MbServerStats Stats { get; private set; } = new MbServerStats();
         public MbCpuState Cpu => _cpu;
@@ -130,6 +131,8 @@ namespace zenrelin.MbCore
             _memory.SetProfile(_plcType);
             _cpu.ModelText = MbProfile.DisplayName(_plcType);
         }
+
+        public MbDeviceServer() : this(null) { }
 
         private bool TcpEnabled
         {
@@ -798,7 +801,7 @@ namespace zenrelin.MbCore
             MbPacketRecord rec = new MbPacketRecord();
             rec.Index = Interlocked.Increment(ref _packetIndex);
             rec.Time = DateTime.Now;
-            rec.Direction = isRequest ? "请求" : "应答";
+            rec.Direction = isRequest ? "接收" : "发送";
             rec.Remote = remote;
             // When the handler gave no request info, the link name fills both the function and
             // detail columns.
@@ -812,7 +815,7 @@ namespace zenrelin.MbCore
             // Request bytes count as received and reply bytes as sent. For example, a 12-byte
             // request adds (12, 0).
             Stats.AddBytes(isRequest ? safe.Length : 0, isRequest ? 0 : safe.Length);
-            if (client != null)
+            if (client != null && isRequest)
             {
                 client.Touch(link, MbProfile.MaxPoints(CpuType));
             }

@@ -30,7 +30,7 @@ namespace zenrelin.ModbusSimulator
             // ExpandSpans returns a project that replaces source, so all rungs, stages and outputs
             // below come from the expanded form, not the caller's object.
             source.Normalize();
-            source = source.ExpandSpans(compilation: true);
+            source = source.ExpandSpans(true);
             // Shared by every rung and case-insensitive, so a variable referenced on many lines,
             // or with different letter case, is added to program.Vars only once.
             System.Collections.Generic.Dictionary<string, LogicVar> seen = new System.Collections.Generic.Dictionary<string, LogicVar>(System.StringComparer.OrdinalIgnoreCase);

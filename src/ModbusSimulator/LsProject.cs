@@ -42,7 +42,7 @@ namespace zenrelin.ModbusSimulator
                 foreach (WatchItem w in watch)
                 {
                     if (w == null || string.IsNullOrEmpty(w.Name)) continue;
-                    if (w.DataType != LogicType.Bool) continue;
+                    if (w.DataType != MbDataType.Bool) continue;
                     if (names.Contains(w.Name)) continue;
                     names.Add(w.Name);
                 }
@@ -90,7 +90,7 @@ namespace zenrelin.ModbusSimulator
                 foreach (LogicVar v in external)
                 {
                     if (v == null || string.IsNullOrEmpty(v.Name)) continue;
-                    if (v.Type != LogicType.Bool) continue;
+                    if (v.Type != LogicVarType.Bool) continue;
                     if (!pool.Contains(v.Name)) pool.Add(v.Name);
                 }
             }

@@ -54,6 +54,21 @@ namespace zenrelin.ModbusSimulator
             DyyVDbaRvM1YfIq9il.KX0HrYNeb(1398), // <
             DyyVDbaRvM1YfIq9il.KX0HrYNeb(2944) // <=
         };
+        // 单个类型的别名
+        public static readonly string Con = DyyVDbaRvM1YfIq9il.KX0HrYNeb(8638); // 常开
+        public static readonly string Ni = DyyVDbaRvM1YfIq9il.KX0HrYNeb(8646); // 常闭
+        public static readonly string Nop = DyyVDbaRvM1YfIq9il.KX0HrYNeb(8654); // 连线
+        public static readonly string Pd = DyyVDbaRvM1YfIq9il.KX0HrYNeb(2096); // 上升沿
+        public static readonly string OT = DyyVDbaRvM1YfIq9il.KX0HrYNeb(8666); // 线圈
+        public static readonly string OSet = DyyVDbaRvM1YfIq9il.KX0HrYNeb(8700); // 置位
+        public static readonly string ORst = DyyVDbaRvM1YfIq9il.KX0HrYNeb(8710); // 复位
+        public static readonly string OTon = DyyVDbaRvM1YfIq9il.KX0HrYNeb(2066); // 定时器
+        public static readonly string OTf = DyyVDbaRvM1YfIq9il.KX0HrYNeb(2076); // 定时器
+        public static readonly string OTmr = DyyVDbaRvM1YfIq9il.KX0HrYNeb(2086); // 计数器
+        public static readonly string OPut = DyyVDbaRvM1YfIq9il.KX0HrYNeb(8678); // 计算
+        public static readonly string OEq = DyyVDbaRvM1YfIq9il.KX0HrYNeb(2938); // =
+        public static readonly string SNode = DyyVDbaRvM1YfIq9il.KX0HrYNeb(9064); // 串联
+        public static readonly string SParA = DyyVDbaRvM1YfIq9il.KX0HrYNeb(9080); // 并联
 
         // 类型的显示名称
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] // 禁止内联

@@ -457,7 +457,7 @@ namespace zenrelin.ModbusSimulator
             _server.Log += OnServerLog;
             // Packets go straight to the packet view, while Log lines pass through the queue
             // below.
-            _server.PacketRecorded += packet => _packets.AppendPacket(packet);
+            _server.PacketRecorded += OnPacketCaptured;
             _server.ClientsChanged += () => { };
         }
 

@@ -25,12 +25,6 @@ namespace zenrelin.ModbusSimulator
         private const string StatsResetHint = "HINT_STATS_RESET";
         private const string DisconnectAllHint = "HINT_DISCONNECT_ALL";
 
-        /// <summary>
-        /// OnResetStatsClick returns these to 4 and 0 along with clearing _rateHistory.
-        /// </summary>
-        private double _chartCeil;
-        private int _chartCeilHold;
-
         private bool IsStringPaddingEnabled()
         {
             // The null check lets this be called before the checkbox has been created; it then

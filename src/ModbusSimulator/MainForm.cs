@@ -291,20 +291,20 @@ namespace zenrelin.ModbusSimulator
             _cboSerial.TextChanged += delegate { ApplyLinkSettingsToServer(); };
             _cboBaud.SelectedIndexChanged += delegate { ApplyLinkSettingsToServer(); };
             _numNode.ValueChanged += delegate { ApplyLinkSettingsToServer(); };
-            _btnStart.Click += delegate { ToggleStart(); };
-            _btnNewProj.Click += delegate { NewProjectWithPrompt(); };
-            _btnOpenProj.Click += delegate { OpenProjectWithPrompt(); };
-            _btnSave.Click += delegate { Save(); };
+            _btnStart.Click += delegate { ToggleServer(); };
+            _btnNewProj.Click += delegate { NewProject(); };
+            _btnOpenProj.Click += delegate { OpenProjectDialog(); };
+            _btnSave.Click += delegate { SaveProject(true); };
             _btnSaveAsProj.Click += delegate { SaveProjectAs(); };
-            _mnuNewProject.Click += delegate { NewProjectWithPrompt(); };
-            _mnuOpenProject.Click += delegate { OpenProjectWithPrompt(); };
-            _mnuSaveProject.Click += delegate { Save(); };
+            _mnuNewProject.Click += delegate { NewProject(); };
+            _mnuOpenProject.Click += delegate { OpenProjectDialog(); };
+            _mnuSaveProject.Click += delegate { SaveProject(true); };
             _mnuSaveProjectAs.Click += delegate { SaveProjectAs(); };
-            _mnuOpenProjectFolder.Click += delegate { OpenProjectFolder(); };
+            _mnuOpenProjectFolder.Click += delegate { OpenProjectFolderAction(); };
             _mnuExit.Click += delegate { _allowClose = true; Close(); };
             _mnuSelfTest.Click += delegate { RunSelfTest(); };
-            _mnuAbout.Click += delegate { using (AboutForm dlg = new AboutForm()) { dlg.ShowDialog(this); } };
-            _cboStringEnc.SelectedIndexChanged += delegate { ApplyStringEncoding(); };
+            _mnuAbout.Click += OnAboutClick;
+            _cboStringEnc.SelectedIndexChanged += delegate { MbValueCodec.StringEncoding = MbValueCodec.ParseStringEncoding(_cboStringEnc.SelectedIndex == 1 ? "GBK" : "UTF-8"); SaveConfig(false); };
             // Switching tabs recomputes the scale and forces a repaint of the chart.
             _tabs.SelectedIndexChanged += delegate { UpdateChartCeil(); _chart.Invalidate(); };
             _lstEvents.DrawItem += LstEvents_DrawItem;
@@ -313,39 +313,39 @@ namespace zenrelin.ModbusSimulator
             _lstEvents.MouseDown += LstEvents_MouseDown;
             _lstEvents.Resize += LstEvents_Resize;
             _chart.Paint += Chart_Paint;
-            _btnQuickClear.Click += delegate { ClearView(); };
+            _btnQuickClear.Click += delegate { ResetProjectMemory(); };
             _hex.Status += SetHint;
             _watch.Status += SetHint;
-            _watch.ItemsChanged += delegate { SaveConfig(); };
+            _watch.ItemsChanged += delegate { SaveConfig(false); };
             _rules.Status += SetHint;
             _rules.WatchSource = delegate { return _watch.GetItems(); };
             // A rule edit updates the running engine at once and then persists the config.
-            _rules.RulesChanged += delegate { _engine.SetRules(_rules.GetRules()); SaveConfig(); };
+            _rules.RulesChanged += delegate { _engine.SetRules(_rules.GetRules()); SaveConfig(false); };
             _rules.ToggleEngine += ToggleEngine;
             _logic.Status += SetHint;
-            _logic.SourceChanged += delegate { SaveConfig(); };
+            _logic.SourceChanged += delegate { SaveConfig(false); };
             _packets.Status += SetHint;
             _clients.Status += SetHint;
-            _btnLogClear.Click += delegate { ClearLog(); };
+            _btnLogClear.Click += OnClearLogClick;
             _btnLogExport.Click += delegate { ExportLog(); };
-            _btnLogOpenFolder.Click += delegate { OpenLogFolder(); };
+            _btnLogOpenFolder.Click += delegate { OpenConfigFolder(); };
             _btnDisconnectAll.Click += delegate { _server.DisconnectAll(); SetHint("已发送断开指令"); };
             // Verbose goes to the server at once but is not saved here; CollectConfig picks it up
             // later.
             _chkVerbose.CheckedChanged += delegate { _server.Verbose = _chkVerbose.Checked; };
-            _numPort.ValueChanged += delegate { SaveConfig(); };
-            _chkStringPadding.CheckedChanged += delegate { _cfg.UseStringPadding = _chkStringPadding.Checked; SaveConfig(); };
-            _chkMinimizeTray.CheckedChanged += delegate { _cfg.MinimizeToTray = _chkMinimizeTray.Checked; SaveConfig(); };
+            _numPort.ValueChanged += delegate { SaveConfig(false); };
+            _chkStringPadding.CheckedChanged += delegate { _cfg.UseStringPadding = _chkStringPadding.Checked; SaveConfig(false); };
+            _chkMinimizeTray.CheckedChanged += delegate { _cfg.MinimizeToTray = _chkMinimizeTray.Checked; SaveConfig(false); };
             _chkAutoRefresh.CheckedChanged += delegate { _hex.AutoRefresh = _chkAutoRefresh.Checked; };
-            _chkPacketLog.CheckedChanged += delegate { _packets.Enabled = _chkPacketLog.Checked; SaveConfig(); };
+            _chkPacketLog.CheckedChanged += delegate { _packets.Enabled = _chkPacketLog.Checked; SaveConfig(false); };
             // The new interval takes effect on the running timer immediately.
-            _numRefresh.ValueChanged += delegate { _timer.Interval = (int)_numRefresh.Value; SaveConfig(); };
-            _numMaxLog.ValueChanged += delegate { _packets.MaxLines = (int)_numMaxLog.Value; SaveConfig(); };
-            _btnSaveNow.Click += delegate { SaveConfig(); SetHint("配置已保存"); };
+            _numRefresh.ValueChanged += delegate { _timer.Interval = (int)_numRefresh.Value; SaveConfig(false); };
+            _numMaxLog.ValueChanged += delegate { _packets.MaxLines = (int)_numMaxLog.Value; SaveConfig(false); };
+            _btnSaveNow.Click += delegate { SaveConfig(false); SetHint("配置已保存"); };
             _btnResetCfg.Click += delegate { ResetConfig(); };
-            _tray.DoubleClick += delegate { RestoreFromTray(); };
-            _trayShow.Click += delegate { RestoreFromTray(); };
-            _trayToggle.Click += delegate { ToggleStart(); };
+            _tray.DoubleClick += delegate { ShowFromTray(); };
+            _trayShow.Click += delegate { ShowFromTray(); };
+            _trayToggle.Click += delegate { ToggleServer(); };
             _trayExit.Click += delegate { _allowClose = true; Close(); };
         }
 

@@ -27,8 +27,6 @@ namespace zenrelin.ModbusSimulator
 
     internal enum StTokenKind { End, Ident, Address, Number, String, Keyword, Symbol }
 
-    internal enum StCompletionKind { Variable, Address, Local, Function, Keyword, Type, Snippet }
-
     /// <summary>
     /// Numbering differs from MbDataType: Word is 2 here but 3 there, so casting between the two by
     /// number changes the type.
@@ -39,11 +37,4 @@ namespace zenrelin.ModbusSimulator
 
     internal enum LadderContactKind { None, NormallyOpen, NormallyClosed }
 
-    // ---- JSON 序列化辅助枚举 ----
-
-    enum Formatting { None, Indented }
-
-    enum NullValueHandling { Include, Ignore }
-
-    enum DefaultValueHandling { Include, Ignore }
 }

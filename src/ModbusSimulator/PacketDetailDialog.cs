@@ -41,8 +41,8 @@ namespace zenrelin.ModbusSimulator
             StringBuilder sb = new StringBuilder();
             sb.AppendLine("序号：#" + rec.Index);
             sb.AppendLine("时间：" + rec.Time.ToString("HH:mm:ss.fff"));
-            // Any direction value other than "收" is shown as sent.
-            sb.AppendLine("方向：" + (rec.Direction == "收" ? "→ 收" : "← 发"));
+            // Any direction value other than "接收" is shown as sent.
+            sb.AppendLine("方向：" + (rec.Direction == "接收" ? "→ 收" : "← 发"));
             sb.AppendLine("远端：" + rec.Remote);
             sb.AppendLine("功能：" + rec.Function);
             sb.AppendLine("地址：" + rec.Address);

@@ -7,6 +7,7 @@ namespace zenrelin.ModbusSimulator
     using System.Text;
     using System.Threading;
     using System.Windows.Forms;
+    using Newtonsoft.Json;
 
     /// <summary>
     /// 在线软件更新：联网取更新 JSON → 比版本 → 下载可执行文件 → 热替换已运行 EXE（Windows 锁定运行中文件，重命名占位后落盘）。

@@ -17,13 +17,14 @@ namespace zenrelin.ModbusSimulator
     /// <summary>
     /// 简易UI的集中样式与工厂方法：统一字体、配色，避免到处写 new Font(...)
     /// </summary>
-    static class Ui
+    static partial class Ui
     {
         /// <summary>
         /// Each font is made once, when the class is first used. Every control built here gets a
         /// reference to the same Font object, not its own copy.
         /// </summary>
         public static readonly Font Normal = new Font("Microsoft YaHei UI", 9f);
+        public static readonly Font Ui_9 = Normal;
         public static readonly Font Small = new Font("Microsoft YaHei UI", 8.5f);
         public static readonly Font Bold = new Font("Microsoft YaHei UI", 9f, FontStyle.Bold);
         public static readonly Font Title = new Font("Microsoft YaHei UI", 13f, FontStyle.Bold);

@@ -9,6 +9,7 @@
 using System;
 using System.Text;
 using System.Runtime.CompilerServices;
+using Newtonsoft.Json;
 using zenrelin.MbCore;
 
 namespace zenrelin.ModbusSimulator

@@ -1,0 +1,55 @@
+using zenrelin.MbCore;
+using Xunit;
+
+namespace zenrelin.ModbusSimulator.Tests
+{
+    public class ServerTests
+    {
+        private static MbDeviceServer Start(PlcMemory mem)
+        {
+            var server = new MbDeviceServer(mem);
+            Assert.True(server.Start(0));
+            return server;
+        }
+
+        [Fact]
+        public void TcpClientWritesAndReadsRegistersAndCoils()
+        {
+            var mem = new PlcMemory();
+            using (var server = Start(mem))
+            using (var c = new ModbusClient(server.Port))
+            {
+                c.WriteHolding(10, 1234);
+                Assert.Equal(1234, mem.GetWord(PlcMemory.AreaHolding, 10));
+                Assert.Equal(new ushort[] { 1234 }, c.ReadHolding(10, 1));
+                // FC5 on coil 3, then FC1 reads it back.
+                Assert.Equal(5, c.Request(5, 0, 3, 0xFF, 0)[0]);
+                Assert.Equal(new byte[] { 1, 1, 0x08 }, c.Request(1, 0, 0, 0, 8));
+            }
+        }
+
+        [Fact]
+        public void IllegalAddressAndFunctionGetExceptionReplies()
+        {
+            using (var server = Start(new PlcMemory()))
+            using (var c = new ModbusClient(server.Port))
+            {
+                Assert.Equal(new byte[] { 0x83, 2 }, c.Request(3, 0xFF, 0xF0, 0, 100));
+                Assert.Equal(new byte[] { 0xC7, 1 }, c.Request(0x47, 0, 0));
+            }
+        }
+
+        [Fact]
+        public void RtuOverTcpAnswersWithCrc()
+        {
+            var mem = new PlcMemory();
+            using (var server = Start(mem))
+            using (var c = new ModbusClient(server.RtuTcpPort, rtu: true))
+            {
+                c.WriteHolding(5, 77);
+                Assert.Equal(new ushort[] { 77 }, c.ReadHolding(5, 1));
+                Assert.Equal(new byte[] { 0x83, 2 }, c.Request(3, 0xFF, 0xF0, 0, 100));
+            }
+        }
+    }
+}
