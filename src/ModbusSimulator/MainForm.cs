@@ -41,7 +41,7 @@ namespace zenrelin.ModbusSimulator
         /// ApplyLinkSettingsToServer convert between a rate and a combo index by position in this
         /// array.
         /// </summary>
-        private static readonly int[] BaudRates;
+        private static readonly int[] BaudRates = { 9600, 19200, 38400, 57600, 115200 };
         /// <summary>
         /// Fixed 1000 ms interval, set in the constructor and not tied to the refresh setting.
         /// </summary>
