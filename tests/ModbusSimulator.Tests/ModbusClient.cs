@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.IO.Ports;
 using System.Net.Sockets;
 
 namespace zenrelin.ModbusSimulator.Tests
@@ -6,17 +8,28 @@ namespace zenrelin.ModbusSimulator.Tests
     /// <summary>Minimal Modbus TCP / RTU-over-TCP client used by the tests.</summary>
     internal sealed class ModbusClient : IDisposable
     {
-        private readonly TcpClient _tcp;
-        private readonly NetworkStream _s;
+        private readonly IDisposable _link;
+        private readonly Stream _s;
         private readonly bool _rtu;
         private ushort _tid;
 
         public ModbusClient(int port, bool rtu = false)
         {
-            _tcp = new TcpClient("127.0.0.1", port);
-            _s = _tcp.GetStream();
+            var tcp = new TcpClient("127.0.0.1", port);
+            _link = tcp;
+            _s = tcp.GetStream();
             _s.ReadTimeout = 3000;
             _rtu = rtu;
+        }
+
+        /// <summary>Serial RTU client on the given port (e.g. one end of a pseudo-terminal pair).</summary>
+        public ModbusClient(string serialPort)
+        {
+            var sp = new SerialPort(serialPort, 9600) { ReadTimeout = 3000 };
+            sp.Open();
+            _link = sp;
+            _s = sp.BaseStream;
+            _rtu = true;
         }
 
         /// <summary>Sends one PDU to unit 1 and returns the reply PDU (function code first).</summary>
@@ -97,6 +110,6 @@ namespace zenrelin.ModbusSimulator.Tests
             if (r[0] != 6) throw new Exception("exception " + r[1]);
         }
 
-        public void Dispose() { _tcp.Close(); }
+        public void Dispose() { _link.Dispose(); }
     }
 }

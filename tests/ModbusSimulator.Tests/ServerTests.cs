@@ -1,3 +1,6 @@
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
 using zenrelin.MbCore;
 using Xunit;
 
@@ -50,6 +53,33 @@ namespace zenrelin.ModbusSimulator.Tests
                 Assert.Equal(new ushort[] { 77 }, c.ReadHolding(5, 1));
                 Assert.Equal(new byte[] { 0x83, 2 }, c.Request(3, 0xFF, 0xF0, 0, 100));
             }
+        }
+
+        [Fact]
+        public void SerialRtuAnswersThroughPseudoTerminal()
+        {
+            // socat makes a linked pseudo-terminal pair: the server opens one end, the client the other.
+            string dir = Path.Combine(Path.GetTempPath(), "mbpty" + Process.GetCurrentProcess().Id);
+            Directory.CreateDirectory(dir);
+            var socat = Process.Start("socat", "pty,raw,echo=0,link=" + dir + "/a pty,raw,echo=0,link=" + dir + "/b");
+            try
+            {
+                for (int i = 0; i < 50 && !File.Exists(dir + "/b"); i++) Thread.Sleep(100);
+                var mem = new PlcMemory();
+                using (var server = new MbDeviceServer(mem) { LinkMode = MbLinkMode.SerialRtu, SerialPortName = dir + "/a" })
+                {
+                    string log = "";
+                    server.Log += m => log += m + "\n";
+                    Assert.True(server.Start(0), log);
+                    using (var c = new ModbusClient(dir + "/b"))
+                    {
+                        c.WriteHolding(7, 4321);
+                        Assert.Equal(4321, mem.GetWord(PlcMemory.AreaHolding, 7));
+                        Assert.Equal(new ushort[] { 4321 }, c.ReadHolding(7, 1));
+                    }
+                }
+            }
+            finally { socat.Kill(); }
         }
     }
 }
