@@ -60,25 +60,25 @@ namespace zenrelin.MbCore
         {
             new MbDeviceInfo
             {
-                Name = "线圈", Aliases = new[] { "线圈", "00001", "0xxxxx", "Coil" },
+                Name = "线圈", Aliases = new[] { "线圈", "00001", "0xxxxx", "Coil", "0", "Q", "M", "MX", "V", "B", "T", "C" },
                 WordCode = Coil, BitCode = Coil, Capacity = FullCapacity, Index = 0,
                 Description = "Modbus 线圈 0xxxx；PDU 地址 0..65535（地址×1）"
             },
             new MbDeviceInfo
             {
-                Name = "离散输入", Aliases = new[] { "离散输入", "10001", "1xxxxx", "Discrete" },
+                Name = "离散输入", Aliases = new[] { "离散输入", "10001", "1xxxxx", "Discrete", "1", "I" },
                 WordCode = Discrete, BitCode = Discrete, Capacity = FullCapacity, Index = 1,
                 Description = "Modbus 离散输入 1xxxx；PDU 地址 0..65535（地址×1）"
             },
             new MbDeviceInfo
             {
-                Name = "输入寄存器", Aliases = new[] { "输入寄存器", "30001", "3xxxxx", "InputReg" },
+                Name = "输入寄存器", Aliases = new[] { "输入寄存器", "30001", "3xxxxx", "InputReg", "3" },
                 WordCode = InputReg, BitCode = InputReg, Capacity = FullCapacity, Index = 2,
                 Description = "Modbus 输入寄存器 3xxxx；PDU 地址 0..65535（地址×1）"
             },
             new MbDeviceInfo
             {
-                Name = "保持寄存器", Aliases = new[] { "保持寄存器", "40001", "4xxxxx", "HoldingReg" },
+                Name = "保持寄存器", Aliases = new[] { "保持寄存器", "40001", "4xxxxx", "HoldingReg", "4", "D", "MW", "MB", "MD", "MF" },
                 WordCode = HoldingReg, BitCode = HoldingReg, Capacity = FullCapacity, Index = 3,
                 Description = "Modbus 保持寄存器 4xxxx；PDU 地址 0..65535（地址×1）"
             },

@@ -1090,12 +1090,12 @@ namespace zenrelin.ModbusSimulator
         }
 
         /// <summary>
-        /// The first character of the area name becomes the address prefix; an empty name gives
-        /// "0".
+        /// The first character of the area box text ("4x 保持寄存器") becomes the address prefix; an
+        /// empty name gives "0".
         /// </summary>
         private string AreaDigit()
         {
-            string name = AreaLabel();
+            string name = _cboArea.Text;
             return name.Length > 0 ? name.Substring(0, 1) : "0";
         }
 

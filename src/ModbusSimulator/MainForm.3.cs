@@ -178,6 +178,8 @@ namespace zenrelin.ModbusSimulator
         // ---------------------------------------------------------------
         // 状态栏
         // ---------------------------------------------------------------
+        private int _peakClients;
+
         private void UpdateStats()
         {
             MbServerStats st = _server.Stats;
@@ -202,18 +204,19 @@ namespace zenrelin.ModbusSimulator
             _sslBytes.Text = Ui.D("s.2.26") + Ui.FormatBytes(st.BytesIn) + Ui.D("s.15.170") + Ui.FormatBytes(st.BytesOut);
             _sslUptime.Text = running ? (Ui.D("s.2.28") + FormatDuration(DateTime.Now - _server.StartedAt)) : Ui.D("s.2.29");
 
-            // A null first card is taken to mean the cards are not built yet. The fixed slots are
-            // total, reads, writes, failures, clients, and control/other. The failure card turns
-            // the danger color once any request has failed.
+            // A null first card is taken to mean the cards are not built yet. The slots follow the
+            // card titles: peak clients, total, reads, writes, failures, and bytes in plus out.
+            // The failure card turns the danger color once any request has failed.
             if (_cardValues[0] != null)
             {
-                _cardValues[0].Text = st.TotalRequests.ToString();
-                _cardValues[1].Text = st.ReadRequests.ToString();
-                _cardValues[2].Text = st.WriteRequests.ToString();
-                _cardValues[3].Text = st.FailedRequests.ToString();
-                _cardValues[4].Text = _server.ClientCount.ToString();
-                _cardValues[5].Text = st.ControlCount + Ui.D("s.15.170") + st.OtherCount;
-                _cardValues[3].ForeColor = st.FailedRequests > 0 ? Ui.Danger : Ui.Primary;
+                _peakClients = Math.Max(_peakClients, _server.ClientCount);
+                _cardValues[0].Text = _peakClients.ToString();
+                _cardValues[1].Text = st.TotalRequests.ToString();
+                _cardValues[2].Text = st.ReadRequests.ToString();
+                _cardValues[3].Text = st.WriteRequests.ToString();
+                _cardValues[4].Text = st.FailedRequests.ToString();
+                _cardValues[5].Text = Ui.FormatBytes(st.BytesIn + st.BytesOut);
+                _cardValues[4].ForeColor = st.FailedRequests > 0 ? Ui.Danger : Ui.Primary;
             }
         }
 

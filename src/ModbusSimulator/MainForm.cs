@@ -236,7 +236,7 @@ namespace zenrelin.ModbusSimulator
             _engine = new SimEngine(_memory, () => _logic != null && _logic.IsLogicRunning());
             _hex.Init(_memory);
             _hex.InitRegisterTypes(_cfg.RegisterTypes);
-            _watch.Init(_memory, () => _server != null && _server.Running);
+            _watch.Init(_memory, IsStringPaddingEnabled);
             _clients.Init(_server);
             _logic.Init(_memory);
             // Needs _logic.Init to have run first, because the scheduler takes the runtime the
@@ -245,8 +245,8 @@ namespace zenrelin.ModbusSimulator
             _scan.SetInterval(_logic.GetScanIntervalMs());
             // The logic editor can start or stop the simulation: true always calls StartServer,
             // and false stops only if the server is running.
-            _logic.RequestRun = (run) => { if (run) { StartServer(); } else if (_server.Running) { StopServer(); } };
-            _logic.RequestScanInterval = (ms) => _scan.SetInterval(ms);
+            _logic.RequestRun = (run) => { OnLogicEnabledChanged(run); if (run) { StartServer(); } else if (_server.Running) { StopServer(); } };
+            _logic.RequestScanInterval = OnScanIntervalChanged;
             _lblConfigPath.Text = "配置文件：";
 
             Ui.EnableDoubleBuffer(this, true);

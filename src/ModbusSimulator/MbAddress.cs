@@ -50,10 +50,11 @@ namespace zenrelin.ModbusSimulator
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
         /// <summary>
         /// Group 1 is the area, group 2 the decimal offset and group 3 a one-digit hex bit. MW, MB,
-        /// MD, MF and MX come before M, so they are tried first.
+        /// MD, MF and MX come before M, so they are tried first. A leading 0, 1, 3 or 4 followed by
+        /// four or five digits is a Modbus reference such as 40001 or 400101.3.
         /// </summary>
         private static readonly Regex Pattern = new Regex(
-            @"^(4W(?:[0-9A-F][0-9A-F]?)?\.4X|4D|MW|MB|MD|MF|MX|M|Q|I|V|B|T|C)(\d+)(?:\.([0-9A-F]))?$",
+            @"^([0134](?=\d{4,5}(?:\.[0-9A-F])?$)|D|MW|MB|MD|MF|MX|M|Q|I|V|B|T|C)?(\d+)(?:\.([0-9A-F]))?$",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         private static readonly Dictionary<string, byte> Codes = BuildCodes();
@@ -86,16 +87,14 @@ namespace zenrelin.ModbusSimulator
             else if (!Codes.TryGetValue(area, out code)) { error = "未知区: " + area + ",请检查地址区名称"; return false; }
 
             int off;
+            int first = area.Length == 1 && char.IsDigit(area[0]) ? 1 : 0;   // 40001 / 400101 从 1 起
             // Digit strings too long for int fail here along with offsets above 65535.
-            if (!int.TryParse(m.Groups[2].Value, NumberStyles.Integer, Inv, out off) || off < 0 || off > 65535)
+            if (!int.TryParse(m.Groups[2].Value, NumberStyles.Integer, Inv, out off) || (off -= first) < 0 || off > 65535)
             { error = "偏移超范围"; return false; }
 
             int bit = -1;
             if (m.Groups[3].Success)
             {
-                // Bit areas address single bits through the offset, so a bit suffix is refused.
-                if (MbDevices.IsBitArea(code))
-                { error = "位区(M/Q/I/V/B/T/C)不支持 .位 后缀: " + off.ToString(Inv); return false; }
                 string b = m.Groups[3].Value;
                 if (b.Length == 1 && b[0] >= 'A' && b[0] <= 'F')
                 {
@@ -105,6 +104,12 @@ namespace zenrelin.ModbusSimulator
                 else if (!int.TryParse(b, NumberStyles.Integer, Inv, out bit))
                 { error = "位偏移无效"; return false; }
                 if (bit < 0 || bit > 15) { error = "位偏移必须 0~15(或16进制 0~F)"; return false; }
+                // Bit areas take M1.3 as bit 3 of group 1, the same bit as M103.
+                if (MbDevices.IsBitArea(code))
+                {
+                    if (bit > 7 || (off = off * 100 + bit) > 65535) { error = "位区(M/Q/I)位号必须 0~7: " + u; return false; }
+                    bit = -1;
+                }
             }
             addr = new MbAddress { Area = code, DbNumber = 0, ByteOffset = off, BitIndex = bit, Raw = u };
             return true;

@@ -23,24 +23,21 @@ namespace zenrelin.ModbusSimulator
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
         /// <summary>
-        /// 字符串类型数据使用的编码，默认 ASCII。
+        /// 字符串类型数据使用的编码，默认 UTF-8（与窗口的默认选项一致）。
         /// </summary>
-        public static Encoding StringEncoding { get; set; } = Encoding.ASCII;
+        public static Encoding StringEncoding { get; set; } = Encoding.UTF8;
 
         /// <summary>默认字序，未显式指定字序时使用，默认 ABCD。</summary>
         public static MbWordOrder WordOrder { get; set; } = MbWordOrder.ABCD;
 
         /// <summary>
-        /// Only "UTF-8" (in any letter case) selects UTF-8; null, other names, or a failed lookup
-        /// all fall back to ASCII.
+        /// Names the settings offer (UTF-8 or UTF8, GBK, GB2312, Unicode, ASCII) select that
+        /// encoding; null, unknown names, or a failed lookup all fall back to ASCII.
         /// </summary>
         public static Encoding ParseStringEncoding(string name)
         {
-            if (string.Equals(name, "UTF-8", StringComparison.OrdinalIgnoreCase))
-            {
-                try { return Encoding.GetEncoding("UTF-8"); } catch { return Encoding.ASCII; }
-            }
-            return Encoding.ASCII;
+            if (string.Equals(name, "UTF8", StringComparison.OrdinalIgnoreCase)) name = "UTF-8";
+            try { return Encoding.GetEncoding(name); } catch { return Encoding.ASCII; }
         }
 
         /// <summary>
@@ -121,7 +118,7 @@ namespace zenrelin.ModbusSimulator
             // Bool reads a single bit at BitAddress and skips the byte path below.
             if (type == MbDataType.Bool)
             {
-                return mem.GetBit(area, addr.BitAddress) ? "1" : "0";
+                return mem.GetBit(area, addr.BitAddress) ? "TRUE" : "FALSE";
             }
 
             // 非 Bool 类型不能读取位区。

@@ -62,7 +62,8 @@ namespace zenrelin.ModbusSimulator
             // timers / functions
             "TON","TOF","TP","RANDOM",
             "RETAIN","CONSTANT", // storage class keywords
-            "AAD_BIT","AAD_MASK"
+            "AAD_BIT","AAD_MASK",
+            "AT","TRUE","FALSE","VARIABLES","END_VARIABLES"
         }, StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
@@ -72,7 +73,7 @@ namespace zenrelin.ModbusSimulator
         {
             "INT","DINT","REAL","BOOL","CHAR","T","TIME","STRING","TIM","TIMER",
             "SINT","USINT","LINT","ULINT","BYTE","WORD","DWORD","LWORD",
-            "LREAL","WSTRING"
+            "LREAL","WSTRING","16","8","2"
         }, StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
@@ -178,7 +179,7 @@ namespace zenrelin.ModbusSimulator
                     // keywords below.
                     string two = src.Substring(i, 2);
                     if (two == ":=" || two == "<>" || two == ">=" || two == "<=" ||
-                        two == "==" || two == "**" || two == "&&" || two == "||")
+                        two == "==" || two == "**" || two == "&&" || two == "||" || two == "..")
                     {
                         i += 2;
                         list.Add(new StToken(StTokenKind.Symbol, two, tline, start, 2));

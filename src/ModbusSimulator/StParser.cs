@@ -67,7 +67,8 @@ namespace zenrelin.ModbusSimulator
         // 内置函数名集合。
         internal static readonly HashSet<string> FunctionNames = new HashSet<string>(new[]
         {
-            "AND","OR","XOR","NOT","ABS","SQRT","LN","LOG","EXP","SIN"
+            "AND","OR","XOR","NOT","ABS","SQRT","LN","LOG","EXP","SIN",
+            "TON","TOF","CTU","R_TRIG","F_TRIG","MIN","MAX","LIMIT"
         }, StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
@@ -172,7 +173,7 @@ namespace zenrelin.ModbusSimulator
             // All five section keywords are parsed the same way; the kind of section is not
             // recorded.
             return IsKeyword("VAR") || IsKeyword("VAR_INPUT") || IsKeyword("VAR_OUTPUT")
-                || IsKeyword("VAR_IN_OUT") || IsKeyword("VAR_GLOBAL");
+                || IsKeyword("VAR_IN_OUT") || IsKeyword("VAR_GLOBAL") || IsKeyword("VARIABLES");
         }
 
         bool MatchKeyword(string word) { if (IsKeyword(word)) { Advance(); return true; } return false; }
@@ -212,7 +213,7 @@ namespace zenrelin.ModbusSimulator
             Advance(); // VAR / VAR_INPUT ...
             while (IsKeyword("RETAIN") || IsKeyword("NON_RETAIN")) Advance();
 
-            while (!AtEnd && !IsKeyword("END_VAR"))
+            while (!AtEnd && !IsKeyword("END_VAR") && !IsKeyword("END_VARIABLES"))
             {
                 int before = _pos;
                 // Empty declarations such as ";;" are consumed and ignored.
@@ -223,6 +224,13 @@ namespace zenrelin.ModbusSimulator
                 // of that declaration is skipped up to its semicolon.
                 if (nt.Kind != StTokenKind.Ident && nt.Kind != StTokenKind.Keyword) { Error(nt.Line, "此处应为变量名，实际为「" + nt.Text + "」"); SkipToSemicolon(); continue; }
                 Advance();
+                MbAddress addr = null;
+                if (MatchKeyword("AT")) // 名称 AT 地址 : 类型
+                {
+                    if (MbAddress.TryParse(Current.Text, out MbAddress a0, out string aerr0)) addr = a0;
+                    else Error(Current.Line, "AT 后的地址无效：" + aerr0);
+                    Advance();
+                }
                 ExpectSymbol(":");
                 // The type token is consumed whatever it is, so a missing type still advances the
                 // cursor.
@@ -230,7 +238,6 @@ namespace zenrelin.ModbusSimulator
                 // An unknown type is reported, but the declaration is still registered, using the
                 // value TryParse left in vt.
                 if (!LogicTypes.TryParse(typeTok.Text, out LogicVarType vt)) Error(typeTok.Line, "未知的变量类型「" + typeTok.Text + "」，请改为 BOOL/INT/UINT/DINT/REAL");
-                MbAddress addr = null;
                 if (IsKeyword("AT")) // AT + 地址
                 {
                     Advance();
@@ -298,7 +305,7 @@ namespace zenrelin.ModbusSimulator
                 if (_pos <= before) _pos++;
             }
             // Reaching the end of input without END_VAR is reported here.
-            ExpectKeyword("END_VAR");
+            if (!MatchKeyword("END_VARIABLES")) ExpectKeyword("END_VAR");
             MatchSymbol(";");
         }
 

@@ -47,7 +47,7 @@ namespace zenrelin.ModbusSimulator
             // 1) 解析：带数组 + 表达式 + IF/FOR
             Check(list, "解析 - 数组声明 / IF / FOR", delegate
             {
-                var src = "VAR\nb : BOOL : TRUE;\narr : ARRAY [1..3] OF INT;\nEND_VAR\nIF b THEN arr[1] := 1; END_IF;\nFOR i := 1 TO 3 DO arr[i] := i; END_FOR;";
+                var src = "VARIABLES\nb : BOOL : TRUE;\narr : ARRAY [1..3] OF INT;\nEND_VARIABLES\nIF b THEN arr[1] := 1; END_IF;\nFOR i := 1 TO 3 DO arr[i] := i; END_FOR;";
                 var r = StParser.Compile(src);
                 if (!r.Success) throw new Exception(FirstError(r));
                 // Both counts are lower bounds rather than exact values: only too few variables or
@@ -65,7 +65,7 @@ namespace zenrelin.ModbusSimulator
                 var mem = new PlcMemory();
                 // q is written only inside the two IFs, so nothing drives it FALSE while both s
                 // and r are low; that is what makes the middle step a hold test.
-                var rt = BuildRuntime(mem, "VAR s AT M0.0 : BOOL; r AT M0.2 : BOOL; q AT M0.1 : BOOL; END_VAR IF s THEN q := TRUE; END_IF; IF r THEN q := FALSE; END_IF;", 50);
+                var rt = BuildRuntime(mem, "VARIABLES s AT M0.0 : BOOL; r AT M0.2 : BOOL; q AT M0.1 : BOOL; END_VARIABLES IF s THEN q := TRUE; END_IF; IF r THEN q := FALSE; END_IF;", 50);
                 // The three steps run in sequence on the same memory: set, hold, then reset. Each
                 // step relies on the M0.1 value left by the previous scan.
                 SetBool(mem, "M0.0", true); rt.Step();
@@ -87,7 +87,7 @@ namespace zenrelin.ModbusSimulator
                 var mem = new PlcMemory();
                 // The TON has a 1 s preset, and its Q output is bound to done (M1.1) through =>.
                 // The runtime is built with a 100 ms scan interval.
-                var rt = BuildRuntime(mem, "VAR start AT M1.0 : BOOL; t : TON; done AT M1.1 : BOOL; END_VAR t(IN := start, PT := T#1s, Q => done);", 100);
+                var rt = BuildRuntime(mem, "VARIABLES start AT M1.0 : BOOL; t : TON; done AT M1.1 : BOOL; END_VARIABLES t(IN := start, PT := T#1s, Q => done);", 100);
                 SetBool(mem, "M1.0", true); rt.Step();
                 if (GetBool(mem, "M1.1")) throw new Exception("输入接通后首次扫描 M1.1 应为 FALSE");
                 // Twenty more scans bring the total to 21. At 100 ms per scan that is 2.1 s, well
@@ -105,7 +105,7 @@ namespace zenrelin.ModbusSimulator
             Check(list, "TON 计时边界", delegate
             {
                 var mem = new PlcMemory();
-                var rt = BuildRuntime(mem, "VAR start AT M1.0 : BOOL; t : TON; done AT M1.1 : BOOL; END_VAR t(IN := start, PT := T#500ms, Q => done);", 100);
+                var rt = BuildRuntime(mem, "VARIABLES start AT M1.0 : BOOL; t : TON; done AT M1.1 : BOOL; END_VARIABLES t(IN := start, PT := T#500ms, Q => done);", 100);
                 SetBool(mem, "M1.0", true);
                 // The test expects each Step to count as one 100 ms scan. After 4 scans the
                 // elapsed time is 400 ms, which is below the 500 ms preset, so Q must still be
@@ -125,7 +125,7 @@ namespace zenrelin.ModbusSimulator
                 // Trace for the first scan: a=100.0 and b=80.0, so a > b and result =
                 // REAL_TO_INT(100.0) = 100. Trace for the second scan: a=20.0, so a > b is false
                 // and result = REAL_TO_INT(20.0 / 2.0) = 10.
-                var src = "VAR a AT D10 : REAL; b AT D12 : REAL; result AT D20 : INT; END_VAR IF a > b THEN result := REAL_TO_INT(a); ELSE result := REAL_TO_INT(a / 2.0); END_IF;";
+                var src = "VARIABLES a AT D10 : REAL; b AT D12 : REAL; result AT D20 : INT; END_VARIABLES IF a > b THEN result := REAL_TO_INT(a); ELSE result := REAL_TO_INT(a / 2.0); END_IF;";
                 var mem = new PlcMemory();
                 var rt = BuildRuntime(mem, src, 50);
                 SetReal(mem, "D10", 100.0); SetReal(mem, "D12", 80.0);
@@ -146,7 +146,7 @@ namespace zenrelin.ModbusSimulator
                 // n has no AT address, so its value lives only inside the runtime. Scan 1 gives n
                 // = 1 with ready FALSE, and scan 2 gives n = 2 with ready TRUE. This relies on n
                 // starting at 0 and being kept between Step calls.
-                var src = "VAR n : INT; ready AT M1.2 : BOOL; END_VAR n := n + 1; ready := n >= 2;";
+                var src = "VARIABLES n : INT; ready AT M1.2 : BOOL; END_VARIABLES n := n + 1; ready := n >= 2;";
                 var mem = new PlcMemory();
                 var rt = BuildRuntime(mem, src, 50);
                 rt.Step();
@@ -170,7 +170,7 @@ namespace zenrelin.ModbusSimulator
             {
                 // Each scan first resets a, b and c, so only the branch taken on the current scan
                 // can leave its bit TRUE.
-                var src = "VAR sel AT D0 : INT; a AT M0.1 : BOOL; b AT M1.1 : BOOL; c AT M1.2 : BOOL; END_VAR a := FALSE; b := FALSE; c := FALSE; CASE sel OF 1..3: a := TRUE; 4..6: b := TRUE; ELSE c := TRUE; END_CASE;";
+                var src = "VARIABLES sel AT D0 : INT; a AT M0.1 : BOOL; b AT M1.1 : BOOL; c AT M1.2 : BOOL; END_VARIABLES a := FALSE; b := FALSE; c := FALSE; CASE sel OF 1..3: a := TRUE; 4..6: b := TRUE; ELSE c := TRUE; END_CASE;";
                 var mem = new PlcMemory();
                 var rt = BuildRuntime(mem, src, 50);
                 // Writes sel directly as word 0 of area 3, which this test treats as D0 where sel
@@ -198,7 +198,7 @@ namespace zenrelin.ModbusSimulator
             {
                 // sum is reset to 0 at the start of each scan, so one Step gives 1+2+3+4 = 10
                 // instead of accumulating across scans.
-                var src = "VAR i : INT; sum AT D30 : INT; END_VAR sum := 0; FOR i := 1 TO 4 DO sum := sum + i; END_FOR;";
+                var src = "VARIABLES i : INT; sum AT D30 : INT; END_VARIABLES sum := 0; FOR i := 1 TO 4 DO sum := sum + i; END_FOR;";
                 var mem = new PlcMemory();
                 var rt = BuildRuntime(mem, src, 50);
                 rt.Step();
@@ -213,7 +213,7 @@ namespace zenrelin.ModbusSimulator
             {
                 // WHILE tests its condition before each pass. n goes from 0 up to 5, and the loop
                 // stops when n < 5 fails, leaving 5 in D32.
-                var src = "VAR n AT D32 : INT; END_VAR n := 0; WHILE n < 5 DO n := n + 1; END_WHILE;";
+                var src = "VARIABLES n AT D32 : INT; END_VARIABLES n := 0; WHILE n < 5 DO n := n + 1; END_WHILE;";
                 var mem = new PlcMemory();
                 var rt = BuildRuntime(mem, src, 50);
                 rt.Step();
@@ -228,7 +228,7 @@ namespace zenrelin.ModbusSimulator
             {
                 // REPEAT runs its body before testing UNTIL. n becomes 1, 2, then 3, and the loop
                 // stops once n >= 3.
-                var src = "VAR n AT D34 : INT; END_VAR n := 0; REPEAT n := n + 1; UNTIL n >= 3 END_REPEAT;";
+                var src = "VARIABLES n AT D34 : INT; END_VARIABLES n := 0; REPEAT n := n + 1; UNTIL n >= 3 END_REPEAT;";
                 var mem = new PlcMemory();
                 var rt = BuildRuntime(mem, src, 50);
                 rt.Step();
@@ -243,7 +243,7 @@ namespace zenrelin.ModbusSimulator
             {
                 // The first IF picks exactly one of a, b and c. The second IF is independent and
                 // sets d only when 1 <= sel <= 5.
-                var src = "VAR sel AT D0 : INT; a AT M0.1 : BOOL; b AT M1.1 : BOOL; c AT M1.2 : BOOL; d AT M1.3 : BOOL; END_VAR a := FALSE; b := FALSE; c := FALSE; IF sel < 2 THEN a := TRUE; ELSIF sel < 5 THEN b := TRUE; ELSE c := TRUE; END_IF; IF sel >= 1 AND sel <= 5 THEN d := TRUE; END_IF;";
+                var src = "VARIABLES sel AT D0 : INT; a AT M0.1 : BOOL; b AT M1.1 : BOOL; c AT M1.2 : BOOL; d AT M1.3 : BOOL; END_VARIABLES a := FALSE; b := FALSE; c := FALSE; IF sel < 2 THEN a := TRUE; ELSIF sel < 5 THEN b := TRUE; ELSE c := TRUE; END_IF; IF sel >= 1 AND sel <= 5 THEN d := TRUE; END_IF;";
                 var mem = new PlcMemory();
                 var rt = BuildRuntime(mem, src, 50);
                 // Trace for sel=2: it is not < 2 but is < 5, so only b (M1.1) is set, and 1 <= 2
@@ -271,7 +271,7 @@ namespace zenrelin.ModbusSimulator
                 // Worked values: 16#F0 OR 16#0F = 16#FF = 255; 15 AND 10 = 1111b AND 1010b = 1010b
                 // = 10; 5 XOR 10 = 0101b XOR 1010b = 1111b = 15; SHL(1, 5) = 1 shifted left 5
                 // places = 32.
-                var src = "VAR r1 AT D40 : INT; r2 AT D42 : INT; r3 AT D44 : INT; r4 AT D46 : INT; END_VAR r1 := 16#F0 OR 16#0F; r2 := 15 AND 10; r3 := 5 XOR 10; r4 := SHL(1, 5);";
+                var src = "VARIABLES r1 AT D40 : INT; r2 AT D42 : INT; r3 AT D44 : INT; r4 AT D46 : INT; END_VARIABLES r1 := 16#F0 OR 16#0F; r2 := 15 AND 10; r3 := 5 XOR 10; r4 := SHL(1, 5);";
                 var mem = new PlcMemory();
                 // One scan is enough because every assignment is unconditional.
                 BuildRuntime(mem, src, 50).Step();
@@ -287,7 +287,7 @@ namespace zenrelin.ModbusSimulator
             {
                 // 真实项目里的代码太长，这里只摘最有代表性的几个语句来确认
                 // 解析器能胜任：声明数组 / 嵌套表达式 / IF…END_IF / 逐条赋值。
-                var src = "VAR\nin_phys_NUM : INT := 0;\nin_valid : BOOL := FALSE;\nkey_mask : DWORD := 0;\nplc_DI : ARRAY [0..7] OF BOOL;\nEND_VAR\nIF (in_valid = TRUE) THEN\n    key_mask := 0;\n    key_mask := key_mask + (16#01 * SEL(plc_DI[0], 0, 1));\nEND_IF;\nin_phys_NUM := BCD_TO_INT(key_mask);";
+                var src = "VARIABLES\nin_phys_NUM : INT := 0;\nin_valid : BOOL := FALSE;\nkey_mask : DWORD := 0;\nplc_DI : ARRAY [0..7] OF BOOL;\nEND_VARIABLES\nIF (in_valid = TRUE) THEN\n    key_mask := 0;\n    key_mask := key_mask + (16#01 * SEL(plc_DI[0], 0, 1));\nEND_IF;\nin_phys_NUM := BCD_TO_INT(key_mask);";
                 // Only compilation is checked; nothing runs, so SEL, BCD_TO_INT and the array
                 // index just have to be accepted by the parser. Unlike the lower bounds in the
                 // first check, the variable count here must match exactly.
@@ -301,7 +301,7 @@ namespace zenrelin.ModbusSimulator
             Check(list, "未声明变量报错", delegate
             {
                 // x is declared but y is assigned without a declaration, so compilation must fail.
-                var r = StParser.Compile("VAR x : INT; END_VAR y := x + 1;");
+                var r = StParser.Compile("VARIABLES x : INT; END_VARIABLES y := x + 1;");
                 if (r.Success) throw new Exception("引用未声明变量却通过解析");
                 var named = false;
                 // The check passes if any one error message contains the text "y" (ordinal,
@@ -315,7 +315,7 @@ namespace zenrelin.ModbusSimulator
             // 15) 解析错误回报了行号
             Check(list, "解析错误含行号", delegate
             {
-                var r = StParser.Compile("VAR\nx : INT;\nEND_VAR\nIF x > THEN\n    x := 1;\nEND_IF;");
+                var r = StParser.Compile("VARIABLES\nx : INT;\nEND_VARIABLES\nIF x > THEN\n    x := 1;\nEND_IF;");
                 if (r.Success) throw new Exception("源码明显错误却通过解析");
                 var pinned = false;
                 foreach (var e in r.Errors) if (e.Line == 4) pinned = true;
@@ -341,7 +341,7 @@ namespace zenrelin.ModbusSimulator
                 list2.Add(a);
                 list2.Add(b);
                 var ext = ExternalVars.FromWatchItems(list2);
-                var result = StParser.Compile("VAR run : BOOL; END_VAR run := OP_Safe_SW AND Pump_Trigger;", ext);
+                var result = StParser.Compile("VARIABLES run : BOOL; END_VARIABLES run := OP_Safe_SW AND Pump_Trigger;", ext);
                 if (!result.Success) throw new Exception(FirstError(result));
                 // 3 = 2 external + 1 local, so external variables are expected to appear in
                 // Program.Vars alongside run.
@@ -362,7 +362,7 @@ namespace zenrelin.ModbusSimulator
                 var ext = ExternalVars.FromWatchItems(items);
                 // The source redeclares speed as REAL while the external list gives it as INT at
                 // D10. The check expects the local declaration's type to win.
-                var r = StParser.Compile("VAR speed : REAL; END_VAR speed := 1.5;", ext);
+                var r = StParser.Compile("VARIABLES speed : REAL; END_VARIABLES speed := 1.5;", ext);
                 if (!r.Success) throw new Exception(FirstError(r));
                 LogicVar found = null;
                 foreach (var v in r.Program.Vars)
@@ -392,7 +392,7 @@ namespace zenrelin.ModbusSimulator
                 // b is never assigned, so the test relies on it starting at 0, which makes 10 / b
                 // a division by zero. Step is expected to record the error and return; if it threw
                 // instead, Check would report that exception as the failure.
-                var rt = BuildRuntime(new PlcMemory(), "VAR a : INT; b : INT; END_VAR a := 10 / b;", 10);
+                var rt = BuildRuntime(new PlcMemory(), "VARIABLES a : INT; b : INT; END_VARIABLES a := 10 / b;", 10);
                 rt.Step();
                 bool on;
                 long scan;
@@ -669,7 +669,7 @@ namespace zenrelin.ModbusSimulator
                 // At least 30 items are required. Each Query with a limit of 10 must find an
                 // address (D10), a function block (TON), the declared variable by the prefix "spe"
                 // and a conversion function by the prefix "REAL_TO".
-                var items = StCompletion.Build(null, "VAR speed AT D10 : REAL; t1 : TON; END_VAR");
+                var items = StCompletion.Build(null, "VARIABLES speed AT D10 : REAL; t1 : TON; END_VARIABLES");
                 if (items.Count < 30) throw new Exception("补全项过少：" + items.Count);
                 if (StCompletion.Query(items, "D10", 10).Count == 0) throw new Exception("补全中找不到地址 D10");
                 if (StCompletion.Query(items, "TON", 10).Count == 0) throw new Exception("补全中找不到功能块 TON");

@@ -412,7 +412,7 @@ namespace zenrelin.ModbusSimulator
                 // The string mode is queried here and again for the re-read, matching what
                 // RefreshValues uses.
                 MbValueCodec.Write(_memory, w.Parsed, w.DataType, w.StringLength,
-                    _stringPerRegister(), text, null);
+                    _stringPerRegister(), text, w.GetEncoding());
                 // Re-reads right after writing so the cell shows the value as it was encoded into
                 // memory, which can differ from the typed text; the changed flag is ignored here.
                 w.Refresh(_memory, _stringPerRegister());

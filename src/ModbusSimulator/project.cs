@@ -112,7 +112,7 @@ namespace zenrelin.ModbusSimulator {
     public static class ProjectStore {
         public const string Extension = ".mbproj";
         /// <summary>Format tag written into each project file.</summary>
-        public const string FormatTag = "zenrelin-modbus-project";
+        public const string FormatTag = "mbsim-project";
         /// <summary>Project file schema version written by this app build.</summary>
         public const int CurrentVersion = 1;
         /// <summary>
@@ -145,7 +145,7 @@ namespace zenrelin.ModbusSimulator {
             // "untitled" does not.
             if (string.IsNullOrWhiteSpace(name)) return true;
             string n = name.Trim();
-            return n == "Untitled" || n == "未命名项目" || n == "未命名";
+            return n == "Untitled" || n == "未命名项目" || n == "未命名" || n == "未命名工程";
         }
 
         /// <summary>Snapshot the current AppConfig (plus identity from <paramref name="keep"/>) into a project object.</summary>
