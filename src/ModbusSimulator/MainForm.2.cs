@@ -35,7 +35,8 @@ namespace zenrelin.ModbusSimulator
         private void SaveConfig(bool notify)
         {
             // Control values are written into _cfg first, so the saved file holds what is on
-            // screen and not stale values.
+            // screen and not stale values; while ApplyConfig fills the controls they are not all shown yet.
+            if (_applyingConfig) return;
             CollectConfig();
             _cfg.Save(AppConfig.DefaultPath);
             if (notify) SetHint("设置已保存：" + AppConfig.DefaultPath);

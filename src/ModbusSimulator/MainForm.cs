@@ -170,6 +170,7 @@ namespace zenrelin.ModbusSimulator
         private ComboBox _cboStringEnc;
         private NumericUpDown _numRefresh;
         private NumericUpDown _numMaxLog;
+        private bool _applyingConfig;
         private Label _lblRefresh;
         private Label _lblMaxLog;
         private Label _cfgTitle;
@@ -316,14 +317,14 @@ namespace zenrelin.ModbusSimulator
             _btnQuickClear.Click += delegate { ResetProjectMemory(); };
             _hex.Status += SetHint;
             _watch.Status += SetHint;
-            _watch.ItemsChanged += delegate { SaveConfig(false); };
+            _watch.ItemsChanged += delegate { OnWatchItemsChanged(); SaveConfig(false); };
             _rules.Status += SetHint;
             _rules.WatchSource = delegate { return _watch.GetItems(); };
             // A rule edit updates the running engine at once and then persists the config.
-            _rules.RulesChanged += delegate { _engine.SetRules(_rules.GetRules()); SaveConfig(false); };
+            _rules.RulesChanged += delegate { OnRulesChanged(); SaveConfig(false); };
             _rules.ToggleEngine += ToggleEngine;
             _logic.Status += SetHint;
-            _logic.SourceChanged += delegate { SaveConfig(false); };
+            _logic.SourceChanged += delegate { OnLogicChanged(); SaveConfig(false); };
             _packets.Status += SetHint;
             _clients.Status += SetHint;
             _btnLogClear.Click += OnClearLogClick;
@@ -515,6 +516,7 @@ namespace zenrelin.ModbusSimulator
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void ApplyConfig()
         {
+            _applyingConfig = true;
             // The stored port is clamped into the valid TCP range before it reaches the control,
             // which would otherwise reject it.
             _numPort.Value = Math.Max(1, Math.Min(65535, _cfg.Port));
@@ -571,10 +573,11 @@ namespace zenrelin.ModbusSimulator
             _hex.InitRegisterTypes(_cfg.RegisterTypes);
             _chkPacketLog.Checked = _cfg.PacketLogEnabled;
             // Clamped to the same ranges as the controls. Assigning these values raises
-            // ValueChanged, which updates _timer and _packets and saves the config.
+            // ValueChanged, which updates _timer and _packets; saving waits until all are shown.
             _numRefresh.Value = Math.Max(100, Math.Min(5000, _cfg.RefreshIntervalMs));
             _numMaxLog.Value = Math.Max(100, Math.Min(20000, _cfg.MaxLogLines));
             _tabs.SelectedIndex = 0;
+            _applyingConfig = false;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -281,7 +281,8 @@ namespace zenrelin.ModbusSimulator {
             // A bare file name gives an empty directory, so the file is written relative to the
             // current directory.
             if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir)) Directory.CreateDirectory(dir);
-            string json = JsonConvert.SerializeObject(p, Formatting.Indented);
+            string json = JsonConvert.SerializeObject(p, Formatting.Indented,
+                new JsonSerializerSettings { ContractResolver = new Newtonsoft.Json.Serialization.CamelCasePropertyNamesContractResolver() });
             // Written as UTF-8 without a byte-order mark; Load reads with UTF-8, which accepts
             // either form.
             File.WriteAllText(path, json, new UTF8Encoding(false));

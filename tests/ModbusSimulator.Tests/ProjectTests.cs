@@ -1,0 +1,135 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using zenrelin.MbCore;
+using Xunit;
+using static zenrelin.ModbusSimulator.Tests.TestReach;
+
+namespace zenrelin.ModbusSimulator.Tests
+{
+    public class ProjectTests
+    {
+        private static void Close(MainForm f) { Call(f, "ReleaseResources"); f.Dispose(); }
+        private static SimRule Ramp() { return new SimRule { Address = "40001", DataType = MbDataType.Word, Kind = SimRuleKind.Ramp, Min = 0, Max = 60000, IntervalMs = 50 }; }
+
+        [Fact]
+        public void ProjectWithDeviceRuleAndWatchItemReopensAfterRestart() { InProgramDomain(SaveAndReopen); }
+
+        private static void SaveAndReopen()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "line1-" + Guid.NewGuid().ToString("N") + ".mbproj");
+            var a = new MainForm();
+            try
+            {
+                F<NumericUpDown>(a, "_numPort").Value = 1502;
+                F<RuleEditorControl>(a, "_rules").SetRules(new List<SimRule> { Ramp() });
+                F<WatchControl>(a, "_watch").SetItems(new List<WatchItem> { new WatchItem { Name = "flow", Address = "40001", DataType = MbDataType.Word } });
+                Assert.True(a.SaveProjectTo(path));
+            }
+            finally { Close(a); }
+
+            var b = new MainForm();
+            try
+            {
+                b.OpenProject(path);
+                Assert.Equal(1502, F<NumericUpDown>(b, "_numPort").Value);
+                var rule = F<RuleEditorControl>(b, "_rules").GetRules().Single();
+                Assert.Equal("40001", rule.Address);
+                Assert.Equal(SimRuleKind.Ramp, rule.Kind);
+                Assert.Equal("flow", F<WatchControl>(b, "_watch").GetItems().Single().Name);
+                Assert.Equal(Path.GetFileNameWithoutExtension(path), b.CurrentProjectName);
+                Assert.False(b.IsProjectDirty);
+            }
+            finally { Close(b); File.Delete(path); }
+        }
+
+        [Fact]
+        public void RuleEditMarksProjectDirtyInTitle() { InProgramDomain(RuleEditDirty); }
+
+        private static void RuleEditDirty()
+        {
+            var f = new MainForm();
+            try
+            {
+                var rules = F<RuleEditorControl>(f, "_rules");
+                rules.SetRules(new List<SimRule> { Ramp() });
+                Assert.False(f.IsProjectDirty);
+                F<DataGridView>(rules, "_grid").CurrentCell = F<DataGridView>(rules, "_grid").Rows[0].Cells[0];
+                Call(rules, "RemoveRule");
+                Assert.True(f.IsProjectDirty);
+                Assert.Contains(" *", f.Text);
+                Assert.Empty(F<SimEngine>(f, "_engine").GetRules());
+            }
+            finally { Close(f); }
+        }
+
+        [Fact]
+        public void RuleChangesRegisterThatClientReads() { InProgramDomain(RuleOverTime); }
+
+        private static void RuleOverTime()
+        {
+            var f = new MainForm();
+            try
+            {
+                F<NumericUpDown>(f, "_numPort").Value = FreePort();
+                F<ToolStripMenuItem>(f, "_trayToggle").PerformClick();
+                var server = F<MbDeviceServer>(f, "_server");
+                Assert.True(server.IsRunning);
+                F<RuleEditorControl>(f, "_rules").SetRules(new List<SimRule> { Ramp() });
+                Call(f, "ToggleEngine");
+                using (var c = new ModbusClient(server.Port))
+                {
+                    Thread.Sleep(300);
+                    ushort first = c.ReadHolding(0, 1)[0];
+                    Thread.Sleep(300);
+                    Assert.True(c.ReadHolding(0, 1)[0] > first);
+                }
+            }
+            finally { Close(f); }
+        }
+
+        [Fact]
+        public void SavedSettingSurvivesRestart() { InProgramDomain(SettingRestart); }
+
+        private static void SettingRestart()
+        {
+            var a = new MainForm();
+            try
+            {
+                F<CheckBox>(a, "_chkAutoRefresh").Checked = false;
+                F<NumericUpDown>(a, "_numMaxLog").Value = 3000;
+                F<Button>(a, "_btnSaveNow").PerformClick();
+            }
+            finally { Close(a); }
+            var b = new MainForm();
+            try
+            {
+                Assert.False(F<CheckBox>(b, "_chkAutoRefresh").Checked);
+                Assert.Equal(3000, F<NumericUpDown>(b, "_numMaxLog").Value);
+                Assert.Equal(3000, F<PacketLogControl>(b, "_packets").MaxLines);
+            }
+            finally { Close(b); File.Delete(AppConfig.DefaultPath); }
+        }
+
+        [Fact]
+        public void LoadRejectsForeignOrUnrecognisedFiles()
+        {
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".mbproj");
+            try
+            {
+                File.WriteAllText(path, "{\"format\":\"other\",\"name\":\"x\",\"port\":502}");
+                Assert.Throws<InvalidDataException>(() => ProjectStore.Load(path));
+                File.WriteAllText(path, "{\"rules\":[]}");
+                Assert.Throws<InvalidDataException>(() => ProjectStore.Load(path));
+                File.WriteAllText(path, "{\"name\":\"未命名工程\",\"port\":70000}");
+                var p = ProjectStore.Load(path);
+                Assert.Equal(Path.GetFileNameWithoutExtension(path), p.Name);
+                Assert.Equal(502, p.Port);
+            }
+            finally { File.Delete(path); }
+        }
+    }
+}
