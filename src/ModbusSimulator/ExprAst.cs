@@ -99,13 +99,12 @@ namespace zenrelin.ModbusSimulator
             if (EvaluateBoth)
             {
                 double l0 = Left.Eval(rt), r0 = Right.Eval(rt);
-                if (Op == "AND") return (l0 != 0 && r0 != 0) ? 1 : 0;
-                if (Op == "OR") return (l0 != 0 || r0 != 0) ? 1 : 0;
+                if (Op == "AND" || Op == "OR") return Bits(Op, l0, r0);
             }
             else
             {
-                if (Op == "AND") return (Left.Eval(rt) != 0 && Right.Eval(rt) != 0) ? 1 : 0;
-                if (Op == "OR") return (Left.Eval(rt) != 0 || Right.Eval(rt) != 0) ? 1 : 0;
+                if (Op == "AND") { double a = Left.Eval(rt); return a == 0 ? 0 : Bits(Op, a, Right.Eval(rt)); }
+                if (Op == "OR") { double a = Left.Eval(rt); return a == 1 ? 1 : Bits(Op, a, Right.Eval(rt)); }
             }
             // AND and OR have already returned in both modes, so every remaining operator
             // evaluates left before right. Division and MOD by zero yield 0. MOD keeps the left
@@ -119,7 +118,7 @@ namespace zenrelin.ModbusSimulator
                 case "/": return r != 0 ? l / r : 0;
                 case "MOD": return r != 0 ? l % r : 0;
                 case "**": return Math.Pow(l, r);
-                case "XOR": return ((l != 0) ^ (r != 0)) ? 1 : 0;
+                case "XOR": return Bits(Op, l, r);
                 // Equality is exact on doubles, so 0.1 + 0.2 = 0.3 yields 0.
                 case "=": return l == r ? 1 : 0;
                 case "<>": return l != r ? 1 : 0;
@@ -129,6 +128,19 @@ namespace zenrelin.ModbusSimulator
                 case "<=": return l <= r ? 1 : 0;
                 default: return 0;
             }
+        }
+
+        // Whole numbers combine bit by bit (16#F0 OR 16#0F = 255); BOOL values are 0 or 1, so they
+        // give the logical result. Other operands combine as truth values.
+        private static double Bits(string op, double l, double r)
+        {
+            if (l != Math.Floor(l) || r != Math.Floor(r))
+            {
+                bool a = l != 0, b = r != 0;
+                return (op == "AND" ? a && b : op == "OR" ? a || b : a ^ b) ? 1 : 0;
+            }
+            long x = (long)l, y = (long)r;
+            return op == "AND" ? x & y : op == "OR" ? x | y : x ^ y;
         }
     }
 

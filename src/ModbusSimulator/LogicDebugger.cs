@@ -340,6 +340,23 @@ namespace zenrelin.ModbusSimulator
                         double lo = args[0].Eval(this), x = args[1].Eval(this), hi = args[2].Eval(this);
                         return x < lo ? lo : (x > hi ? hi : x);
                     }
+                case "REAL_TO_INT":
+                    RequireArgs(name, args, 1, line);
+                    return Math.Round(args[0].Eval(this));
+                case "SHL":
+                    RequireArgs(name, args, 2, line);
+                    return (long)args[0].Eval(this) << (int)args[1].Eval(this);
+                case "SEL":
+                    // SEL(G, IN0, IN1) gives IN1 when G is TRUE, else IN0.
+                    RequireArgs(name, args, 3, line);
+                    return args[0].Eval(this) != 0 ? args[2].Eval(this) : args[1].Eval(this);
+                case "BCD_TO_INT":
+                    RequireArgs(name, args, 1, line);
+                    {
+                        long bcd = (long)args[0].Eval(this), v = 0, scale = 1;
+                        for (; bcd > 0; bcd >>= 4, scale *= 10) v += (bcd & 0xF) * scale;
+                        return v;
+                    }
             }
             throw new Exception("第 " + line + " 行：函数 " + name + " 不存在");
         }

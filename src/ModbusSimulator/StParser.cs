@@ -68,7 +68,8 @@ namespace zenrelin.ModbusSimulator
         internal static readonly HashSet<string> FunctionNames = new HashSet<string>(new[]
         {
             "AND","OR","XOR","NOT","ABS","SQRT","LN","LOG","EXP","SIN",
-            "TON","TOF","CTU","R_TRIG","F_TRIG","MIN","MAX","LIMIT"
+            "TON","TOF","CTU","R_TRIG","F_TRIG","MIN","MAX","LIMIT",
+            "REAL_TO_INT","SHL","SEL","BCD_TO_INT"
         }, StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
