@@ -107,15 +107,15 @@ namespace zenrelin.ModbusSimulator
                 if (Op == "OR") { double a = Left.Eval(rt); return a == 1 ? 1 : Bits(Op, a, Right.Eval(rt)); }
             }
             // AND and OR have already returned in both modes, so every remaining operator
-            // evaluates left before right. Division and MOD by zero yield 0. MOD keeps the left
-            // operand's sign, so -7 MOD 3 is -1.
+            // evaluates left before right. Division by zero is reported as a runtime error; MOD by
+            // zero yields 0. MOD keeps the left operand's sign, so -7 MOD 3 is -1.
             double l = Left.Eval(rt), r = Right.Eval(rt);
             switch (Op)
             {
                 case "+": return l + r;
                 case "-": return l - r;
                 case "*": return l * r;
-                case "/": return r != 0 ? l / r : 0;
+                case "/": if (r == 0) throw new Exception("第 " + Line + " 行：除数为零"); return l / r;
                 case "MOD": return r != 0 ? l % r : 0;
                 case "**": return Math.Pow(l, r);
                 case "XOR": return Bits(Op, l, r);

@@ -201,10 +201,12 @@ namespace zenrelin.ModbusSimulator
                     // VAR, VAR_INPUT, VAR_OUTPUT and VAR_IN_OUT all start with "VAR" and open a
                     // section; END_VAR does not, so it reaches the next check.
                     if (t.Text.StartsWith("VAR", StringComparison.OrdinalIgnoreCase)) { inVar = true; continue; }
-                    if (string.Equals(t.Text, "END_VAR", StringComparison.OrdinalIgnoreCase)) { inVar = false; continue; }
+                    if (t.Text.StartsWith("END_VAR", StringComparison.OrdinalIgnoreCase)) { inVar = false; continue; }
                 }
-                // VAR 区内：Ident 后跟 ":"
-                if (inVar && i + 1 < toks.Count && toks[i + 1].Kind == StTokenKind.Symbol && toks[i + 1].Text == ":")
+                // VAR 区内：Ident 后跟 ":"，或跟 "AT 地址 :"
+                int colon = i + 1;
+                if (inVar && i + 3 < toks.Count && string.Equals(toks[i + 1].Text, "AT", StringComparison.OrdinalIgnoreCase)) colon = i + 3;
+                if (inVar && colon < toks.Count && toks[colon].Kind == StTokenKind.Symbol && toks[colon].Text == ":")
                 {
                     // Keyword tokens are accepted too, so a keyword-spelled name before ":" still
                     // becomes a local.
@@ -212,7 +214,7 @@ namespace zenrelin.ModbusSimulator
                     {
                         // The token after ":" is taken as the type text; at the end of the token
                         // list the type is left empty.
-                        string type = (i + 2 < toks.Count) ? toks[i + 2].Text : "";
+                        string type = (colon + 1 < toks.Count) ? toks[colon + 1].Text : "";
                         AddItem(pool, seen, new StCompletionItem
                         {
                             Display = t.Text,

@@ -1,0 +1,83 @@
+using System;
+using System.Collections.Generic;
+using System.Windows.Forms;
+using zenrelin.MbCore;
+using Xunit;
+using static zenrelin.ModbusSimulator.Tests.TestReach;
+
+namespace zenrelin.ModbusSimulator.Tests
+{
+    public class MemoryViewTests
+    {
+        /// <summary>Starts the server from the window and watches 40004 (holding register 3) through the watch dialog.</summary>
+        private static void WithServer(Action<MainForm, ModbusClient, HexEditorControl, WatchControl> body)
+        {
+            var form = new MainForm();
+            try
+            {
+                form.Show();
+                F<NumericUpDown>(form, "_numPort").Value = FreePort();
+                Call(form, "StartServer");
+                var watch = F<WatchControl>(form, "_watch");
+                using (var dlg = WatchItemDialog.Create(null))
+                {
+                    F<TextBox>(dlg, "_txtAddress").Text = "40004";
+                    Call(dlg, "Save");
+                    watch.SetItems(new List<WatchItem> { dlg.Item });
+                }
+                using (var c = new ModbusClient(F<MbDeviceServer>(form, "_server").Port))
+                    body(form, c, F<HexEditorControl>(form, "_hex"), watch);
+            }
+            finally
+            {
+                Call(form, "ReleaseResources");
+                form.Dispose();
+            }
+        }
+
+        private static DataGridView Grid(Control c) { return F<DataGridView>(c, "_grid"); }
+
+        [Fact]
+        public void ClientWriteShowsInHexAndWatchTabs() { InProgramDomain(ClientWrite); }
+
+        private static void ClientWrite()
+        {
+            WithServer((form, c, hex, watch) =>
+            {
+                c.WriteHolding(3, 4242);
+                hex.RefreshData();
+                Assert.Equal("4242", Convert.ToString(Grid(hex).Rows[0].Cells[4].Value));
+                form.SelectTab(F<TabControl>(form, "_tabs").TabPages.IndexOf(F<TabPage>(form, "_tabWatch")));
+                Call(form, "Timer_Tick", null, EventArgs.Empty);
+                Assert.Equal("4242", Convert.ToString(Grid(watch).Rows[0].Cells[F<DataGridViewColumn>(watch, "_colValue").Index].Value));
+            });
+        }
+
+        [Fact]
+        public void EditsInHexAndWatchTabsReachTheClient() { InProgramDomain(TabEdits); }
+
+        private static void TabEdits()
+        {
+            WithServer((form, c, hex, watch) =>
+            {
+                Grid(hex).Rows[0].Cells[2].Value = "1234";
+                Call(hex, "Grid_CellEndEdit", null, new DataGridViewCellEventArgs(2, 0));
+                Assert.Equal(1234, c.ReadHolding(1, 1)[0]);
+                Grid(watch).CurrentCell = Grid(watch).Rows[0].Cells[1];
+                F<TextBox>(watch, "_txtWriteValue").Text = "5678";
+                Call(watch, "WriteFromBox");
+                Assert.Equal(5678, c.ReadHolding(3, 1)[0]);
+            });
+        }
+
+        [Fact]
+        public void WatchDialogRefusesABadAddress()
+        {
+            using (var dlg = WatchItemDialog.Create(null))
+            {
+                F<TextBox>(dlg, "_txtAddress").Text = "M1.9";
+                Assert.Equal(Ui.Danger, F<Label>(dlg, "_lblCheck").ForeColor);
+            }
+        }
+    }
+}
