@@ -386,6 +386,25 @@ namespace zenrelin.MbCore
         }
 
         /// <summary>
+        /// Closes the TCP connection of the client with this id and drops its record; false when
+        /// no client has the id.
+        /// </summary>
+        public bool DisconnectClient(int id)
+        {
+            lock (_clientsLock)
+            {
+                MbClientInfo info = _clientInfos.Find(c => c.Id == id);
+                if (info == null) return false;
+                TcpClient tcp = _tcpClients.Find(t => { try { return t.Client.RemoteEndPoint.ToString() == info.Remote; } catch { return false; } });
+                if (tcp != null) { tcp.Close(); _tcpClients.Remove(tcp); }
+                _clientInfos.Remove(info);
+            }
+            RaiseLog("已断开客户端 ID=" + id);
+            RaiseClientsChanged();
+            return true;
+        }
+
+        /// <summary>
         /// Accepts MBAP connections until the listener is stopped or accepting throws.
         /// </summary>
         private void TcpAcceptLoop()

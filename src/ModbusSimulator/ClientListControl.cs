@@ -1,8 +1,8 @@
 /*
  * Shows the client records of an MbDeviceServer in a grid and lets the user reload or drop them.
  * Init only stores the server, so nothing is shown until RefreshClients runs, either when called
- * directly or from the refresh button. The disconnect button calls DisconnectAll, reloads the
- * grid, then reports a message through the Status event. Both buttons do nothing until Init has
+ * directly or from the refresh button. The disconnect button drops the selected client, reloads
+ * the grid, then reports a message through the Status event. Both buttons do nothing until Init has
  * supplied a non-null server.
  */
 using System;
@@ -15,7 +15,7 @@ namespace zenrelin.ModbusSimulator
     /// "客户端" tab 的内容控件：顶部刷新 / 断开按钮 + 单个 DataGridView，显示 MbDeviceServer 的客户端记录。
     /// 由 TabPage 容纳（TabPage 自己不能 Dock）。
     ///
-    /// Grid 单选、整行选中、只读。"断开"按钮调用 MbDeviceServer.DisconnectAll 关闭全部连接后刷新列表，
+    /// Grid 单选、整行选中、只读。"断开选中"按钮调用 MbDeviceServer.DisconnectClient 关闭选中的连接后刷新列表，
     /// 并通过 Status 事件回报状态文本。
     /// </summary>
     internal sealed partial class ClientListControl : UserControl
@@ -49,10 +49,11 @@ namespace zenrelin.ModbusSimulator
             _btnRefresh.Click += (s, e) => RefreshClients();
             _btnDisconnect.Click += (s, e) =>
             {
-                if (_server == null) return;
-                _server.DisconnectAll();
+                if (_server == null || _grid.SelectedRows.Count == 0) return;
+                int id = Convert.ToInt32(_grid.SelectedRows[0].Cells[0].Value);
+                bool ok = _server.DisconnectClient(id);
                 RefreshClients();
-                RaiseStatus("已断开全部连接");
+                RaiseStatus(ok ? "已断开客户端 ID=" + id : "断开客户端失败：ID=" + id);
             };
         }
 

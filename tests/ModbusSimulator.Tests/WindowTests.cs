@@ -56,6 +56,15 @@ namespace zenrelin.ModbusSimulator.Tests
                     Call(packets, "Timer_Tick", null, EventArgs.Empty);
                     Assert.Equal(4, packets.RecordCount);
 
+                    using (var other = new ModbusClient(server.Port))
+                    {
+                        other.ReadHolding(3, 1);
+                        Call(F<ClientListControl>(form, "_clients"), "RefreshClients");
+                        grid.Rows[1].Selected = true;
+                        F<Button>(F<ClientListControl>(form, "_clients"), "_btnDisconnect").PerformClick();
+                        Assert.Equal(1, server.ClientCount);
+                        Assert.ThrowsAny<Exception>(() => other.ReadHolding(3, 1));
+                    }
                     form.SelectTab(0);
                     F<Button>(form, "_btnDisconnectAll").PerformClick();
                     Assert.Equal(0, server.ClientCount);
