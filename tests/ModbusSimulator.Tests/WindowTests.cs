@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using zenrelin.MbCore;
 using Xunit;
@@ -18,6 +19,20 @@ namespace zenrelin.ModbusSimulator.Tests
                 if (d != null) return d;
             }
             return null;
+        }
+
+        /// <summary>Acts on the window of this type once a modal call has opened it.</summary>
+        private static void OnDialog(string typeName, Action<Form> act)
+        {
+            var timer = new Timer { Interval = 200 };
+            timer.Tick += (s, e) =>
+            {
+                var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == typeName);
+                if (dialog == null) return;
+                timer.Stop();
+                act(dialog);
+            };
+            timer.Start();
         }
 
         [Fact]
@@ -44,6 +59,12 @@ namespace zenrelin.ModbusSimulator.Tests
                     Assert.Equal(new[] { "1", "2", "1", "1", "0" }, cards.Take(5).Select(l => l.Text));
                     Assert.Equal("2", F<ToolStripStatusLabel>(form, "_sslRequests").Text);
                     Assert.Equal(4, packets.RecordCount);
+                    string detail = null;
+                    OnDialog("PacketDetailDialog", d => { detail = F<TextBox>(d, "_txtDetail").Text; d.Close(); });
+                    Call(packets, "Grid_CellDoubleClick", null, new DataGridViewCellEventArgs(0, 0));
+                    Assert.Contains("方向：→ 收", detail);
+                    Assert.Contains("功能：写单寄存器 06", detail);
+                    Assert.Contains("01 06 00 03 00 2A", detail);
                     Assert.Contains("Modbus服务已启动", F<TextBox>(form, "_txtLog").Text);
 
                     form.SelectTab(F<TabControl>(form, "_tabs").TabPages.IndexOf(F<TabPage>(form, "_tabClients")));
@@ -65,6 +86,17 @@ namespace zenrelin.ModbusSimulator.Tests
                         Assert.Equal(1, server.ClientCount);
                         Assert.ThrowsAny<Exception>(() => other.ReadHolding(3, 1));
                     }
+                    string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".log");
+                    OnDialog("DialogForm", dialog =>
+                    {
+                        var save = F<CommonDialog>(dialog, "owner");
+                        Func<string, object> part = name => typeof(FileDialog).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(save);
+                        ((ComboBox)part("fileNameComboBox")).Text = path;
+                        ((Button)part("openSaveButton")).PerformClick();
+                    });
+                    Call(form, "ExportLog");
+                    Assert.Equal(F<TextBox>(form, "_txtLog").Text, System.IO.File.ReadAllText(path));
+                    System.IO.File.Delete(path);
                     form.SelectTab(0);
                     F<Button>(form, "_btnDisconnectAll").PerformClick();
                     Assert.Equal(0, server.ClientCount);
