@@ -179,7 +179,7 @@ namespace zenrelin.ModbusSimulator
                     // keywords below.
                     string two = src.Substring(i, 2);
                     if (two == ":=" || two == "<>" || two == ">=" || two == "<=" ||
-                        two == "==" || two == "**" || two == "&&" || two == "||" || two == "..")
+                        two == "==" || two == "**" || two == "&&" || two == "||" || two == ".." || two == "=>")
                     {
                         i += 2;
                         list.Add(new StToken(StTokenKind.Symbol, two, tline, start, 2));

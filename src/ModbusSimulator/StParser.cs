@@ -51,6 +51,19 @@ namespace zenrelin.ModbusSimulator
         /// </summary>
         private readonly Dictionary<string, LogicVar> _externalByKey = new Dictionary<string, LogicVar>(StringComparer.OrdinalIgnoreCase);
         private readonly LogicProgram _program = new LogicProgram();
+        // 数组变量名 → {下限, 上限}；功能块实例名 → 功能块类型
+        private readonly Dictionary<string, int[]> _arrays = new Dictionary<string, int[]>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, string> _fbTypes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>
+        /// Function blocks that can be declared as instances, with their inputs in the order the
+        /// runtime's function of the same name takes them after the instance name.
+        /// </summary>
+        static readonly Dictionary<string, string[]> FbInputs = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase)
+        {
+            { "TON", new[] { "IN", "PT" } }, { "TOF", new[] { "IN", "PT" } }, { "CTU", new[] { "CU", "PV", "R" } },
+            { "R_TRIG", new[] { "CLK" } }, { "F_TRIG", new[] { "CLK" } }
+        };
         /// <summary>
         /// Shared placeholder returned for unresolvable references so parsing can continue; created
         /// lazily by Dummy and never added to the program's variables.
@@ -236,9 +249,22 @@ namespace zenrelin.ModbusSimulator
                 // The type token is consumed whatever it is, so a missing type still advances the
                 // cursor.
                 var typeTok = Current; Advance();
+                int[] bounds = null;
+                if (typeTok.Kind == StTokenKind.Ident && string.Equals(typeTok.Text, "ARRAY", StringComparison.OrdinalIgnoreCase)) // ARRAY [下限..上限] OF 类型
+                {
+                    ExpectSymbol("[");
+                    bounds = new int[2];
+                    bounds[0] = (int)ParseNumberToken(Current); Advance();
+                    ExpectSymbol("..");
+                    bounds[1] = (int)ParseNumberToken(Current); Advance();
+                    ExpectSymbol("]");
+                    ExpectKeyword("OF");
+                    typeTok = Current; Advance();
+                }
+                string fbType = FbInputs.ContainsKey(typeTok.Text) ? typeTok.Text.ToUpperInvariant() : null;
                 // An unknown type is reported, but the declaration is still registered, using the
                 // value TryParse left in vt.
-                if (!LogicTypes.TryParse(typeTok.Text, out LogicVarType vt)) Error(typeTok.Line, "未知的变量类型「" + typeTok.Text + "」，请改为 BOOL/INT/UINT/DINT/REAL");
+                if (!LogicTypes.TryParse(typeTok.Text, out LogicVarType vt) && fbType == null) Error(typeTok.Line, "未知的变量类型「" + typeTok.Text + "」，请改为 BOOL/INT/UINT/DINT/REAL");
                 if (IsKeyword("AT")) // AT + 地址
                 {
                     Advance();
@@ -299,6 +325,8 @@ namespace zenrelin.ModbusSimulator
                     // Appended even when an earlier variable shares its address, so Vars may hold
                     // several entries for one key.
                     _program.Vars.Add(v);
+                    if (bounds != null) _arrays[v.Name] = bounds;
+                    if (fbType != null) _fbTypes[v.Name] = fbType;
                 }
                 // The progress guard after this covers declarations where nothing could be
                 // consumed.
@@ -335,9 +363,44 @@ namespace zenrelin.ModbusSimulator
             // The trailing semicolon after EXIT and RETURN is optional.
             if (IsKeyword("EXIT")) { int ln = Current.Line; Advance(); MatchSymbol(";"); return new ExitStmt { Line = ln }; }
             if (IsKeyword("RETURN")) { int ln = Current.Line; Advance(); MatchSymbol(";"); return new ReturnStmt { Line = ln }; }
+            if (Current.Kind == StTokenKind.Ident && _fbTypes.ContainsKey(Current.Text) && Peek(1).Text == "(") return ParseFbCall();
             // Anything else is treated as an assignment, so an unexpected token surfaces as an
             // invalid-target error from ResolveRef.
             return ParseAssign();
+        }
+
+        /// <summary>
+        /// 功能块调用 inst(IN := 表达式, PT := 表达式, Q => 变量); becomes the call of the runtime
+        /// function named after the block, keyed by the instance name, whose result Q is kept in
+        /// the instance variable and copied to each Q output.
+        /// </summary>
+        LogicStmt ParseFbCall()
+        {
+            var nameTok = Current;
+            Advance(); Advance(); // 实例名 (
+            var inst = _vars[nameTok.Text];
+            string fb = _fbTypes[nameTok.Text];
+            string[] inputs = FbInputs[fb];
+            var args = new List<LogicExpr> { new StringExpr { Text = inst.Name, Line = nameTok.Line } };
+            foreach (var unused in inputs) args.Add(Const(0, nameTok.Line));
+            var block = new BlockStmt { Line = nameTok.Line };
+            block.Items.Add(new AssignStmt { Target = inst, Value = new FuncExpr { Name = fb, Args = args, Line = nameTok.Line }, Line = nameTok.Line });
+            while (!AtEnd && !IsSymbol(")"))
+            {
+                var pt = Current; Advance();
+                int idx = Array.IndexOf(inputs, pt.Text.ToUpperInvariant());
+                if (idx >= 0 && MatchSymbol(":=")) args[idx + 1] = ParseExpr();
+                else if (string.Equals(pt.Text, "Q", StringComparison.OrdinalIgnoreCase) && MatchSymbol("=>"))
+                {
+                    var o = Current; Advance();
+                    block.Items.Add(new AssignStmt { Target = ResolveRef(o, isTarget: true), Value = new VarExpr { Var = inst, Line = o.Line }, Line = o.Line });
+                }
+                else { Error(pt.Line, fb + " 没有参数「" + pt.Text + "」"); break; }
+                if (!MatchSymbol(",")) break;
+            }
+            ExpectSymbol(")");
+            ExpectSymbol(";");
+            return block;
         }
 
         LogicStmt ParseAssign()
@@ -865,7 +928,7 @@ namespace zenrelin.ModbusSimulator
             }
             if (t.Kind == StTokenKind.Ident)
             {
-                if (_vars.TryGetValue(t.Text, out var lv)) return lv;
+                if (_vars.TryGetValue(t.Text, out var lv)) return _arrays.TryGetValue(t.Text, out var bounds) && IsSymbol("[") ? ArrayElement(lv, bounds) : lv;
                 if (_externalPool.TryGetValue(t.Text, out var ex))
                 {
                     // 复用外部(屏幕)变量并注册；后续 VAR 声明可替换它
@@ -882,6 +945,27 @@ namespace zenrelin.ModbusSimulator
             // token was meant as a target or a value.
             Error(t.Line, (isTarget ? "赋值目标" : "引用处") + "无效：「" + t.Text + "」");
             return Dummy();
+        }
+
+        /// <summary>
+        /// arr[常量下标]: each element used becomes a variable of its own named "arr[i]", so it
+        /// keeps its value between scans and shows among the program's variables.
+        /// </summary>
+        LogicVar ArrayElement(LogicVar arr, int[] bounds)
+        {
+            Advance(); // [
+            var it = Current;
+            int i = it.Kind == StTokenKind.Number ? (int)ParseNumberToken(it) : 0;
+            if (it.Kind != StTokenKind.Number) Error(it.Line, "数组「" + arr.Name + "」的下标必须是整数常量");
+            else if (i < bounds[0] || i > bounds[1]) Error(it.Line, "数组「" + arr.Name + "」下标 " + i + " 超出 " + bounds[0] + ".." + bounds[1]);
+            Advance();
+            ExpectSymbol("]");
+            string name = arr.Name + "[" + i + "]";
+            if (_vars.TryGetValue(name, out var ev)) return ev;
+            var v = new LogicVar { Name = name, Type = arr.Type, Key = "<" + name, DeclaredInVar = true };
+            _vars[name] = v;
+            _program.Vars.Add(v);
+            return v;
         }
 
         /// <summary>

@@ -50,10 +50,35 @@ namespace zenrelin.ModbusSimulator.Tests
         }
 
         [Fact]
+        public void TimerInstanceOutputAndArrayElementsKeepStateBetweenScans()
+        {
+            var mem = new PlcMemory();
+            var r = StParser.Compile("VAR a : ARRAY [0..1] OF INT; t : TON; q AT D2 : INT; END_VAR\nt(IN := TRUE, PT := T#20ms, Q => a[1]);\na[0] := a[0] + 1;\nq := a[0] * 10 + a[1];");
+            Assert.True(r.Success, r.Errors.Count > 0 ? r.Errors[0].ToString() : "");
+            var rt = new PlcRuntime(mem) { ScanIntervalMs = 10 };
+            rt.SetProgram(r.Program);
+            rt.Step();
+            Assert.Equal(10, mem.GetWord(PlcMemory.AreaHolding, 2));
+            rt.Step();
+            Assert.Equal(21, mem.GetWord(PlcMemory.AreaHolding, 2));
+        }
+
+        [Fact]
+        public void BadArrayIndexesAndBlockParametersAreReported()
+        {
+            foreach (var src in new[] {
+                "VAR a : ARRAY [0..3] OF INT; i : INT; END_VAR a[i] := 1;",
+                "VAR a : ARRAY [0..3] OF INT; END_VAR a[4] := 1;",
+                "VAR t : TON; END_VAR t(IN := TRUE, PV := 1);" })
+                Assert.False(StParser.Compile(src).Success, src);
+        }
+
+        [Fact]
         public void SelfTestParsesVariablesBlocks()
         {
+            var fixedItems = new[] { "置位 / 复位保持", "CASE 分支", "FOR 循环", "接通延时 (TON)", "TON 计时边界", "复刻实际项目主程序", "运行时错误上报", "代码补全列表" };
             foreach (var item in StSelfTest.RunAll())
-                if (item.Name == "置位 / 复位保持" || item.Name == "CASE 分支" || item.Name == "FOR 循环")
+                if (System.Array.IndexOf(fixedItems, item.Name) >= 0)
                     Assert.True(item.Passed, item.Name + ": " + item.Detail);
         }
     }
