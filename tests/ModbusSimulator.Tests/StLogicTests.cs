@@ -1,6 +1,9 @@
+using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using zenrelin.MbCore;
 using Xunit;
+using static zenrelin.ModbusSimulator.Tests.TestReach;
 
 namespace zenrelin.ModbusSimulator.Tests
 {
@@ -22,6 +25,9 @@ namespace zenrelin.ModbusSimulator.Tests
                 using (var c = new ModbusClient(server.Port))
                     Assert.True(c.ReadHolding(5, 1)[0] > 3);
                 Assert.True(ctl.IsLogicRunning());
+                F<Button>(ctl, "_btnMonitor").PerformClick();
+                var watched = F<DataGridView>(ctl, "_gridVars").Rows.Cast<DataGridViewRow>().First(row => (string)row.Cells[0].Value == "n");
+                Assert.True(int.Parse((string)watched.Cells[3].Value) > 3);
                 scan.Dispose();
             }
         }
@@ -29,9 +35,12 @@ namespace zenrelin.ModbusSimulator.Tests
         [Fact]
         public void SyntaxErrorIsReportedWithItsLine()
         {
-            var r = StParser.Compile("VAR x : INT; END_VAR\nx := 1;\nIF x > THEN x := 2; END_IF;");
-            Assert.False(r.Success);
-            Assert.Contains(r.Errors, e => e.Line == 3);
+            using (var ctl = new LogicEditorControl())
+            {
+                ctl.Init(new PlcMemory());
+                ctl.LoadProgram("VAR x : INT; END_VAR\nx := 1;\nIF x > THEN x := 2; END_IF;", 10, false, null, 0, false);
+                Assert.Contains(F<ListBox>(ctl, "_lstErrors").Items.Cast<string>(), item => item.StartsWith("Line 3:"));
+            }
         }
 
         [Fact]
