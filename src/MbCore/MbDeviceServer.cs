@@ -391,16 +391,17 @@ namespace zenrelin.MbCore
         /// </summary>
         public bool DisconnectClient(int id)
         {
+            MbClientInfo info;
+            TcpClient tcp;
             lock (_clientsLock)
             {
-                MbClientInfo info = _clientInfos.Find(c => c.Id == id);
+                info = _clientInfos.Find(c => c.Id == id);
                 if (info == null) return false;
-                TcpClient tcp = _tcpClients.Find(t => { try { return t.Client.RemoteEndPoint.ToString() == info.Remote; } catch { return false; } });
-                if (tcp != null) { tcp.Close(); _tcpClients.Remove(tcp); }
-                _clientInfos.Remove(info);
+                tcp = _tcpClients.Find(t => { try { return t.Client.RemoteEndPoint.ToString() == info.Remote; } catch { return false; } });
             }
+            if (tcp != null) tcp.Close();
+            RemoveClient(tcp, info);
             RaiseLog("已断开客户端 ID=" + id);
-            RaiseClientsChanged();
             return true;
         }
 

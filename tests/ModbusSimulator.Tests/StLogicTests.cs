@@ -43,14 +43,21 @@ namespace zenrelin.ModbusSimulator.Tests
             }
         }
 
+        /// <summary>Compiles the source and hands it to a runtime on this memory with a 10 ms scan.</summary>
+        private static PlcRuntime Run(PlcMemory mem, string src)
+        {
+            var r = StParser.Compile(src);
+            Assert.True(r.Success, r.Errors.Count > 0 ? r.Errors[0].ToString() : "");
+            var rt = new PlcRuntime(mem) { ScanIntervalMs = 10 };
+            rt.SetProgram(r.Program);
+            return rt;
+        }
+
         [Fact]
         public void AtAddressBooleansAndTimerCallCompileAndRun()
         {
             var mem = new PlcMemory();
-            var r = StParser.Compile("VARIABLES s AT D0 : INT; q : INT AT D1; END_VARIABLES IF TRUE THEN q := TON('T1', s > 0, 20); END_IF;");
-            Assert.True(r.Success, r.Errors.Count > 0 ? r.Errors[0].ToString() : "");
-            var rt = new PlcRuntime(mem) { ScanIntervalMs = 10 };
-            rt.SetProgram(r.Program);
+            var rt = Run(mem, "VARIABLES s AT D0 : INT; q : INT AT D1; END_VARIABLES IF TRUE THEN q := TON('T1', s > 0, 20); END_IF;");
             mem.SetWord(PlcMemory.AreaHolding, 0, 1);
             rt.Step();
             Assert.Equal(0, mem.GetWord(PlcMemory.AreaHolding, 1));
@@ -62,10 +69,7 @@ namespace zenrelin.ModbusSimulator.Tests
         public void TimerInstanceOutputAndArrayElementsKeepStateBetweenScans()
         {
             var mem = new PlcMemory();
-            var r = StParser.Compile("VAR a : ARRAY [0..1] OF INT; t : TON; q AT D2 : INT; END_VAR\nt(IN := TRUE, PT := T#20ms, Q => a[1]);\na[0] := a[0] + 1;\nq := a[0] * 10 + a[1];");
-            Assert.True(r.Success, r.Errors.Count > 0 ? r.Errors[0].ToString() : "");
-            var rt = new PlcRuntime(mem) { ScanIntervalMs = 10 };
-            rt.SetProgram(r.Program);
+            var rt = Run(mem, "VAR a : ARRAY [0..1] OF INT; t : TON; q AT D2 : INT; END_VAR\nt(IN := TRUE, PT := T#20ms, Q => a[1]);\na[0] := a[0] + 1;\nq := a[0] * 10 + a[1];");
             rt.Step();
             Assert.Equal(10, mem.GetWord(PlcMemory.AreaHolding, 2));
             rt.Step();
