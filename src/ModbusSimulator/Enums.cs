@@ -70,11 +70,12 @@ namespace zenrelin.ModbusSimulator
         /// <summary>界面显示名（保持顺序 = 枚举值）。</summary>
         public static readonly string[] Names = new[]
         {
-            "位 bool", "字节 byte", "短整型 SByte", "字符 char",
+            "位 bool", "字节 byte", "短整型 SByte",
             "无符号整型 Word", "整型 Int16",
+            "双字 DWord/UDInt", "双整 DInt",
             "浮点 Float/Real", "双浮点 Double/LReal",
-            "双字 DWord/UDInt", "双整 DInt", "长整 Int64", "64位整数 UInt64",
-            "字符串 String", "二进制 Binary", "十六进制 Hex"
+            "字符 char", "字符串 String", "十六进制 Hex",
+            "长整 Int64", "64位整数 UInt64", "二进制 Binary"
         };
 
         /// <summary>默认寄存器类型。</summary>

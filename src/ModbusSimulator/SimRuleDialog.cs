@@ -459,13 +459,13 @@ namespace zenrelin.ModbusSimulator
             this._cboKind.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
             this._cboKind.Font = new System.Drawing.Font("微软雅黑", 9F);
             this._cboKind.Items.AddRange(new object[] {
+            "固定值",
             "随机",
-            "递减",
-            "递增",
-            "正余弦",
-            "余弦",
             "正弦",
-            "固定值"});
+            "递增",
+            "开关翻转",
+            "噪声",
+            "停用"});
             this._cboKind.Location = new System.Drawing.Point(116, 118);
             this._cboKind.Margin = new System.Windows.Forms.Padding(2, 5, 4, 2);
             this._cboKind.Name = "_cboKind";

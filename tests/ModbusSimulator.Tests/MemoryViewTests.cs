@@ -19,12 +19,7 @@ namespace zenrelin.ModbusSimulator.Tests
                 F<NumericUpDown>(form, "_numPort").Value = FreePort();
                 Call(form, "StartServer");
                 var watch = F<WatchControl>(form, "_watch");
-                using (var dlg = WatchItemDialog.Create(null))
-                {
-                    F<TextBox>(dlg, "_txtAddress").Text = "40004";
-                    Call(dlg, "Save");
-                    watch.SetItems(new List<WatchItem> { dlg.Item });
-                }
+                watch.SetItems(new List<WatchItem> { Item("40004", null) });
                 using (var c = new ModbusClient(F<MbDeviceServer>(form, "_server").Port))
                     body(form, c, F<HexEditorControl>(form, "_hex"), watch);
             }
@@ -35,7 +30,24 @@ namespace zenrelin.ModbusSimulator.Tests
             }
         }
 
+        /// <summary>A watch item made in the watch dialog, with the type picked by its name (null keeps the default).</summary>
+        private static WatchItem Item(string address, string typeName)
+        {
+            using (var dlg = WatchItemDialog.Create(null))
+            {
+                F<TextBox>(dlg, "_txtAddress").Text = address;
+                if (typeName != null) F<ComboBox>(dlg, "_cboType").SelectedItem = typeName;
+                Call(dlg, "Save");
+                return dlg.Item;
+            }
+        }
+
         private static DataGridView Grid(Control c) { return F<DataGridView>(c, "_grid"); }
+
+        private static string WatchValue(WatchControl watch, int row)
+        {
+            return Convert.ToString(Grid(watch).Rows[row].Cells[F<DataGridViewColumn>(watch, "_colValue").Index].Value);
+        }
 
         [Fact]
         public void ClientWriteShowsInHexAndWatchTabs() { InProgramDomain(ClientWrite); }
@@ -49,7 +61,29 @@ namespace zenrelin.ModbusSimulator.Tests
                 Assert.Equal("4242", Convert.ToString(Grid(hex).Rows[0].Cells[4].Value));
                 form.SelectTab(F<TabControl>(form, "_tabs").TabPages.IndexOf(F<TabPage>(form, "_tabWatch")));
                 Call(form, "Timer_Tick", null, EventArgs.Empty);
-                Assert.Equal("4242", Convert.ToString(Grid(watch).Rows[0].Cells[F<DataGridViewColumn>(watch, "_colValue").Index].Value));
+                Assert.Equal("4242", WatchValue(watch, 0));
+            });
+        }
+
+        [Fact]
+        public void WatchItemsReadAndWriteAsTheTypePickedByName() { InProgramDomain(TypedWatch); }
+
+        private static void TypedWatch()
+        {
+            WithServer((form, c, hex, watch) =>
+            {
+                Assert.Equal("无符号整型 Word", Grid(watch).Rows[0].Cells[F<DataGridViewColumn>(watch, "_colType").Index].Value);
+                watch.SetItems(new List<WatchItem> { Item("40051", "整型 Int16"), Item("40061", "浮点 Float/Real") });
+                c.WriteHolding(50, 65531);
+                c.WriteHolding(60, 0x4148);
+                form.SelectTab(F<TabControl>(form, "_tabs").TabPages.IndexOf(F<TabPage>(form, "_tabWatch")));
+                Call(form, "Timer_Tick", null, EventArgs.Empty);
+                Assert.Equal("-5", WatchValue(watch, 0));
+                Assert.Equal("12.5", WatchValue(watch, 1));
+                Grid(watch).CurrentCell = Grid(watch).Rows[0].Cells[1];
+                F<TextBox>(watch, "_txtWriteValue").Text = "123";
+                Call(watch, "WriteFromBox");
+                Assert.Equal(new ushort[] { 123, 0 }, c.ReadHolding(50, 2));
             });
         }
 

@@ -67,25 +67,52 @@ namespace zenrelin.ModbusSimulator.Tests
         }
 
         [Fact]
-        public void RuleChangesRegisterThatClientReads() { InProgramDomain(RuleOverTime); }
+        public void RulesAddedInTheRulesTabDriveRegistersThatClientReads() { InProgramDomain(RulesOverTime); }
 
-        private static void RuleOverTime()
+        /// <summary>Adds a rule through the rules tab's dialog, picking type and kind by their names.</summary>
+        private static void AddRule(RuleEditorControl rules, string address, string type, string kind, string min, string max, string value)
+        {
+            OnDialog("SimRuleDialog", d =>
+            {
+                F<TextBox>(d, "_txtAddress").Text = address;
+                F<ComboBox>(d, "_cboType").SelectedItem = type;
+                F<ComboBox>(d, "_cboKind").SelectedItem = kind;
+                F<TextBox>(d, "_txtMin").Text = min;
+                F<TextBox>(d, "_txtMax").Text = max;
+                F<TextBox>(d, kind == "固定值" ? "_txtFixed" : "_txtStep").Text = value;
+                F<NumericUpDown>(d, "_numInterval").Value = 50;
+                F<Button>(d, "_btnOk").PerformClick();
+            });
+            Call(rules, "AddRule");
+        }
+
+        private static void RulesOverTime()
         {
             var f = new MainForm();
             try
             {
+                f.Show();
                 F<NumericUpDown>(f, "_numPort").Value = FreePort();
                 F<ToolStripMenuItem>(f, "_trayToggle").PerformClick();
                 var server = F<MbDeviceServer>(f, "_server");
                 Assert.True(server.IsRunning);
-                F<RuleEditorControl>(f, "_rules").SetRules(new List<SimRule> { Ramp() });
-                Call(f, "ToggleEngine");
+                f.SelectTab(F<TabControl>(f, "_tabs").TabPages.IndexOf(F<TabPage>(f, "_tabRules")));
+                var rules = F<RuleEditorControl>(f, "_rules");
+                AddRule(rules, "40101", "无符号整型 Word", "递增", "0", "60000", "5");
+                AddRule(rules, "40102", "无符号整型 Word", "随机", "100", "500", "1");
+                AddRule(rules, "40111", "浮点 Float/Real", "固定值", "0", "100", "12.5");
+                var grid = F<DataGridView>(rules, "_grid");
+                Assert.Equal(new[] { "递增", "随机", "固定值" }, grid.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells[3].Value));
+                F<Button>(rules, "_btnEngine").PerformClick();
                 using (var c = new ModbusClient(server.Port))
                 {
                     Thread.Sleep(300);
-                    ushort first = c.ReadHolding(0, 1)[0];
+                    ushort first = c.ReadHolding(100, 1)[0];
                     Thread.Sleep(300);
-                    Assert.True(c.ReadHolding(0, 1)[0] > first);
+                    ushort[] now = c.ReadHolding(100, 2);
+                    Assert.True(now[0] > first && (now[0] - first) % 5 == 0);
+                    Assert.InRange(now[1], 100, 500);
+                    Assert.Equal(new ushort[] { 0x4148, 0 }, c.ReadHolding(110, 2));
                 }
             }
             finally { Close(f); }

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Windows.Forms;
 
 namespace zenrelin.ModbusSimulator.Tests
 {
@@ -14,6 +15,19 @@ namespace zenrelin.ModbusSimulator.Tests
         public static object Call(object o, string name, params object[] args)
         {
             return o.GetType().GetMethods(Any).First(m => m.Name == name && m.GetParameters().Length == args.Length).Invoke(o, args);
+        }
+        /// <summary>Acts on the window of this type once a modal call has opened it.</summary>
+        public static void OnDialog(string typeName, Action<Form> act)
+        {
+            var timer = new Timer { Interval = 200 };
+            timer.Tick += (s, e) =>
+            {
+                var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == typeName);
+                if (dialog == null) return;
+                timer.Stop();
+                act(dialog);
+            };
+            timer.Start();
         }
         public static int FreePort()
         {

@@ -21,20 +21,6 @@ namespace zenrelin.ModbusSimulator.Tests
             return null;
         }
 
-        /// <summary>Acts on the window of this type once a modal call has opened it.</summary>
-        private static void OnDialog(string typeName, Action<Form> act)
-        {
-            var timer = new Timer { Interval = 200 };
-            timer.Tick += (s, e) =>
-            {
-                var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == typeName);
-                if (dialog == null) return;
-                timer.Stop();
-                act(dialog);
-            };
-            timer.Start();
-        }
-
         [Fact]
         public void ServerTabsAndStatusBarFollowClientTraffic() { InProgramDomain(ServerTabs); }
 
