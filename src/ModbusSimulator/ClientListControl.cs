@@ -63,6 +63,8 @@ namespace zenrelin.ModbusSimulator
         {
             if (_server == null) return;
             var list = _server.GetClients();
+            // The grid is rebuilt on every timer tick, so the selected client's id is kept and its row selected again.
+            object selectedId = _grid.SelectedRows.Count > 0 ? _grid.SelectedRows[0].Cells[0].Value : null;
             // Clear() 而不是遍历 Rows.RemoveAt(i)：Clear 一次通知整个网格，避免 "索引超出范围" 异常
             _grid.Rows.Clear();
 
@@ -85,6 +87,7 @@ namespace zenrelin.ModbusSimulator
                 row.Cells[7].Value = c.LastActiveAt.ToString("HH:mm:ss");
                 row.Cells[8].Value = c.State;
                 row.Cells[8].Style.ForeColor = Ui.Success;
+                if (Equals(c.Id, selectedId)) row.Selected = true;
             }
 
             // The hint shows the number of records returned and the server's TotalRequests count.

@@ -197,7 +197,7 @@ namespace zenrelin.ModbusSimulator
             Color stateColor = running ? Ui.Success : (inCore ? Ui.Warning : Ui.TextMuted);
             if (_sslState.ForeColor != stateColor) _sslState.ForeColor = stateColor;
 
-            _sslEndpoint.Text = running ? ("监听 " + _server.Port) : "未监听";
+            _sslEndpoint.Text = running ? ("监听 " + LinkEndpoint(_server)) : "未监听";
             _sslClients.Text = Ui.D("s.2.22") + _server.ClientCount;
             _sslRequests.Text = Ui.D("s.2.23") + st.TotalRequests;
             _sslRw.Text = Ui.D("s.2.24") + st.ReadRequests + Ui.D("s.2.25") + st.WriteRequests;

@@ -44,6 +44,7 @@ namespace zenrelin.ModbusSimulator.Tests
                     var cards = F<Label[]>(form, "_cardValues");
                     Assert.Equal(new[] { "1", "2", "1", "1", "0" }, cards.Take(5).Select(l => l.Text));
                     Assert.Equal("2", F<ToolStripStatusLabel>(form, "_sslRequests").Text);
+                    Assert.Equal("监听 TCP:" + server.Port, F<ToolStripStatusLabel>(form, "_sslEndpoint").Text);
                     Assert.Equal(4, packets.RecordCount);
                     string detail = null;
                     OnDialog("PacketDetailDialog", d => { detail = F<TextBox>(d, "_txtDetail").Text; d.Close(); });
@@ -68,9 +69,13 @@ namespace zenrelin.ModbusSimulator.Tests
                         other.ReadHolding(3, 1);
                         Call(F<ClientListControl>(form, "_clients"), "RefreshClients");
                         grid.Rows[1].Selected = true;
+                        // The clients page is rebuilt on every tick while the user moves to the button.
+                        Call(form, "Timer_Tick", null, EventArgs.Empty);
+                        Call(form, "Timer_Tick", null, EventArgs.Empty);
                         F<Button>(F<ClientListControl>(form, "_clients"), "_btnDisconnect").PerformClick();
                         Assert.Equal(1, server.ClientCount);
                         Assert.ThrowsAny<Exception>(() => other.ReadHolding(3, 1));
+                        Assert.Equal(new ushort[] { 42 }, c.ReadHolding(3, 1));
                     }
                     string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".log");
                     OnDialog("DialogForm", dialog =>
@@ -88,6 +93,13 @@ namespace zenrelin.ModbusSimulator.Tests
                     Assert.Equal(0, server.ClientCount);
                     Assert.ThrowsAny<Exception>(() => c.ReadHolding(3, 1));
                 }
+                Call(form, "StopServer");
+                F<ComboBox>(form, "_cboProtocol").SelectedIndex = (int)MbLinkMode.RtuOverTcp;
+                Call(form, "StartServer");
+                Call(form, "Timer_Tick", null, EventArgs.Empty);
+                Assert.Equal("监听 TCP:" + server.RtuTcpPort, F<ToolStripStatusLabel>(form, "_sslEndpoint").Text);
+                using (var rtu = new ModbusClient(server.RtuTcpPort, rtu: true))
+                    Assert.Equal(new ushort[] { 42 }, rtu.ReadHolding(3, 1));
             }
             finally
             {
