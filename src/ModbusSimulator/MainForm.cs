@@ -285,13 +285,17 @@ namespace zenrelin.ModbusSimulator
             KeyDown += MainForm_KeyDown;
             FormClosing += MainForm_FormClosing;
             Resize += MainForm_Resize;
-            // A protocol change first toggles the port and serial fields, then pushes the new mode
-            // to the server. The serial, baud and node controls push their values the same way on
-            // every change.
-            _cboProtocol.SelectedIndexChanged += delegate { UpdateLinkParamsUi(); ApplyLinkSettingsToServer(); };
+            // A protocol change marks the project changed, toggles the port and serial fields, then
+            // pushes the new mode to the server. The serial, baud and node controls push their
+            // values the same way on every change; they and the port mark the project changed.
+            _cboProtocol.SelectedIndexChanged += OnLinkModeChanged;
             _cboSerial.TextChanged += delegate { ApplyLinkSettingsToServer(); };
             _cboBaud.SelectedIndexChanged += delegate { ApplyLinkSettingsToServer(); };
             _numNode.ValueChanged += delegate { ApplyLinkSettingsToServer(); };
+            _cboSerial.TextChanged += OnLinkParamTextChanged;
+            _cboBaud.SelectedIndexChanged += OnLinkParamChanged;
+            _numNode.ValueChanged += OnLinkParamValueChanged;
+            _numPort.ValueChanged += OnLinkParamValueChanged;
             _btnStart.Click += delegate { ToggleServer(); };
             _btnNewProj.Click += delegate { NewProject(); };
             _btnOpenProj.Click += delegate { OpenProjectDialog(); };

@@ -42,6 +42,8 @@ namespace zenrelin.ModbusSimulator.Tests
                 Assert.Equal("flow", F<WatchControl>(b, "_watch").GetItems().Single().Name);
                 Assert.Equal(Path.GetFileNameWithoutExtension(path), b.CurrentProjectName);
                 Assert.False(b.IsProjectDirty);
+                F<NumericUpDown>(b, "_numPort").Value = 1503;
+                Assert.Contains(" *", b.Text);
             }
             finally { Close(b); File.Delete(path); }
         }
