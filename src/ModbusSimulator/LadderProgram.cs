@@ -9,6 +9,7 @@
  */
 using System;
 using System.Collections.Generic;
+using Newtonsoft.Json;
 
 namespace zenrelin.ModbusSimulator
 {
