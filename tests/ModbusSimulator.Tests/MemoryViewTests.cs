@@ -59,7 +59,7 @@ namespace zenrelin.ModbusSimulator.Tests
                 c.WriteHolding(3, 4242);
                 hex.RefreshData();
                 Assert.Equal("4242", Convert.ToString(Grid(hex).Rows[0].Cells[4].Value));
-                form.SelectTab(F<TabControl>(form, "_tabs").TabPages.IndexOf(F<TabPage>(form, "_tabWatch")));
+                SelectPage(form, "_tabWatch");
                 Call(form, "Timer_Tick", null, EventArgs.Empty);
                 Assert.Equal("4242", WatchValue(watch, 0));
             });
@@ -76,7 +76,7 @@ namespace zenrelin.ModbusSimulator.Tests
                 watch.SetItems(new List<WatchItem> { Item("40051", "整型 Int16"), Item("40061", "浮点 Float/Real") });
                 c.WriteHolding(50, 65531);
                 c.WriteHolding(60, 0x4148);
-                form.SelectTab(F<TabControl>(form, "_tabs").TabPages.IndexOf(F<TabPage>(form, "_tabWatch")));
+                SelectPage(form, "_tabWatch");
                 Call(form, "Timer_Tick", null, EventArgs.Empty);
                 Assert.Equal("-5", WatchValue(watch, 0));
                 Assert.Equal("12.5", WatchValue(watch, 1));

@@ -98,7 +98,7 @@ namespace zenrelin.ModbusSimulator.Tests
                 F<ToolStripMenuItem>(f, "_trayToggle").PerformClick();
                 var server = F<MbDeviceServer>(f, "_server");
                 Assert.True(server.IsRunning);
-                f.SelectTab(F<TabControl>(f, "_tabs").TabPages.IndexOf(F<TabPage>(f, "_tabRules")));
+                SelectPage(f, "_tabRules");
                 var rules = F<RuleEditorControl>(f, "_rules");
                 AddRule(rules, "40101", "无符号整型 Word", "递增", "0", "60000", "5");
                 AddRule(rules, "40102", "无符号整型 Word", "随机", "100", "500", "1");

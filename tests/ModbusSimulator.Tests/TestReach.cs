@@ -16,6 +16,11 @@ namespace zenrelin.ModbusSimulator.Tests
         {
             return o.GetType().GetMethods(Any).First(m => m.Name == name && m.GetParameters().Length == args.Length).Invoke(o, args);
         }
+        /// <summary>Brings the window's tab page held in the named field to the front, as a click on its tab does.</summary>
+        public static void SelectPage(MainForm form, string page)
+        {
+            form.SelectTab(F<TabControl>(form, "_tabs").TabPages.IndexOf(F<TabPage>(form, page)));
+        }
         /// <summary>Acts on the window of this type once a modal call has opened it.</summary>
         public static void OnDialog(string typeName, Action<Form> act)
         {

@@ -54,7 +54,7 @@ namespace zenrelin.ModbusSimulator.Tests
                     Assert.Contains("01 06 00 03 00 2A", detail);
                     Assert.Contains("Modbus服务已启动", F<TextBox>(form, "_txtLog").Text);
 
-                    form.SelectTab(F<TabControl>(form, "_tabs").TabPages.IndexOf(F<TabPage>(form, "_tabClients")));
+                    SelectPage(form, "_tabClients");
                     var grid = F<DataGridView>(F<ClientListControl>(form, "_clients"), "_grid");
                     Assert.Equal(1, grid.Rows.Count);
                     Assert.Equal(2L, grid.Rows[0].Cells[6].Value);
