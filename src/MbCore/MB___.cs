@@ -302,7 +302,7 @@ namespace zenrelin.MbCore
             if (recvId != slaveId)
             {
                 info.Function = "从站地址不匹配";
-                if (log != null) log("RTU 从站地址 0x" + recvId.ToString() + " != 本机 0x" + slaveId.ToString() + "，已忽略");
+                if (log != null) log("RTU 从站地址 0x" + recvId.ToString("X2", CultureInfo.InvariantCulture) + " != 本机 0x" + slaveId.ToString("X2", CultureInfo.InvariantCulture) + "，已忽略");
                 return null;
             }
             // The PDU is the frame without its address byte and two CRC bytes, so an 8-byte read
