@@ -438,6 +438,8 @@ namespace zenrelin.MbCore
                             HandleRtuFrame(frame, stream, info);
                             count = 0;
                         }
+                        // A readable socket with nothing to read means the peer closed the connection.
+                        if (client.Client.Poll(0, SelectMode.SelectRead) && client.Client.Available == 0) break;
                         continue;
                     }
                     int readNow = stream.Read(buffer, count, buffer.Length - count);
