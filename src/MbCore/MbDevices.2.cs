@@ -2,7 +2,7 @@
  * Holds the fixed table of the four Modbus data areas and answers queries about it by name or by
  * function code. Names, aliases and the decimal text of each code all go into one case-insensitive
  * dictionary built once when the type loads. Text lookups turn a name into a code there, and every
- * code-based query normalizes through ToWordCode and then scans AllDevices.
+ * code-based query scans AllDevices for that code.
  */
 using System;
 using System.Collections.Generic;
@@ -37,8 +37,8 @@ namespace zenrelin.MbCore {
         public static readonly MbDeviceInfo[] AllDevices = new MbDeviceInfo[] {
             new MbDeviceInfo { Name = "线圈", Aliases = new[]{"LINE","LINES","COIL","COILS"}, WordCode = Coil,       BitCode = Coil,       Capacity = FullCapacity, Index = 0, Description = "线圈" },
             new MbDeviceInfo { Name = "离散", Aliases = new[]{"DI","DIS","BOOL","DISC"},        WordCode = Discrete,  BitCode = Discrete,   Capacity = FullCapacity, Index = 1, Description = "离散" },
-            new MbDeviceInfo { Name = "寄存器存储区", Aliases = new[]{"REG","REGS","R","WR"}, WordCode = InputReg,   BitCode = InputReg,   Capacity = FullCapacity, Index = 2, Description = "寄存器存储区" },
-            new MbDeviceInfo { Name = "寄存器输入区", Aliases = new[]{"IN","INPUT","INPUTS","I"},     WordCode = HoldingReg, BitCode = HoldingReg, Capacity = FullCapacity, Index = 3, Description = "寄存器输入区" },
+            new MbDeviceInfo { Name = "寄存器输入区", Aliases = new[]{"IN","INPUT","INPUTS","I"},     WordCode = InputReg,   BitCode = InputReg,   Capacity = FullCapacity, Index = 2, Description = "寄存器输入区" },
+            new MbDeviceInfo { Name = "寄存器存储区", Aliases = new[]{"REG","REGS","R","WR"}, WordCode = HoldingReg, BitCode = HoldingReg, Capacity = FullCapacity, Index = 3, Description = "寄存器存储区" },
         };
 
         /// <summary>
@@ -73,17 +73,16 @@ namespace zenrelin.MbCore {
         public static MbDeviceInfo Find(string name) {
             byte code;
             if (!TryCodeOf(name, out code)) return null;
-            return Find(ToWordCode(code));
+            return Find(code);
         }
 
         /// <summary>
-        /// Returns the first entry whose WordCode matches the normalized code, or null when none
+        /// Returns the first entry whose WordCode matches the code, or null when none
         /// does.
         /// </summary>
         public static MbDeviceInfo Find(byte code) {
-            byte word = ToWordCode(code);
             for (int i = 0; i < AllDevices.Length; i++) {
-                if (AllDevices[i].WordCode == word) return AllDevices[i];
+                if (AllDevices[i].WordCode == code) return AllDevices[i];
             }
             return null;
         }
