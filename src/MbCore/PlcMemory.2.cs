@@ -165,9 +165,11 @@ namespace zenrelin.MbCore
 
         public float GetFloat(byte code, int address)
         {
+            if (!CheckRange(code, address, 2)) return 0f;
             lock (_sync)
             {
                 byte[] b = ResolveArea(code);
+                if (b == null) return 0f;
                 int o = address * 2;
                 // Two consecutive words form the value, with the lower address holding the high
                 // word. The bits of the int are reinterpreted as a float, with no numeric
@@ -179,9 +181,11 @@ namespace zenrelin.MbCore
 
         public void SetFloat(byte code, int address, float value)
         {
+            if (!CheckRange(code, address, 2)) return;
             lock (_sync)
             {
                 byte[] b = ResolveArea(code);
+                if (b == null) return;
                 int o = address * 2;
                 byte[] raw = BitConverter.GetBytes(value);
                 // On a little-endian host, raw[3] is the most significant byte, so the float is
@@ -194,9 +198,11 @@ namespace zenrelin.MbCore
 
         public int GetDWord(byte code, int address)
         {
+            if (!CheckRange(code, address, 2)) return 0;
             lock (_sync)
             {
                 byte[] b = ResolveArea(code);
+                if (b == null) return 0;
                 int o = address * 2;
                 return (b[o] << 24) | (b[o + 1] << 16) | (b[o + 2] << 8) | b[o + 3];
             }
@@ -204,9 +210,11 @@ namespace zenrelin.MbCore
 
         public void SetDWord(byte code, int address, int value)
         {
+            if (!CheckRange(code, address, 2)) return;
             lock (_sync)
             {
                 byte[] b = ResolveArea(code);
+                if (b == null) return;
                 int o = address * 2;
                 b[o]     = (byte)(value >> 24);
                 b[o + 1] = (byte)(value >> 16);
