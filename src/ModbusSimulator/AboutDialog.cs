@@ -75,11 +75,12 @@ namespace zenrelin.ModbusSimulator
             int idx = 1;
             foreach (Label step in Steps())
             {
-                string txt = (step.Text ?? "").Trim();
+                string txt = StripLeadingNumber((step.Text ?? "").Trim());
                 // Empty steps are hidden and take no number, so later steps are numbered without
                 // gaps.
                 if (txt.Length == 0) { step.Visible = false; continue; }
                 step.Visible = true;
+                step.Text = txt;
                 step.Font = body;
                 // Example: at y 54, a step measured 20 high occupies 54 to 74, and the next step
                 // starts at 82.
@@ -100,6 +101,13 @@ namespace zenrelin.ModbusSimulator
             // Bottom of the last step plus the 8-pixel gap, or 54 when no step is visible;
             // BuildDocument adds 6 to this to get the card height.
             return y;
+        }
+
+        private static string StripLeadingNumber(string s)
+        {
+            int i = 0;
+            while (i < s.Length && char.IsDigit(s[i])) i++;
+            return (i > 0 && i < s.Length && s[i] == '.') ? s.Substring(i + 1).TrimStart() : s;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -216,7 +224,7 @@ namespace zenrelin.ModbusSimulator
                         }
                     }));
                 }
-                catch (ObjectDisposedException) { }
+                catch (InvalidOperationException) { }
             });
         }
 
