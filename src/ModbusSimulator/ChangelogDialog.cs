@@ -303,7 +303,7 @@ namespace zenrelin.ModbusSimulator
             foreach (var e in ChangeLog.Entries)
             {
                 sb.AppendLine();
-                sb.AppendLine("v" + e.Version + " (" + e.Date +
+                sb.AppendLine("v" + e.Version + " (" + e.Date + ")" +
                     (ChangeLog.IsCurrent(e) ? " [当前版本]" : ""));
                 sb.AppendLine("  " + e.Title);
                 foreach (var item in e.Items)
