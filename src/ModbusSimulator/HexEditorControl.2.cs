@@ -52,6 +52,8 @@ namespace zenrelin.ModbusSimulator {
 
         // 用于高亮本轮发生改变的位/字节
         private byte[] _lastSnapshot;
+        private byte _lastSnapshotArea;
+        private int _lastSnapshotByteOffset = -1;
 
         /// <summary>
         /// Shade for a cell with at least one coil on. It is also used for formatted register cells
@@ -378,10 +380,10 @@ namespace zenrelin.ModbusSimulator {
             // Width used to clear old entries: 2 for plain STRING, and the fixed slot width for
             // every other type.
             int bytes = type == MbDataType.String ? 2 : RegisterTypeEntry.FixedSlotBytes(type);
-            // The cleared range stops at the area's unit count. With off 5 and a slot width of 4,
-            // end is 9, so entries keyed at 5 to 8, and contained entries starting there, are
-            // removed.
-            int end = Math.Min(off + bytes, AreaLength());
+            // The cleared range stops at the area's unit count. With off 5 and a slot width of 4
+            // bytes, end is 7, so entries keyed at 5 and 6, and contained entries starting there,
+            // are removed.
+            int end = Math.Min(off + (bytes + 1) / 2, AreaLength());
             _registerTypes.RemoveAll(e =>
                 (e.OrderKey >= off && e.OrderKey < end) || (e.IsContained && e.StartAddress >= off && e.StartAddress < end));
             // The new entry records the current WordOrder and the next Seq. It is appended, so
@@ -402,10 +404,10 @@ namespace zenrelin.ModbusSimulator {
             int off = _offset + _menuTargetRegister;
             if (_registerTypes != null) {
                 // Removes the entry keyed at this register, and any contained entry whose span
-                // from StartAddress to StartAddress+Length-1 covers it; start 10 with length 4
-                // covers 10 to 13.
+                // of (Length+1)/2 registers from StartAddress covers it; start 10 with a length of
+                // 4 bytes covers 10 and 11.
                 _registerTypes.RemoveAll(e =>
-                    e.OrderKey == off || (e.IsContained && e.StartAddress <= off && off <= e.StartAddress + e.Length - 1));
+                    e.OrderKey == off || (e.IsContained && e.StartAddress <= off && off <= e.StartAddress + (e.Length + 1) / 2 - 1));
             }
             RaiseStatus("已删除寄存器" + _menuTargetRegister + "（" + AreaLabel() + "(" + off + ")）的解析方式");
             _grid.Invalidate();
@@ -423,13 +425,13 @@ namespace zenrelin.ModbusSimulator {
         /// <summary>返回覆盖该寄存器的类型条目（含跨入寄存器的长格式）。</summary>
         private RegisterTypeEntry EffectiveAt(int reg) {
             // Linear scan in list order. The first entry whose inclusive span contains reg is
-            // returned, and null means the register has no format. Start 20 with length 2 covers
-            // 20 and 21.
+            // returned, and null means the register has no format. Start 20 with a length of 4
+            // bytes covers 20 and 21.
             if (_registerTypes == null) return null;
             for (int i = 0; i < _registerTypes.Count; i++) {
                 var e = _registerTypes[i];
                 int start = e.StartAddress;
-                int end = start + e.Length - 1;
+                int end = start + (e.Length + 1) / 2 - 1;
                 if (reg >= start && reg <= end) return e;
             }
             return null;
@@ -484,7 +486,7 @@ namespace zenrelin.ModbusSimulator {
             _numRows.Maximum = maxRows;
             // _rowCount 始终为 10 的倍数（每行固定 10 个单元格）。
             int rows = Math.Max(10, ((_rowCount + 9) / 10) * 10);
-            rows = Math.Min(rows, Math.Max(1, maxRows - _offset));
+            rows = Math.Min(rows, Math.Max(1, maxRows - _offset / UnitsPerRow()));
             _rowCount = rows;
             _numRows.Value = rows;
             // Rows are rebuilt before RefreshData, because RefreshData only fills rows that
@@ -514,6 +516,7 @@ namespace zenrelin.ModbusSimulator {
             totalBytes = Math.Min(totalBytes, avail);
             // One snapshot serves all cells and is kept afterwards for change highlighting.
             byte[] snap = _memory.ReadArea(_area, _dbNumber, ByteOffsetOfView(), totalBytes);
+            if (_lastSnapshotArea != _area || _lastSnapshotByteOffset != ByteOffsetOfView()) _lastSnapshot = null;
 
             _grid.SuspendLayout();
             // Stops at the grid's row count, in case the rows have not been rebuilt yet.
@@ -548,6 +551,8 @@ namespace zenrelin.ModbusSimulator {
             _grid.ResumeLayout();
             // Saved for the next refresh to compare against.
             _lastSnapshot = snap;
+            _lastSnapshotArea = _area;
+            _lastSnapshotByteOffset = ByteOffsetOfView();
             _grid.Invalidate();   // 数据刷新后重绘格式标注
         }
 
@@ -795,7 +800,9 @@ namespace zenrelin.ModbusSimulator {
                     if (start >= 0) part = d.Substring(start, 3);
                     else part = d.Substring(0, d.Length + start); // 最高组不足 3 位
                     part = part.PadLeft(3, '0');                    // 高位补 0
-                    list.Add((byte)Convert.ToInt32(part));
+                    int partVal = Convert.ToInt32(part);
+                    if (partVal > 255) return new byte[0];
+                    list.Add((byte)partVal);
                     k++;
                 }
             }
