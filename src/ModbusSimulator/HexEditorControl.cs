@@ -1396,7 +1396,7 @@ namespace zenrelin.ModbusSimulator
         {
             if (!IsBitView)
             {
-                return _offset;
+                return _offset * 2;
             }
             return _offset / 8;
         }
