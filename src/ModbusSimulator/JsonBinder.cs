@@ -123,7 +123,7 @@ namespace zenrelin.ModbusSimulator
             {
                 // Parsing the raw literal text keeps every written digit, so 0.1 stays exactly 0.1
                 // instead of passing through a double.
-                return jn != null ? decimal.Parse(jn.Raw, CultureInfo.InvariantCulture) : Convert.ToDecimal(node, CultureInfo.InvariantCulture);
+                return jn != null ? decimal.Parse(jn.Raw, NumberStyles.Float, CultureInfo.InvariantCulture) : Convert.ToDecimal(node, CultureInfo.InvariantCulture);
             }
 
             if (t == typeof(byte))
@@ -215,11 +215,24 @@ namespace zenrelin.ModbusSimulator
                 }
 
                 // Collection targets such as IList<int> or ICollection<string> get a new List<T>
-                // with the matching element type.
+                // with the matching element type; a concrete collection class gets its own type.
                 Type ct = ResolveListType(t);
                 if (ct != null)
                 {
                     Type e2 = ct.GetGenericArguments()[0];
+                    if (!t.IsAssignableFrom(ct) && !t.IsAbstract && !t.IsInterface)
+                    {
+                        object c = Activator.CreateInstance(t);
+                        MethodInfo add = t.GetMethod("Add", new[] { e2 });
+
+                        for (int k = 0; k < arr.Count; k++)
+                        {
+                            add.Invoke(c, new object[] { ToType(arr[k], e2) });
+                        }
+
+                        return c;
+                    }
+
                     System.Collections.IList l = (System.Collections.IList)Activator.CreateInstance(ct);
 
                     for (int k = 0; k < arr.Count; k++)
@@ -288,6 +301,13 @@ namespace zenrelin.ModbusSimulator
             // such as ICollection<int>. The first generic IList, ICollection or IEnumerable found
             // supplies the element type for a new List<T>, and null means no list can be built.
             Type[] ifaces = t.GetInterfaces();
+            if (t.IsInterface)
+            {
+                Type[] all = new Type[ifaces.Length + 1];
+                all[0] = t;
+                ifaces.CopyTo(all, 1);
+                ifaces = all;
+            }
 
             for (int k = 0; k < ifaces.Length; k++)
             {
