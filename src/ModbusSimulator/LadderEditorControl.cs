@@ -160,6 +160,7 @@ namespace zenrelin.ModbusSimulator
         /// replace the button images, and BindEvents wires the clicks.
         /// </summary>
         private IContainer components;
+        private ContextMenuStrip _cellMenu;
         private Panel _top;
         private Panel _sepTop1;
         private Panel _sepTop2;
@@ -1762,6 +1763,7 @@ namespace zenrelin.ModbusSimulator
             _project = LsProject.FromJson(json);
             _lastJson = _project.ToJson();
             ClearSelection();
+            _folded.Clear();
             RefreshAll(true);
         }
 
@@ -2495,10 +2497,10 @@ namespace zenrelin.ModbusSimulator
                     }
 
                     // Once a box is drawn, the gap wire from the previous box's right edge to this
-                    // box is drawn in the colour computed for this node.
+                    // box is drawn in the colour of the power feeding this node.
                     if (b.X > lastX)
                     {
-                        using (Pen p = WirePen(outLive))
+                        using (Pen p = WirePen(lastOutLive))
                             g.DrawLine(p, lastX, rl.Cy, b.X, rl.Cy);
                     }
                     lastX = b.Right;
@@ -2902,7 +2904,10 @@ namespace zenrelin.ModbusSimulator
             if (CurrentTarget() == null)
                 return;
 
+            if (_cellMenu != null)
+                _cellMenu.Dispose();
             ContextMenuStrip m = new ContextMenuStrip();
+            _cellMenu = m;
             m.Font = FUi;
             m.Items.Add(new ToolStripMenuItem(ModbusStudioText.T(0x907E), null,
                 delegate { PickAddress(); }));
@@ -3403,6 +3408,8 @@ namespace zenrelin.ModbusSimulator
         {
             if (disposing && components != null)
                 components.Dispose();
+            if (disposing && _cellMenu != null)
+                _cellMenu.Dispose();
             base.Dispose(disposing);
         }
     }
