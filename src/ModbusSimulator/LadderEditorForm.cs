@@ -72,11 +72,11 @@ namespace zenrelin.ModbusSimulator
                 newC[i] = src ?? LadderCell.Empty();
             }
             Cells = newC;
-            if (Common == null || Common.Length != Cols)
+            if (Common == null || Common.Length != Cols || Array.IndexOf(Common, null) >= 0)
             {
                 var c2 = new LadderCell[Cols];
                 for (int i = 0; i < Cols; i++)
-                    c2[i] = (Common != null && i < Common.Length) ? Common[i] : LadderCell.Empty();
+                    c2[i] = ((Common != null && i < Common.Length) ? Common[i] : null) ?? LadderCell.Empty();
                 Common = c2;
             }
             // A branch start beyond the last column is dropped to -1, and any direction is reduced
