@@ -389,7 +389,12 @@ namespace zenrelin.ModbusSimulator
             int pt = (int)args[2].Eval(this);
             if (pt < 0) pt = 0;
             TimerState st;
-            if (!_timers.TryGetValue(key, out st)) { st = new TimerState(); _timers[key] = st; }
+            if (!_timers.TryGetValue(key, out st))
+            {
+                st = new TimerState();
+                if (isTof) st.ElapsedMs = pt; // 首次：TOF 从已断开状态开始
+                _timers[key] = st;
+            }
             st.LastInput = input;
             if (!isTof) // ---- TON：输入保持为真累计计时
             {
@@ -440,7 +445,7 @@ namespace zenrelin.ModbusSimulator
             string key = func + "#" + n.Text;
             bool cur = args[1].Eval(this) != 0;
             bool last;
-            if (!_edges.TryGetValue(key, out last)) last = !rising; // 首次：不触发
+            if (!_edges.TryGetValue(key, out last)) last = cur; // 首次：不触发
             // The current value becomes the previous value for the next scan; SetProgram and
             // SetLadderProgram clear this history.
             _edges[key] = cur;
