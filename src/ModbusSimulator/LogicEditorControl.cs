@@ -373,7 +373,18 @@ namespace zenrelin.ModbusSimulator
             CompileAll(false);
 
             // StartRun skips its own compile when the CompileAll above has set _compiled.
-            if (autoRun) StartRun();
+            if (autoRun)
+            {
+                StartRun();
+                // 引擎启动之后再恢复工程里保存的监控开关。
+                if (monitoring)
+                {
+                    _monitoring = true;
+                    SyncToggleButtons();
+                    _ladder.SetMonitoring(_monitoring);
+                    RefreshRuntime();
+                }
+            }
             else UpdateStateLabel(false, "");
         }
 
