@@ -150,7 +150,7 @@ namespace zenrelin.ModbusSimulator
 
         public static string Format(LogicVarType t, double v)
         {
-            // Integer types are clamped and then parsed back through the target type. For example,
+            // Integer types are clamped and then converted to the target type. For example,
             // Int16 with 40000 is clamped to 32767 and shown as "32767".
             switch (t)
             {
@@ -158,34 +158,34 @@ namespace zenrelin.ModbusSimulator
                     return v != 0 ? "true" : "false";
 
                 case LogicVarType.SByte:
-                    return sbyte.Parse( Clamp(v, sbyte.MinValue,sbyte.MaxValue).ToString(Inv)).ToString();
+                    return sbyte.Parse( ClampInt(v, sbyte.MinValue,sbyte.MaxValue).ToString(Inv)).ToString();
 
                 case LogicVarType.Byte:
                     // Byte returns the clamped double's text directly, without parsing it back.
                     return Clamp(v, byte.MinValue, byte.MaxValue).ToString(Inv);
 
                 case LogicVarType.Int16:
-                    return short.Parse(Clamp(v, short.MinValue,short.MaxValue).ToString(Inv)).ToString();
+                    return short.Parse(ClampInt(v, short.MinValue,short.MaxValue).ToString(Inv)).ToString();
 
                 case LogicVarType.UInt16:
-                    return ushort.Parse(Clamp(v,  ushort.MinValue, ushort.MaxValue).ToString(Inv)).ToString();
+                    return ushort.Parse(ClampInt(v,  ushort.MinValue, ushort.MaxValue).ToString(Inv)).ToString();
 
                 case LogicVarType.Int32:
-                    return int.Parse(Clamp(v, int.MinValue, int.MaxValue).ToString(Inv)).ToString();
+                    return int.Parse(ClampInt(v, int.MinValue, int.MaxValue).ToString(Inv)).ToString();
 
                 case LogicVarType.UInt32:
-                    return uint.Parse(Clamp(v,uint.MinValue, uint.MaxValue).ToString(Inv)).ToString();
+                    return uint.Parse(ClampInt(v,uint.MinValue, uint.MaxValue).ToString(Inv)).ToString();
 
                 case LogicVarType.Int64:
-                    return long.Parse(Clamp(v, long.MinValue,long.MaxValue).ToString(Inv)).ToString();
+                    return v >= long.MaxValue ? long.MaxValue.ToString() : ((long)ClampInt(v, long.MinValue, long.MaxValue)).ToString();
 
                 case LogicVarType.UInt64:
-                    return ulong.Parse(Clamp(v, ulong.MinValue, ulong.MaxValue).ToString(Inv)).ToString();
+                    return v >= ulong.MaxValue ? ulong.MaxValue.ToString() : ((ulong)ClampInt(v, ulong.MinValue, ulong.MaxValue)).ToString();
 
                 case LogicVarType.Float32:
                 case LogicVarType.Float64:
                     // Rounded to three decimals first, so 2.71828 shows as 2.718.
-                    return double.Parse(v.ToString("0.###", Inv)).ToString();
+                    return double.Parse(v.ToString("0.###", Inv), Inv).ToString();
 
                 default:
                     return v.ToString("0.###", Inv);
@@ -200,6 +200,12 @@ namespace zenrelin.ModbusSimulator
             if (v < lo) return lo;
             if (v > hi) return hi;
             return v;
+        }
+
+        private static double ClampInt(double v, double lo, double hi)
+        {
+            // NaN counts as 0, and any fraction is dropped toward zero.
+            return double.IsNaN(v) ? 0 : Math.Truncate(Clamp(v, lo, hi));
         }
 
 
