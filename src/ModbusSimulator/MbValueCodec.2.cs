@@ -85,9 +85,9 @@ namespace zenrelin.ModbusSimulator
                 case "utf-16": return System.Text.Encoding.Unicode;
                 // Each name and its #-prefixed number select a code page through
                 // Encoding.GetEncoding.
-                case "gbk":
                 case "#950":
                 { return Encoding.GetEncoding(950); }
+                case "gbk":
                 case "gb2312":
                 case "#936":
                 { return Encoding.GetEncoding(936); }
@@ -213,18 +213,18 @@ namespace zenrelin.ModbusSimulator
                 {
                     byte[] b = mem.MrwN(addr.Area, addr.ByteOffset, 4, false,false);
                     byte[] view = ApplyWordOrder(b, order);
-                    // Float bytes go through BitConverter in the machine's native byte order, both
-                    // here and in Write, so a value written here reads back the same. The integer
-                    // cases instead build their bytes most significant first. "0.###" keeps at
+                    // Float bytes are kept most significant first like the integer cases, so on a
+                    // little-endian machine they are reversed around BitConverter, both here and
+                    // in Write, and a value written here reads back the same. "0.###" keeps at
                     // most three decimals, so 1.23456 shows as "1.235".
-                    return BitConverter.ToSingle(view, 0).ToString("0.###", Inv);
+                    return BitConverter.ToSingle(BitConverter.IsLittleEndian ? Reverse(view, 4) : view, 0).ToString("0.###", Inv);
                 }
 
                 case MbDataType.Float64:
                 {
                     byte[] b = mem.MrwN(addr.Area, addr.ByteOffset, 8, false,false);
                     byte[] view = ApplyWordOrder(b, order);
-                    return BitConverter.ToDouble(view, 0).ToString("0.###", Inv);
+                    return BitConverter.ToDouble(BitConverter.IsLittleEndian ? Reverse(view, 8) : view, 0).ToString("0.###", Inv);
                 }
 
                 case MbDataType.String:
@@ -406,7 +406,7 @@ namespace zenrelin.ModbusSimulator
                 {
                     // Parsed with invariant culture, so the decimal separator must be '.'.
                     float v = float.Parse(s, Inv);
-                    byte[] canonical = ApplyWordOrder(BitConverter.GetBytes(v), order);
+                    byte[] canonical = ApplyWordOrder(BitConverter.IsLittleEndian ? Reverse(BitConverter.GetBytes(v), 4) : BitConverter.GetBytes(v), order);
                     mem.Mrw(addr.Area, addr.ByteOffset, 4, false,false, canonical);
                     break;
                 }
@@ -414,7 +414,7 @@ namespace zenrelin.ModbusSimulator
                 case MbDataType.Float64:
                 {
                     double v = double.Parse(s, Inv);
-                    byte[] canonical = ApplyWordOrder(BitConverter.GetBytes(v), order);
+                    byte[] canonical = ApplyWordOrder(BitConverter.IsLittleEndian ? Reverse(BitConverter.GetBytes(v), 8) : BitConverter.GetBytes(v), order);
                     mem.Mrw(addr.Area, addr.ByteOffset, 8, false,false, canonical);
                     break;
                 }
