@@ -327,8 +327,9 @@ namespace zenrelin.ModbusSimulator
                 return value.ToString("R", Inv);
             }
             // Rounds half away from zero, so 2.5 becomes 3 and -2.5 becomes -3, then clamps to the
-            // type's range. Types not listed here get the rounded value unclamped.
-            long l = (long)Math.Round(value, MidpointRounding.AwayFromZero);
+            // type's range. Types not listed here get the rounded value held within ±9e18, which
+            // keeps the cast to long in range.
+            long l = (long)Math.Round(Math.Max(-9e18, Math.Min(9e18, value)), MidpointRounding.AwayFromZero);
             if (type == MbDataType.SByte) l = Math.Max(sbyte.MinValue, Math.Min(sbyte.MaxValue, l));
             if (type == MbDataType.Byte) l = Math.Max(0, Math.Min(255, l));
             if (type == MbDataType.Word) l = Math.Max(0, Math.Min(65535, l));
@@ -336,8 +337,8 @@ namespace zenrelin.ModbusSimulator
             if (type == MbDataType.DWord) return ((uint)Math.Max(0, Math.Min(uint.MaxValue, l))).ToString(Inv);
             if (type == MbDataType.DInt) return ((int)Math.Max(int.MinValue, Math.Min(int.MaxValue, l))).ToString(Inv);
             // The 64-bit types clamp the unrounded double directly rather than the rounded long.
-            if (type == MbDataType.UInt64) return ((ulong)Math.Max(0d, Math.Min(ulong.MaxValue, value))).ToString(Inv);
-            if (type == MbDataType.Int64) return ((long)Math.Max(long.MinValue, Math.Min(long.MaxValue, value))).ToString(Inv);
+            if (type == MbDataType.UInt64) return (value >= ulong.MaxValue ? ulong.MaxValue : (ulong)Math.Max(0d, value)).ToString(Inv);
+            if (type == MbDataType.Int64) return (value >= long.MaxValue ? long.MaxValue : (long)Math.Max(long.MinValue, value)).ToString(Inv);
             return l.ToString(Inv);
         }
 
