@@ -95,7 +95,7 @@ namespace zenrelin.ModbusSimulator
                             else
                             {
                                 int len = Math.Max(1, StringLength);
-                                int count = len;
+                                int count = (len + 1) / 2;
                                 byte[] rb = memory.ReadHolding(Parsed.Address, count);
                                 v = DataCodec.BytesToString(rb, 0, len, GetEncoding());
                             }
@@ -120,7 +120,7 @@ namespace zenrelin.ModbusSimulator
                             else
                             {
                                 int len = Math.Max(1, StringLength);
-                                int count = len;
+                                int count = (len + 1) / 2;
                                 byte[] rb = memory.ReadInput(Parsed.Address, count);
                                 v = DataCodec.BytesToString(rb, 0, len, GetEncoding());
                             }
