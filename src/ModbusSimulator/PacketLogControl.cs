@@ -300,7 +300,9 @@ namespace zenrelin.ModbusSimulator
                 }
                 // The UTF-8 preamble lets readers detect the encoding of the Chinese header and
                 // text.
-                File.WriteAllText(sfd.FileName, sb.ToString(), new UTF8Encoding(true));
+                try { File.WriteAllText(sfd.FileName, sb.ToString(), new UTF8Encoding(true)); }
+                catch (IOException ex) { RaiseStatus("导出失败：" + ex.Message); return; }
+                catch (UnauthorizedAccessException ex) { RaiseStatus("导出失败：" + ex.Message); return; }
                 RaiseStatus("已导出 " + _records.Count.ToString() + " 条。");
             }
         }
