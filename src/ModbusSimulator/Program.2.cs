@@ -32,7 +32,7 @@ namespace zenrelin.ModbusSimulator
                 // Port and RtuTcpPort are read after Start, and Stop sits in finally, so the
                 // server is shut down even if Start or a test throws.
                 try { sim.Start(0);
-                    rc += RunAndReport("MbCore", MbSelfTest.RunAll("MbCore",
+                    rc += RunAndReport("MbCore", MbSelfTest.RunAll(System.Net.IPAddress.Loopback.ToString(),
                         sim.Port, sim.RtuTcpPort, sim.Memory));
                 }
                 finally { sim.Stop(); }
@@ -50,7 +50,7 @@ namespace zenrelin.ModbusSimulator
                 MbDeviceServer sim = new MbDeviceServer();
                 sim.Verbose = false;
                 try { sim.Start(0);
-                    RunAndReport("MbCore", MbSelfTest.RunAll("MbCore",
+                    RunAndReport("MbCore", MbSelfTest.RunAll(System.Net.IPAddress.Loopback.ToString(),
                         sim.Port, sim.RtuTcpPort, sim.Memory));
                 }
                 finally { sim.Stop(); }
