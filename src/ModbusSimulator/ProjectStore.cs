@@ -174,6 +174,7 @@ namespace zenrelin.ModbusSimulator
             p.mb_port = cfg.ModbusServerPort;
             p.mb_log_enabled = cfg.LogEnabled ? 1 : 0;
             p.mb_log_dir = cfg.LogFile ?? "";
+            p.mainipv4addr = !string.IsNullOrEmpty(cfg.LocalIP) ? cfg.LocalIP : ((keep != null) ? keep.mainipv4addr : "");
             // When the configuration has no register type table, the current one is used.
             p.registertypes = (cfg.RegisterTypes != null) ? cfg.RegisterTypes : RegisterTypes.Current();
             PlcEntry plc = null;
@@ -317,7 +318,6 @@ namespace zenrelin.ModbusSimulator
             // mb_enabled / mb_port 不改写它们对应的底层变量（McServerEnable /
             // ModbusServerPort）——那会把本机监听悄悄变掉。它们进 nyna_proj 跟工程走，
             // 作为按工程效果生效部分补齐。
-            cfg.ModbusServerPort = p.mb_port;
             // The whole project object is stored by reference, not copied.
             cfg.NyNaProjData.nyna_proj = p;
             cfg.LogEnabled = p.mb_log_enabled != 0;
@@ -380,10 +380,12 @@ namespace zenrelin.ModbusSimulator
             // gains the same defaults as the file.
             Normalize(p, Path.GetFileNameWithoutExtension(path));
             XmlSerializer xs = new XmlSerializer(typeof(PlcProject));
-            StringBuilder sb = new StringBuilder();
-            using (StringWriter sw = new StringWriter(sb))
-                xs.Serialize(sw, p);
-            File.WriteAllText(path, sb.ToString());
+            using (MemoryStream ms = new MemoryStream())
+            {
+                using (StreamWriter sw = new StreamWriter(ms, new UTF8Encoding(false)))
+                    xs.Serialize(sw, p);
+                File.WriteAllBytes(path, ms.ToArray());
+            }
         }
 
         /// <summary>把可能为 null 的集合/字段补成安全默认值，并确保模拟 PLC 四种类型基线。</summary>
