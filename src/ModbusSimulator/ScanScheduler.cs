@@ -186,7 +186,7 @@ namespace zenrelin.ModbusSimulator
             System.Diagnostics.Stopwatch stopwatch = new System.Diagnostics.Stopwatch();
             // _running is checked once per pass, so a pass that has already started always
             // completes.
-            while (_running)
+            while (_running && _thread == System.Threading.Thread.CurrentThread)
             {
                 stopwatch.Restart();
                 try
