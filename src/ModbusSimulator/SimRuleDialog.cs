@@ -2,7 +2,7 @@
  * Edits one simulation rule in a modal form. Create builds the dialog, and Init copies a rule (or
  * the defaults) into the controls. Typing in the address or name reruns MbAddress parsing plus a
  * clash search over the other rules, and the result is painted into the check label. Choosing the
- * fixed-value kind disables the range, pair and timing panels. Save validates again, asks before
+ * fixed-value kind disables the range and timing panels and the step box. Save validates again, asks before
  * keeping a clash, then writes the controls into the source rule itself or into a new SimRule and
  * exposes it as Rule with DialogResult.OK. Combo indexes are cast straight to MbDataType and
  * SimRuleKind, so item order must follow enum order.
@@ -149,7 +149,7 @@ namespace zenrelin.ModbusSimulator
             // True for every kind except Fixed.
             bool params_ = _cboKind.SelectedIndex != (int)SimRuleKind.Fixed;
             _pnlRange.Enabled = params_;
-            _pnlPair.Enabled = params_;
+            _txtStep.Enabled = params_;
             _pnlTiming.Enabled = params_;
             if (params_)
                 CheckAddress();
