@@ -204,7 +204,7 @@ namespace zenrelin.ModbusSimulator
             }
             catch (Exception ex)
             {
-                try { if (!File.Exists(appPath)) { File.Move(old, appPath); } } catch { }
+                try { TryDelete(appPath); if (!File.Exists(appPath)) { File.Move(old, appPath); } } catch { }
                 error = Strings.Get(15314) + ex.Message;
                 return false;
             }
@@ -326,6 +326,7 @@ namespace zenrelin.ModbusSimulator
             if (string.IsNullOrWhiteSpace(localVersion)) return true;
 
             localVersion = Normalize(localVersion);
+            onlineVersion = Normalize(onlineVersion);
 
             System.Version lo, ol;
             if (System.Version.TryParse(localVersion, out lo) && System.Version.TryParse(onlineVersion, out ol))
