@@ -330,7 +330,7 @@ namespace zenrelin.ModbusSimulator
                 Detail = "空块 IF/ELSE 条件语句。",
                 Kind = StCompletionKind.Snippet,
                 Match = new[] { "IF … ELSE … END_IF", "ELSE", "END_IF" },
-                CaretOffset = 9,
+                CaretOffset = 6,
             });
             // No CaretOffset, so the caret goes to the end of the inserted text.
             AddItem(pool, seen, new StCompletionItem
@@ -349,7 +349,7 @@ namespace zenrelin.ModbusSimulator
                 Detail = "空块 WHILE 循环语句（条件为假时停止）。",
                 Kind = StCompletionKind.Snippet,
                 Match = new[] { "WHILE … DO … END_WHILE", "END_WHILE", "while" },
-                CaretOffset = 3,
+                CaretOffset = 6,
             });
             // UNTIL and END_REPEAT in Match let those words bring up this template as well.
             AddItem(pool, seen, new StCompletionItem
