@@ -135,7 +135,7 @@ namespace zenrelin.ModbusSimulator
                         if (src[i] == '\n') line++;
                         i++;
                     }
-                    i++;
+                    if (i < n) i++;
                     // The token text keeps both quotes, which ParsePrimary strips later. The line
                     // stored is the counter after scanning, so a string spanning lines carries the
                     // line of its closing quote.
@@ -167,7 +167,7 @@ namespace zenrelin.ModbusSimulator
                     // Numbers greedily take letters, digits, '_', '.' and '#', so 16#FF, 0x1F, 1.5
                     // and T#200MS each become one token, and a word like 3abc also stays one
                     // NumberLit.
-                    while (i < n && (char.IsLetterOrDigit(src[i]) || src[i] == '_' || src[i] == '.' || (src[i] == '#' && i + 1 < n)))
+                    while (i < n && (char.IsLetterOrDigit(src[i]) || src[i] == '_' || (src[i] == '.' && !(i + 1 < n && src[i + 1] == '.')) || (src[i] == '#' && i + 1 < n)))
                     {
                         // On '#' the character after it is consumed as well, whatever it is; a '#'
                         // that is the last source character is not part of the token.
