@@ -151,6 +151,12 @@ namespace zenrelin.ModbusSimulator
                         if (char.IsLetterOrDigit(d) || d == '_' || d=='#') { i++; continue; }
                         // 允许 .（如 %MX0.0、小数），但遇到 .. 时停止
                         if (d == '.' && !(i + 1 < n && src[i+1]=='.'))  { i++; continue; }
+                        // 允许指数符号（如 1.5e-3），仅当 e 之前是数值
+                        double mant;
+                        if ((d == '-' || d == '+') && (src[i - 1] == 'e' || src[i - 1] == 'E') &&
+                            i + 1 < n && char.IsDigit(src[i + 1]) && char.IsDigit(src[start]) &&
+                            double.TryParse(src.Substring(start, i - 1 - start), NumberStyles.Float, Inv, out mant))
+                        { i++; continue; }
                         // Any other character ends the word. Because '#' and a single '.' are
                         // kept, T#1s500ms, 1.5 and a.b each come out as one word, while in 3..7
                         // the word stops after 3.
@@ -233,9 +239,9 @@ namespace zenrelin.ModbusSimulator
         {
             // 纯数值（含小数、指数）
             double tmp;
-            // Any text that double.TryParse accepts with Float style and invariant culture counts,
-            // such as 12, 1.5 or 2e3.
-            if (double.TryParse(w, NumberStyles.Float, Inv, out tmp)) return true;
+            // Text that starts with a digit or '.' and that double.TryParse accepts with Float style
+            // and invariant culture counts, such as 12, 1.5 or 2e3; Infinity and NaN stay names.
+            if ((char.IsDigit(w[0]) || w[0] == '.') && double.TryParse(w, NumberStyles.Float, Inv, out tmp)) return true;
             // 前缀#值 形式的字面量
             int hash=w.IndexOf('#');
             // Needs a non-empty prefix and at least one character after '#'. INT#5 splits at index
