@@ -527,8 +527,9 @@ namespace zenrelin.ModbusSimulator
             var list = new List<LogicStmt>();
             while (!AtEnd)
             {
-                // A Number token ends the body because it starts the next branch's labels.
-                if (IsKeyword("ELSE") || IsKeyword("END_CASE") || Current.Kind == StTokenKind.Number) break;
+                // A Number token, or a minus before one, ends the body because it starts the next branch's labels.
+                if (IsKeyword("ELSE") || IsKeyword("END_CASE") || Current.Kind == StTokenKind.Number
+                    || (IsSymbol("-") && Peek(1).Kind == StTokenKind.Number)) break;
                 int before = _pos;
                 var st = ParseStatement();
                 if (st != null) list.Add(st);
