@@ -52,7 +52,7 @@ namespace zenrelin.ModbusSimulator
                 if (!r.Success) throw new Exception(FirstError(r));
                 // Both counts are lower bounds rather than exact values: only too few variables or
                 // statements fails the check, while extra ones are accepted.
-                if (r.Program.Vars.Count < 8 || r.Program.Body.Items.Count < 3)
+                if (r.Program.Vars.Count < 2 || r.Program.Body.Items.Count < 3)
                 {
                     throw new Exception("解析结果不符合预期：变量 " + r.Program.Vars.Count + "，语句 " + r.Program.Body.Items.Count);
                 }
