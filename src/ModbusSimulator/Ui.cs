@@ -160,7 +160,7 @@ namespace zenrelin.ModbusSimulator
         {
             // The panel docks to the top edge at 38 pixels high. AutoScroll adds scroll bars when
             // the child controls go past its bounds.
-            var p = new Panel { Dock = DockStyle.Top, Height = 38, Padding = new Padding(6, 2, 6, 2), BackColor = Surface, AutoScroll = true };
+            var p = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 38, Padding = new Padding(6, 2, 6, 2), BackColor = Surface, AutoScroll = true };
             p.Controls.AddRange(controls);
             return p;
         }
