@@ -39,7 +39,7 @@ namespace zenrelin.ModbusSimulator
             Selected = null;
 
             _btnOk.Click += (s, e) => Accept();
-            _grid.CellDoubleClick += (s, e) => Accept();
+            _grid.CellDoubleClick += (s, e) => { if (e.RowIndex >= 0) Accept(); };
             // OK is enabled only while some row is current.
             _grid.SelectionChanged += (s, e) =>
                 _btnOk.Enabled = _grid.CurrentRow != null;
