@@ -192,9 +192,12 @@ namespace zenrelin.ModbusSimulator
                     vc.Style.ForeColor = Ui.Danger;
                 }
 
-                // Rows reported unchanged go back to white on every pass, so a highlight lasts
-                // only until the next refresh that finds no change.
-                vc.Style.BackColor = changed ? Ui.Changed : Color.White;
+                // Only rows reported changed are highlighted here; ClearHighlights turns them
+                // back to white once the highlight has expired.
+                if (changed)
+                {
+                    vc.Style.BackColor = Ui.Changed;
+                }
             }
         }
 
@@ -419,6 +422,7 @@ namespace zenrelin.ModbusSimulator
                 _grid.Rows[rowIndex].Cells[_colValue.Index].Value = w.Value;
                 // The written cell is highlighted whether or not the value actually changed.
                 _grid.Rows[rowIndex].Cells[_colValue.Index].Style.BackColor = Ui.Changed;
+                w.ChangedAt = DateTime.Now;
                 RaiseStatus("已写入 " + w.Address + " = " + text);
             }
             catch (Exception ex)
@@ -492,7 +496,16 @@ namespace zenrelin.ModbusSimulator
                 }
                 // Encoding.UTF8 writes a byte-order mark, and File.ReadAllLines with UTF-8 strips
                 // it when the file is read back.
-                File.WriteAllText(sfd.FileName, sb.ToString(), Encoding.UTF8);
+                try
+                {
+                    File.WriteAllText(sfd.FileName, sb.ToString(), Encoding.UTF8);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(this, "导出失败：" + ex.Message, "错误",
+                        MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    return;
+                }
                 RaiseStatus("已导出 " + _items.Count.ToString() + " 项到 " + sfd.FileName);
             }
         }
@@ -507,7 +520,17 @@ namespace zenrelin.ModbusSimulator
                 {
                     return;
                 }
-                string[] lines = File.ReadAllLines(ofd.FileName, Encoding.UTF8);
+                string[] lines;
+                try
+                {
+                    lines = File.ReadAllLines(ofd.FileName, Encoding.UTF8);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(this, "导入失败：" + ex.Message, "错误",
+                        MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    return;
+                }
                 List<WatchItem> added = new List<WatchItem>();
                 int start = 0;
                 // An empty file gives an empty header, so nothing is skipped and no items are
