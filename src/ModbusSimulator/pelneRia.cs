@@ -150,9 +150,9 @@ return (System.Windows.Forms.Panel)(UiFactory.CreateSeparator());
         g.ScrollBars = ScrollBars.Both;
 
         // DoubleBuffered is a protected member of Control, so it can only be set from outside
-        // through reflection with the NonPublic and Instance flags; here it is set to false.
+        // through reflection with the NonPublic and Instance flags; here it is set to true.
         g.GetType().InvokeMember("DoubleBuffered",
-            System.Reflection.BindingFlags.SetProperty | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, g, new object[] { false });
+            System.Reflection.BindingFlags.SetProperty | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, g, new object[] { true });
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
