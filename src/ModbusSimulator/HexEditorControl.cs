@@ -1416,7 +1416,10 @@ namespace zenrelin.ModbusSimulator
                 {
                     return;
                 }
-                byte[] bytes = File.ReadAllBytes(dlg.FileName);
+                byte[] bytes;
+                try { bytes = File.ReadAllBytes(dlg.FileName); }
+                catch (IOException ex) { RaiseStatus("导入失败：" + ex.Message); return; }
+                catch (UnauthorizedAccessException ex) { RaiseStatus("导入失败：" + ex.Message); return; }
                 // A false return from Write means the data did not fit, and the grid is left as it
                 // was.
                 if (!_memory.Write(_area, _dbNumber, off * 8, bytes.Length * 8, bytes))
@@ -1451,7 +1454,9 @@ namespace zenrelin.ModbusSimulator
                 {
                     return;
                 }
-                File.WriteAllBytes(dlg.FileName, snap);
+                try { File.WriteAllBytes(dlg.FileName, snap); }
+                catch (IOException ex) { RaiseStatus("导出失败：" + ex.Message); return; }
+                catch (UnauthorizedAccessException ex) { RaiseStatus("导出失败：" + ex.Message); return; }
                 RaiseStatus("已导出 " + snap.Length.ToString(CultureInfo.InvariantCulture) + " 字节 → " + dlg.FileName);
             }
         }

@@ -319,7 +319,9 @@ namespace zenrelin.ModbusSimulator
                 dlg.Filter = Ui.D("s.15.183");
                 dlg.FileName = Ui.D("s.15.196") + DateTime.Now.ToString(Ui.D("s.15.197")) + Ui.D("s.15.210");
                 if (dlg.ShowDialog(this) != DialogResult.OK) return;
-                File.WriteAllText(dlg.FileName, _txtLog.Text, Encoding.UTF8);
+                try { File.WriteAllText(dlg.FileName, _txtLog.Text, Encoding.UTF8); }
+                catch (IOException ex) { SetHint("导出失败：" + ex.Message); return; }
+                catch (UnauthorizedAccessException ex) { SetHint("导出失败：" + ex.Message); return; }
                 SetHint(Ui.D("s.15.198") + dlg.FileName);
             }
         }
