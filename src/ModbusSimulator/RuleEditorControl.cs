@@ -38,7 +38,7 @@ namespace zenrelin.ModbusSimulator
             _grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
             foreach (string h in new[] { "地址", "变量", "类型", "方式", "范围", "当前值", "写入次数", "错误" })
                 _grid.Columns.Add(h, h);
-            _grid.CellDoubleClick += delegate { EditRule(); };
+            _grid.CellDoubleClick += (s, e) => { if (e.RowIndex >= 0) EditRule(); };
             Controls.Add(_grid);
             Controls.Add(bar);
         }
