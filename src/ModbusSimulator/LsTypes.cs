@@ -193,8 +193,8 @@ namespace zenrelin.ModbusSimulator
             if (string.IsNullOrEmpty(a)) { return false; } // 空否
             // The input is trimmed, then parsed with Float style in invariant culture: "1250"
             // passes, " 1.5e3 " passes as 1500, and "1,5" fails because neither thousands
-            // separators nor a comma decimal point are allowed.
-            double z; return double.TryParse(a.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out z); // 数值
+            // separators nor a comma decimal point are allowed. NaN and Infinity are names, not numbers.
+            double z; return TryNumber(a, out z); // 数值
         } // 判定完毕
 
         // 是不是数值常量(开/关/数)
@@ -213,7 +213,8 @@ namespace zenrelin.ModbusSimulator
             // writes 0 when it fails.
             v = 0; // 缺省0
             if (string.IsNullOrEmpty(a)) { return false; } // 空否
-            return double.TryParse(a.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out v); // 数值
+            if (!double.TryParse(a.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out v) || double.IsNaN(v) || double.IsInfinity(v)) { v = 0; return false; } // 数值
+            return true; // 有限数值
         } // 取数完毕
         // 默认预设
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] // 禁止内联
