@@ -62,6 +62,12 @@ namespace zenrelin.ModbusSimulator.Tests
                 SelectPage(form, "_tabWatch");
                 Call(form, "Timer_Tick", null, EventArgs.Empty);
                 Assert.Equal("4242", WatchValue(watch, 0));
+                // A change stays highlighted through the next refresh that finds no change.
+                c.WriteHolding(3, 7);
+                Call(form, "Timer_Tick", null, EventArgs.Empty);
+                Call(form, "Timer_Tick", null, EventArgs.Empty);
+                Assert.Equal("7", WatchValue(watch, 0));
+                Assert.Equal(Ui.Changed, Grid(watch).Rows[0].Cells[F<DataGridViewColumn>(watch, "_colValue").Index].Style.BackColor);
             });
         }
 
@@ -97,6 +103,14 @@ namespace zenrelin.ModbusSimulator.Tests
                 Grid(hex).Rows[0].Cells[2].Value = "1234";
                 Call(hex, "Grid_CellEndEdit", null, new DataGridViewCellEventArgs(2, 0));
                 Assert.Equal(1234, c.ReadHolding(1, 1)[0]);
+                // A file imported at register offset 100 lands on registers 100 and 101.
+                F<NumericUpDown>(hex, "_numOffset").Value = 100;
+                string path = System.IO.Path.GetTempFileName();
+                System.IO.File.WriteAllBytes(path, new byte[] { 0x12, 0x34, 0x56, 0x78 });
+                OnFileDialog(path);
+                Call(hex, "ImportBinary");
+                System.IO.File.Delete(path);
+                Assert.Equal(new ushort[] { 0x1234, 0x5678 }, c.ReadHolding(100, 2));
                 Grid(watch).CurrentCell = Grid(watch).Rows[0].Cells[1];
                 F<TextBox>(watch, "_txtWriteValue").Text = "5678";
                 Call(watch, "WriteFromBox");

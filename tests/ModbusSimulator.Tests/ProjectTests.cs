@@ -74,6 +74,7 @@ namespace zenrelin.ModbusSimulator.Tests
         /// <summary>Adds a rule through the rules tab's dialog, picking type and kind by their names.</summary>
         private static void AddRule(RuleEditorControl rules, string address, string type, string kind, string min, string max, string value)
         {
+            bool editable = false;
             OnDialog("SimRuleDialog", d =>
             {
                 F<TextBox>(d, "_txtAddress").Text = address;
@@ -81,11 +82,14 @@ namespace zenrelin.ModbusSimulator.Tests
                 F<ComboBox>(d, "_cboKind").SelectedItem = kind;
                 F<TextBox>(d, "_txtMin").Text = min;
                 F<TextBox>(d, "_txtMax").Text = max;
-                F<TextBox>(d, kind == "固定值" ? "_txtFixed" : "_txtStep").Text = value;
+                var box = F<TextBox>(d, kind == "固定值" ? "_txtFixed" : "_txtStep");
+                editable = box.Enabled;
+                box.Text = value;
                 F<NumericUpDown>(d, "_numInterval").Value = 50;
                 F<Button>(d, "_btnOk").PerformClick();
             });
             Call(rules, "AddRule");
+            Assert.True(editable, kind);
         }
 
         private static void RulesOverTime()
@@ -100,11 +104,13 @@ namespace zenrelin.ModbusSimulator.Tests
                 Assert.True(server.IsRunning);
                 SelectPage(f, "_tabRules");
                 var rules = F<RuleEditorControl>(f, "_rules");
+                Assert.Equal(4, F<Button>(rules, "_btnEngine").Parent.Controls.Cast<Control>().Select(b => b.Left).Distinct().Count());
                 AddRule(rules, "40101", "无符号整型 Word", "递增", "0", "60000", "5");
                 AddRule(rules, "40102", "无符号整型 Word", "随机", "100", "500", "1");
                 AddRule(rules, "40111", "浮点 Float/Real", "固定值", "0", "100", "12.5");
+                AddRule(rules, "40121", "长整 Int64", "固定值", "0", "100", "1e19");
                 var grid = F<DataGridView>(rules, "_grid");
-                Assert.Equal(new[] { "递增", "随机", "固定值" }, grid.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells[3].Value));
+                Assert.Equal(new[] { "递增", "随机", "固定值", "固定值" }, grid.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells[3].Value));
                 F<Button>(rules, "_btnEngine").PerformClick();
                 using (var c = new ModbusClient(server.Port))
                 {
@@ -115,6 +121,7 @@ namespace zenrelin.ModbusSimulator.Tests
                     Assert.True(now[0] > first && (now[0] - first) % 5 == 0);
                     Assert.InRange(now[1], 100, 500);
                     Assert.Equal(new ushort[] { 0x4148, 0 }, c.ReadHolding(110, 2));
+                    Assert.Equal(new ushort[] { 0x7FFF, 0xFFFF, 0xFFFF, 0xFFFF }, c.ReadHolding(120, 4));
                 }
             }
             finally { Close(f); }

@@ -77,6 +77,30 @@ namespace zenrelin.ModbusSimulator.Tests
         }
 
         [Fact]
+        public void EdgeAndOffDelayBlocksFireOnlyWhenTheirInputChanges()
+        {
+            var mem = new PlcMemory();
+            var rt = Run(mem, "VARIABLES s AT D0 : INT; off AT D1 : INT; rise AT D2 : INT; fall AT D3 : INT; END_VARIABLES off := TOF('T', s > 0, 1000); rise := R_TRIG('R', s = 0); fall := F_TRIG('F', s > 0);");
+            rt.Step();
+            Assert.Equal(new ushort[] { 0, 0, 0 }, new[] { mem.GetWord(PlcMemory.AreaHolding, 1), mem.GetWord(PlcMemory.AreaHolding, 2), mem.GetWord(PlcMemory.AreaHolding, 3) });
+            mem.SetWord(PlcMemory.AreaHolding, 0, 1);
+            rt.Step();
+            mem.SetWord(PlcMemory.AreaHolding, 0, 0);
+            rt.Step();
+            Assert.Equal(new ushort[] { 1, 1, 1 }, new[] { mem.GetWord(PlcMemory.AreaHolding, 1), mem.GetWord(PlcMemory.AreaHolding, 2), mem.GetWord(PlcMemory.AreaHolding, 3) });
+        }
+
+        [Fact]
+        public void NegativeCaseLabelExponentLiteralAndVariableNamedNaNRun()
+        {
+            var mem = new PlcMemory();
+            var rt = Run(mem, "VARIABLES sel AT D0 : INT; y AT D1 : INT; NaN : INT; END_VARIABLES NaN := 3; CASE sel OF 1: y := 1; -2: y := REAL_TO_INT(2.5e-1 * 1000) + NaN; END_CASE;");
+            mem.SetWord(PlcMemory.AreaHolding, 0, unchecked((ushort)-2));
+            rt.Step();
+            Assert.Equal(253, mem.GetWord(PlcMemory.AreaHolding, 1));
+        }
+
+        [Fact]
         public void BadArrayIndexesAndBlockParametersAreReported()
         {
             foreach (var src in new[] {

@@ -34,6 +34,17 @@ namespace zenrelin.ModbusSimulator.Tests
             };
             timer.Start();
         }
+        /// <summary>Types the path into the file dialog that a call opens next and confirms it.</summary>
+        public static void OnFileDialog(string path)
+        {
+            OnDialog("DialogForm", dialog =>
+            {
+                var owner = F<CommonDialog>(dialog, "owner");
+                Func<string, object> part = name => typeof(FileDialog).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+                ((ComboBox)part("fileNameComboBox")).Text = path;
+                ((Button)part("openSaveButton")).PerformClick();
+            });
+        }
         public static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);

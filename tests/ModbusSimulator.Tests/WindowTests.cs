@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using zenrelin.MbCore;
 using Xunit;
@@ -78,13 +77,7 @@ namespace zenrelin.ModbusSimulator.Tests
                         Assert.Equal(new ushort[] { 42 }, c.ReadHolding(3, 1));
                     }
                     string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".log");
-                    OnDialog("DialogForm", dialog =>
-                    {
-                        var save = F<CommonDialog>(dialog, "owner");
-                        Func<string, object> part = name => typeof(FileDialog).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(save);
-                        ((ComboBox)part("fileNameComboBox")).Text = path;
-                        ((Button)part("openSaveButton")).PerformClick();
-                    });
+                    OnFileDialog(path);
                     Call(form, "ExportLog");
                     Assert.Equal(F<TextBox>(form, "_txtLog").Text, System.IO.File.ReadAllText(path));
                     System.IO.File.Delete(path);
