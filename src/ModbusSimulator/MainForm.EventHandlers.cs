@@ -20,8 +20,8 @@ namespace zenrelin.ModbusSimulator
         /// <summary>
         /// Names handed to ParseStringEncoding and SetHint, not display text.
         /// </summary>
-        private const string AltStringEncodingName = "ENCODING_ALT";
-        private const string DefaultStringEncodingName = "ENCODING_DEFAULT";
+        private const string AltStringEncodingName = "GBK";
+        private const string DefaultStringEncodingName = "UTF-8";
         private const string StatsResetHint = "HINT_STATS_RESET";
         private const string DisconnectAllHint = "HINT_DISCONNECT_ALL";
 
