@@ -24,7 +24,6 @@ namespace zenrelin.ModbusSimulator
         /// reference to the same Font object, not its own copy.
         /// </summary>
         public static readonly Font Normal = new Font("Microsoft YaHei UI", 9f);
-        public static readonly Font Ui_9 = Normal;
         public static readonly Font Small = new Font("Microsoft YaHei UI", 8.5f);
         public static readonly Font Bold = new Font("Microsoft YaHei UI", 9f, FontStyle.Bold);
         public static readonly Font Title = new Font("Microsoft YaHei UI", 13f, FontStyle.Bold);
