@@ -556,7 +556,7 @@ namespace zenrelin.ModbusSimulator
                     {
                         L.AppendLine(o.T + "\t" + o.A + ", " + Math.Round((o.P > 0 ? o.P : 1000) / 100.0).ToString("0", CultureInfo.InvariantCulture) + " (x100ms)");
                     }
-                    else if (t == LsTypes.OTmr)
+                    else if (t == LsTypes.OCtu)
                     {
                         L.AppendLine("15				Out_TMMDH	" + o.A + ", " + (o.P > 0 ? o.P : 1).ToString() + (string.IsNullOrEmpty(o.R) ? "" : ", " + o.R));
                     }
@@ -654,7 +654,7 @@ namespace zenrelin.ModbusSimulator
                         D.AppendLine(a + " = " + o.T + "(LIGHTER.FB." + a + "," + expr + ", " + (o.P > 0 ? o.P : 1000).ToString() + ");");
                         continue;
                     }
-                    if (t == LsTypes.OTmr)
+                    if (t == LsTypes.OCtu)
                     {
                         D.AppendLine(a + " = CTU(" + a + "," + expr + ", " + (o.P > 0 ? o.P : 1).ToString() + ", "
                             + (string.IsNullOrEmpty(o.R) ? "0" : addr(o.R)) + ");");

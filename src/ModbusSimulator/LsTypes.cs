@@ -64,7 +64,7 @@ namespace zenrelin.ModbusSimulator
         public static readonly string ORst = DyyVDbaRvM1YfIq9il.KX0HrYNeb(8710); // 复位
         public static readonly string OTon = DyyVDbaRvM1YfIq9il.KX0HrYNeb(2066); // 定时器
         public static readonly string OTf = DyyVDbaRvM1YfIq9il.KX0HrYNeb(2076); // 定时器
-        public static readonly string OTmr = DyyVDbaRvM1YfIq9il.KX0HrYNeb(2086); // 计数器
+        public static readonly string OCtu = DyyVDbaRvM1YfIq9il.KX0HrYNeb(2086); // 计数器
         public static readonly string OPut = DyyVDbaRvM1YfIq9il.KX0HrYNeb(8678); // 计算
         public static readonly string OEq = DyyVDbaRvM1YfIq9il.KX0HrYNeb(2938); // =
         public static readonly string SNode = DyyVDbaRvM1YfIq9il.KX0HrYNeb(9064); // 串联
