@@ -64,7 +64,7 @@ namespace zenrelin.ModbusSimulator
         private static readonly Font FTitle = new Font(ModbusStudioText.T(0x9D66), 9.5f, FontStyle.Bold, GraphicsUnit.Point);
         private static readonly Font FChip = new Font(ModbusStudioText.T(0x9D66), 7.5f, FontStyle.Bold, GraphicsUnit.Point);
         private static readonly Font FAddr = new Font(ModbusStudioText.T(0x9D66), 9f, FontStyle.Regular, GraphicsUnit.Point);
-        private static readonly Font FAddr2 = new Font(ModbusStudioText.T(0x9D66), 7.5f, FontStyle.Regular, GraphicsUnit.Point);
+        private static readonly Font FAddrSmall = new Font(ModbusStudioText.T(0x9D66), 7.5f, FontStyle.Regular, GraphicsUnit.Point);
 
         /// <summary>
         /// Centres text both ways. It is used for captions below symbols, for letters drawn inside
@@ -2731,7 +2731,7 @@ namespace zenrelin.ModbusSimulator
                     g.DrawRectangle(p, cx - 48, cy - 14, 96, 28);
                 string txt = DisplayAddr(it.A) + ModbusStudioText.T(0x144) + LsTypes.NormalizeOp(it.Op) + ModbusStudioText.T(0x144) + DisplayAddr(it.B);
                 using (SolidBrush b = new SolidBrush(lit ? CLive : CLabel))
-                    g.DrawString(txt, FAddr2, b, new RectangleF(cx - 46, cy - 12, 92, 24), AddrFmt);
+                    g.DrawString(txt, FAddrSmall, b, new RectangleF(cx - 46, cy - 12, 92, 24), AddrFmt);
                 using (SolidBrush b = new SolidBrush(CSub))
                     g.DrawString(ModbusStudioText.T(0x21F2), FSub, b, new RectangleF(cx - 52, cy + 15, 104, 21), Center);
                 return;
@@ -2784,16 +2784,16 @@ namespace zenrelin.ModbusSimulator
                     string op = o.T == ModbusStudioText.T(0x21E6) ? ModbusStudioText.T(0x905E) + DisplayAddr(o.B)
                         : DisplayAddr(o.B) + ModbusStudioText.T(0x144) + LsTypes.MathOp(o.T) + ModbusStudioText.T(0x144) + DisplayAddr(o.C);
                     using (SolidBrush b = new SolidBrush(lit ? CLive : CLabel))
-                        g.DrawString(op, FAddr2, b, new RectangleF(cx - 50, cy - 13, 100, 26), AddrFmt);
+                        g.DrawString(op, FAddrSmall, b, new RectangleF(cx - 50, cy - 13, 100, 26), AddrFmt);
                 }
                 else if (LsTypes.IsBox(o.T))
                 {
-                    bool isCtu2 = LsTypes.IsCounter(o.T);
+                    bool isCounter = LsTypes.IsCounter(o.T);
                     g.DrawRectangle(p, cx - 40, cy - 15, 80, 30);
                     using (SolidBrush b = new SolidBrush(lit ? CLive : CLabel))
                         g.DrawString(o.T, FLbl, b, new RectangleF(cx - 40, cy - 14, 80, 16), Center);
                     using (SolidBrush b = new SolidBrush(CSub))
-                        g.DrawString(isCtu2 ? ModbusStudioText.T(0x9066) + (o.P > 0 ? o.P : 1)
+                        g.DrawString(isCounter ? ModbusStudioText.T(0x9066) + (o.P > 0 ? o.P : 1)
                             : (o.P > 0 ? o.P : 1000) + ModbusStudioText.T(0x8072), FSub, b,
                             new RectangleF(cx - 40, cy + 1, 80, 14), Center);
                 }

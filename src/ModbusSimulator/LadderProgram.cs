@@ -585,10 +585,10 @@ namespace zenrelin.ModbusSimulator
                 }
                 else
                 {
-                    var sbrain = new IfStmt { Condition = cond };
+                    var store = new IfStmt { Condition = cond };
                     var act = new AssignStmt { Target = coil, Value = new ConstExpr { Value = (rung.CoilKind == LadderCoilKind.Set) ? 1 : 0, Line = line }, Line = line };
-                    sbrain.ThenBody = new List<LogicStmt> { act };
-                    stmt = sbrain;
+                    store.ThenBody = new List<LogicStmt> { act };
+                    stmt = store;
                 }
                 stmt.Line = line;
                 program.Body.Items.Add(stmt);

@@ -55,7 +55,7 @@ namespace zenrelin.ModbusSimulator
                 // Counts output nodes only; stage nodes don't advance it. It feeds both OutKey and
                 // the level that EmitOutput turns into a state-key suffix, so the first output
                 // gets 0 and the second gets 1.
-                int os = 0;
+                int outputIndex = 0;
                 foreach (LsNode n in rung.Nodes())
                 {
                     // A stage replaces acc with a new expression that wraps the old one. Outputs
@@ -68,12 +68,12 @@ namespace zenrelin.ModbusSimulator
                     }
                     ProbeExpr outFlow = new ProbeExpr
                     {
-                        Key = OutKey(r, os),
+                        Key = OutKey(r, outputIndex),
                         Operand = acc,
                         Line = line
                     };
-                    EmitOutput(n.Output, os, line, outFlow, externalVars, logicProgram, seen, logicCompileResult.Errors);
-                    os++;
+                    EmitOutput(n.Output, outputIndex, line, outFlow, externalVars, logicProgram, seen, logicCompileResult.Errors);
+                    outputIndex++;
                 }
             }
             // Success depends only on whether any diagnostic was recorded. Skipped outputs and

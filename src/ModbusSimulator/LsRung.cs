@@ -169,9 +169,9 @@ namespace zenrelin.ModbusSimulator
         {
             if (add == null) return;
             List<LsNode> nodes = Nodes();
-            int pos = -1, ocount = 0;
+            int pos = -1, outputCount = 0;
             for (int i = 0; i < nodes.Count; i++)
-                if (!nodes[i].IsStage) { if (ocount == idx) { pos = i; break; } ocount++; }
+                if (!nodes[i].IsStage) { if (outputCount == idx) { pos = i; break; } outputCount++; }
             // If idx is past the end, the coil goes after the node just left of Out. In the
             // example that is B. With only Out present, this gives -1, which means the far left.
             if (pos < 0) { InsertAfterNode(nodes.Count - 2, add); return; }
