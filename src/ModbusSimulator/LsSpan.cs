@@ -9,11 +9,11 @@ using vJiGl01UUJfXfNWas3; // 字符串表
 
 namespace zenrelin.ModbusSimulator
 {
-    // 一段并行支路(梯级之间那条横段上的子电路):[from, to) 梯级区间
+    // 一段并行支路(梯级之间那条横段上的子电路):[from, to] 梯级区间(含两端)
     internal sealed class LsSpan
     {
         [JsonProperty("f")] public int From; // 起梯级
-        [JsonProperty("t")] public int To;   // 止梯级(不含)
+        [JsonProperty("t")] public int To;   // 止梯级(含)
         [JsonProperty("items")] public List<LsItem> Items; // 元件串联(支路自身)
         // 默认
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] // 禁止内联
