@@ -458,7 +458,7 @@ namespace zenrelin.MbCore
                 {
                     // Fixed MBAP header: transaction id (bytes 0-1), protocol id (2-3), length
                     // (4-5), unit id (6). A null result means the peer closed or the read failed.
-                    byte[] head = ReadFull(stream, 7);
+                    byte[] head = ReadFull(stream, MbProtocol.MbapHeaderLength);
                     if (head == null)
                     {
                         break;
@@ -472,7 +472,7 @@ namespace zenrelin.MbCore
                     // The protocol id must be 0. A length below 2 leaves no function code, and
                     // anything over 300 is refused. Either way the connection is dropped, because
                     // the stream can no longer be kept in frame.
-                    if (proto != 0 || length < 2 || length > 300)
+                    if (proto != MbProtocol.MbapProtocolId || length < 2 || length > 300)
                     {
                         RaiseLog("协议标识/长度非法 (proto=" + proto.ToString("X4") + " len=" + length.ToString() + ") 来自 " + remote);
                         break;

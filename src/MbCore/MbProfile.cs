@@ -93,7 +93,7 @@ namespace zenrelin.MbCore
 
                 default:
                     // Full and any tier value not listed above both get 65536 points.
-                    return 65536;
+                    return MbDevices.FullCapacity;
             }
         }
 

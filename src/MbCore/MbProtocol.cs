@@ -147,7 +147,7 @@ namespace zenrelin.MbCore
             int qty = ReadU16Be(pdu, 3);
             FillAddress(info, area, addr, qty);
             // 2000 bits pack into 250 data bytes, which the one-byte count at resp[1] can hold.
-            if (qty < 1 || qty > 2000) return Fail(info, pdu[0], EndBadParams, "数量超限");
+            if (qty < 1 || qty > MbProfile.MaxBitPoints) return Fail(info, pdu[0], EndBadParams, "数量超限");
             if (!memory.CheckRange(area, addr, qty))
                 return Fail(info, pdu[0], EndAreaError, "地址越界");
 
@@ -174,7 +174,7 @@ namespace zenrelin.MbCore
             int qty = ReadU16Be(pdu, 3);
             FillAddress(info, area, addr, qty);
             // 125 registers make 250 data bytes, which still fits the one-byte count in resp[1].
-            if (qty < 1 || qty > 125) return Fail(info, pdu[0], EndBadParams, "数量超限");
+            if (qty < 1 || qty > MbProfile.MaxWordPoints) return Fail(info, pdu[0], EndBadParams, "数量超限");
             if (!memory.CheckRange(area, addr, qty))
                 return Fail(info, pdu[0], EndAreaError, "地址越界");
 
@@ -239,7 +239,7 @@ namespace zenrelin.MbCore
             FillAddress(info, MbDevices.COIL, addr, qty);
             // The byte count must match exactly: qty 10 needs byteCount 2 and a PDU of at least 8
             // bytes. 1968 bits take 246 data bytes.
-            if (qty < 1 || qty > 1968 || byteCount != (qty + 7) / 8 || pdu.Length < 6 + byteCount)
+            if (qty < 1 || qty > MbProfile.MaxWriteBitPoints || byteCount != (qty + 7) / 8 || pdu.Length < 6 + byteCount)
                 return Fail(info, pdu[0], EndBadParams, "数量或数据长度错误");
             if (!memory.CheckRange(MbDevices.COIL, addr, qty))
                 return Fail(info, pdu[0], EndAreaError, "地址越界");
@@ -267,7 +267,7 @@ namespace zenrelin.MbCore
             FillAddress(info, MbDevices.HR, addr, qty);
             // qty 2 requires byteCount 4 and at least 10 PDU bytes; 123 registers give 246 data
             // bytes.
-            if (qty < 1 || qty > 123 || byteCount != qty * 2 || pdu.Length < 6 + byteCount)
+            if (qty < 1 || qty > MbProfile.MaxWriteWordPoints || byteCount != qty * 2 || pdu.Length < 6 + byteCount)
                 return Fail(info, pdu[0], EndBadParams, "数量或数据长度错误");
             if (!memory.CheckRange(MbDevices.HR, addr, qty))
                 return Fail(info, pdu[0], EndAreaError, "地址越界");

@@ -246,11 +246,11 @@ namespace zenrelin.MbCore
             {
                 // These requests have a fixed size: address, function code, two 16-bit fields and
                 // the CRC make 8 bytes.
-                case 0x01: case 0x02: case 0x03: case 0x04:
-                case 0x05: case 0x06:
+                case MbProtocol.FuncReadCoils: case MbProtocol.FuncReadDiscrete: case MbProtocol.FuncReadHolding: case MbProtocol.FuncReadInput:
+                case MbProtocol.FuncWriteSingleCoil: case MbProtocol.FuncWriteSingleRegister:
                     expect = 8;
                     break;
-                case 0x0F: case 0x10:
+                case MbProtocol.FuncWriteMultipleCoils: case MbProtocol.FuncWriteMultipleRegisters:
                     // Byte 6 is the data byte count, and it is present only once seven bytes have
                     // arrived.
                     if (count < 7) return -1;
@@ -258,7 +258,7 @@ namespace zenrelin.MbCore
                     // takes 2, so a write of 4 data bytes is 13 bytes long.
                     expect = 9 + buf[6];
                     break;
-                case 0x16:
+                case MbProtocol.FuncMaskWriteRegister:
                     // Address, function code, three 16-bit fields and the CRC make 10 bytes.
                     expect = 10;
                     break;

@@ -300,7 +300,7 @@ namespace zenrelin.ModbusSimulator {
             // Invalid entries are dropped rather than clamped: address 0..65535, data type 0..14,
             // length 1..512.
             p.RegisterTypes.RemoveAll(delegate(RegisterTypeEntry e) {
-                return e == null || e.Address < 0 || e.Address > 65535 || (int)e.DataType < 0 || (int)e.DataType > 14
+                return e == null || e.Address < 0 || e.Address > 65535 || (int)e.DataType < 0 || (int)e.DataType > (int)MbDataType.Binary
                     || e.Length < 1 || e.Length > 512;
             });
             // This runs after removal, so ri counts surviving entries only: Orders 0, 5, -1 become
