@@ -15,7 +15,7 @@ using Newtonsoft.Json;
 namespace zenrelin.ModbusSimulator
 {
     /// <summary>
-    /// 应用级配置，独立于项目文件（需求③）。
+    /// 应用级配置，独立于项目文件。
     /// 存放用户偏好类/应用级信息，绝不含任何测试项目的业务数据：
     ///   控制台日志、启动即监听、最小化到托盘、自动刷新开关、刷新间隔、
     ///   日志行数上限、报文日志开关。
@@ -31,7 +31,7 @@ namespace zenrelin.ModbusSimulator
         public bool AutoRefresh { get; set; } = true; // 数据监控自动刷新
         public int RefreshIntervalMs { get; set; } = 500; // 刷新频率 100~5000 ms
         public int MaxLogLines { get; set; } = 2000; // 日志保留行数上限
-        // 报文日志（需求①）：图形化展示每条发送/接收的 Modbus 报文；纯显示，不参与回包
+        // 报文日志：图形化展示每条发送/接收的 Modbus 报文；纯显示，不参与回包
         public bool PacketLogEnabled { get; set; } = true;
 
         // ---- 非序列化的访问器（保持 MainForm 其余代码以原名访问）----
@@ -50,7 +50,7 @@ namespace zenrelin.ModbusSimulator
         [JsonIgnore] public string StringEncoding { get; set; }
         [JsonIgnore] public MbWordOrder WordOrder { get; set; }
 
-        // v2.8.30：数据监控的 DB 号与 0 起始偏移量（项目级 UI 状态）
+        // 数据监控的 DB 号与 0 起始偏移量（项目级 UI 状态）
         [JsonIgnore] public int DbNumber { get; set; }
         [JsonIgnore] public int DbOffset { get; set; }
         /// <summary>
@@ -59,24 +59,24 @@ namespace zenrelin.ModbusSimulator
         /// </summary>
         [JsonIgnore] public List<WatchItem> WatchItems { get; set; }
         [JsonIgnore] public List<SimRule> Rules { get; set; }
-        // v2.8.24：「寄存器类型与数据名」快捷列表——下拉里一键设置
+        // 「寄存器类型与数据名」快捷列表——下拉里一键设置
         // 类型/名称/备注的一组预置寄存器（项目级）
         [JsonIgnore] public List<RegisterTypeEntry> RegisterTypes { get; set; }
-        // v2.8.25：逻辑编辑器脚本 + 扫描周期
+        // 逻辑编辑器脚本 + 扫描周期
         [JsonIgnore] public string LogicSource { get; set; }
         [JsonIgnore] public int LogicScanMs { get; set; }
-        // v2.8.27：脚本编辑器单折叠开关（折叠时停止逻辑线程）
+        // 脚本编辑器单折叠开关（折叠时停止逻辑线程）
         [JsonIgnore] public bool LogicEnabled { get; set; }
-        // v2.8.1：梯形图/脚本双模编辑器（项目级），序列化后的梯形图、当前
+        // 梯形图/脚本双模编辑器（项目级），序列化后的梯形图、当前
         // 编辑模式（1=梯形图，2=脚本）；梯形图与脚本各自独立，切换双方保留
         [JsonIgnore] public string LadderJson { get; set; }
         /// <summary>
         /// CreateDefault sets this to 1, the ladder mode.
         /// </summary>
         [JsonIgnore] public int LogicMode { get; set; }
-        // v2.8.6：梯形图在线监视开关
+        // 梯形图在线监视开关
         [JsonIgnore] public bool LogicMonitoring { get; set; }
-        // v2.8.15：梯形图联想输入开关（仅梯形图页图元地址框）
+        // 梯形图联想输入开关（仅梯形图页图元地址框）
         [JsonIgnore] public bool LogicIntelliSense { get; set; }
 
         // ---- 配置文件路径：程序当前目录 ----
@@ -89,20 +89,20 @@ namespace zenrelin.ModbusSimulator
             Port = 502,
             CpuIndex = 3,
             UseStringPadding = false,
-            StringEncoding = "GB2312",   // v2.7.2：字符串编码默认 GB2312（需求③）
+            StringEncoding = "GB2312",   // 字符串编码默认 GB2312
             WordOrder = MbWordOrder.ABCD,
             LinkMode = 0, SerialPort = "", BaudRate = 9600, ServerNode = 1,
             DbNumber = 1, DbOffset = 0,
             WatchItems = new List<WatchItem>(),
             Rules = new List<SimRule>(),
             RegisterTypes = new List<RegisterTypeEntry>(),
-            // v2.8.25：逻辑编辑器 V1 脚本 MVP——默认每 10ms 执行一遍
+            // 逻辑编辑器脚本默认每 10ms 执行一遍
             LogicSource = "", LogicScanMs = 10, LogicEnabled = false,
             LadderJson = "", LogicMode = 1, LogicMonitoring = false,
-            LogicIntelliSense = true, // v2.8.15 梯形图联想输入开关
+            LogicIntelliSense = true, // 梯形图联想输入开关
         };
 
-        /// <summary>默认寄存器清单（选项一：启动加载内置默认配置，需求③）。
+        /// <summary>默认寄存器清单（启动加载内置默认配置）。
         /// 覆盖各功能码与各常用数据长度；地址与「读/写数据块」示例一致。</summary>
         private static List<WatchItem> DefaultWatchItems() =>
             new List<WatchItem>
