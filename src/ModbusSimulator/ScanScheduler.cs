@@ -98,9 +98,7 @@ namespace zenrelin.ModbusSimulator
         {
             // Clamps the value to 0..1000. For example, -5 becomes 0 and 2500 becomes 1000. A
             // value of 0 makes the loop yield instead of sleep.
-            int num = ((ms < 0) ? 0 : ((ms <= 1000) ? ms : 1000));
-            ScanScheduler scanScheduler = this;
-            scanScheduler._intervalMs = num;
+            _intervalMs = (ms < 0) ? 0 : ((ms <= 1000) ? ms : 1000);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -161,8 +159,8 @@ namespace zenrelin.ModbusSimulator
             // not join the thread.
             lock (_sync)
             {
-                bool flag = _engineEnabled || _logicEnabled;
-                if (flag && !_running)
+                bool anyEnabled = _engineEnabled || _logicEnabled;
+                if (anyEnabled && !_running)
                 {
                     _running = true;
                     _thread = new System.Threading.Thread(Loop);
@@ -173,7 +171,7 @@ namespace zenrelin.ModbusSimulator
                     _thread.Priority = System.Threading.ThreadPriority.AboveNormal;
                     _thread.Start();
                 }
-                else if (!flag && _running)
+                else if (!anyEnabled && _running)
                 {
                     _running = false;
                 }
