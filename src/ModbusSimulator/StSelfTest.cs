@@ -14,9 +14,6 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using zenrelin.MbCore;
-using BitConverter = System.BitConverter;
-using Math = System.Math;
-using String = System.String;
 
 namespace zenrelin.ModbusSimulator
 {
