@@ -225,8 +225,8 @@ namespace zenrelin.ModbusSimulator
                             // Writes straight into simulator memory, bypassing Modbus: word 90 of
                             // area 4 and bit 5 of area 2. The reads below expect them through FC4
                             // and FC2.
-                            memory.SetWord(4, 90, 0x4321);
-                            memory.SetBit(2, 5, true);
+                            memory.SetWord(PlcMemory.AreaInput, 90, 0x4321);
+                            memory.SetBit(PlcMemory.AreaDiscrete, 5, true);
                         }
                         // FC4 at address 0x5A (90) must return 0x43 0x21 when memory was given;
                         // without memory only success and length are checked.
@@ -333,7 +333,7 @@ namespace zenrelin.ModbusSimulator
                         probe.Execute(0x06, new byte[] { 0x00, 0x64, 0xAA, 0xBB });
                         MbResponse check = probe.Execute(0x04, new byte[] { 0x00, 0x64, 0x00, 0x01 });
                         ushort read1 = (ushort)((check.Data[1] << 8) | check.Data[2]);
-                        if (read1 == 0xAABB && memory != null && memory.GetWord(4, 100) == 0)
+                        if (read1 == 0xAABB && memory != null && memory.GetWord(PlcMemory.AreaInput, 100) == 0)
                             throw new Exception(StringTable.Get(64514));
                         // FC1 coil read at address 100 must also succeed.
                         if (!probe.Execute(0x01, new byte[] { 0x00, 0x64, 0x00, 0x01 }).IsSuccess)

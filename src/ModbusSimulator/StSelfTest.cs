@@ -173,17 +173,17 @@ namespace zenrelin.ModbusSimulator
                 // Writes sel directly as word 0 of area 3, which this test treats as D0 where sel
                 // is declared. Traces: sel=3 falls in 1..3 and sets only a; sel=6 falls in 4..6
                 // and sets b; sel=99 matches no range and goes to ELSE, setting c.
-                mem.SetWord(3, 0, 3);
+                mem.SetWord(PlcMemory.AreaHolding, 0, 3);
                 rt.Step();
                 if (!GetBool(mem, "M0.1") || GetBool(mem, "M1.1") || GetBool(mem, "M1.2"))
                     throw new Exception("sel=3 时应只进入第 1 个分支");
-                mem.SetWord(3, 0, 6);
+                mem.SetWord(PlcMemory.AreaHolding, 0, 6);
                 // Clears bit 100 of area 1 before the sel=6 scan. The program also resets b
                 // itself, so the following M1.1 check depends on the CASE branch setting it.
-                mem.SetBit(1, 100, false);
+                mem.SetBit(PlcMemory.AreaCoil, 100, false);
                 rt.Step();
                 if (!GetBool(mem, "M1.1")) throw new Exception("sel=6 时应进入第 2 个分支");
-                mem.SetWord(3, 0, 99);
+                mem.SetWord(PlcMemory.AreaHolding, 0, 99);
                 rt.Step();
                 if (!GetBool(mem, "M1.2")) throw new Exception("sel=99 时应进入 ELSE 分支");
                 EnsureNoRuntimeError(rt);
@@ -246,16 +246,16 @@ namespace zenrelin.ModbusSimulator
                 // Trace for sel=2: it is not < 2 but is < 5, so only b (M1.1) is set, and 1 <= 2
                 // <= 5 sets d (M1.3). Trace for sel=9: it takes ELSE (c) and fails the range test,
                 // so d is not touched.
-                mem.SetWord(3, 0, 2);
+                mem.SetWord(PlcMemory.AreaHolding, 0, 2);
                 rt.Step();
                 if (GetBool(mem, "M0.1") || !GetBool(mem, "M1.1") || GetBool(mem, "M1.2"))
                     throw new Exception("sel=2 时应只进入 ELSIF 分支");
                 if (!GetBool(mem, "M1.3")) throw new Exception("sel=2 时 M1.3 应为 TRUE");
-                mem.SetWord(3, 0, 9);
+                mem.SetWord(PlcMemory.AreaHolding, 0, 9);
                 // The program never assigns d FALSE, so M1.3 would keep the TRUE from the sel=2
                 // scan. The test clears bit 103 of area 1 first so the check that follows reflects
                 // only the sel=9 scan.
-                mem.SetBit(1, 103, false);
+                mem.SetBit(PlcMemory.AreaCoil, 103, false);
                 rt.Step();
                 if (GetBool(mem, "M1.3")) throw new Exception("sel=9 时 M1.3 不应再被置位");
                 EnsureNoRuntimeError(rt);
@@ -450,7 +450,7 @@ namespace zenrelin.ModbusSimulator
                 // The write is checked twice: raw through GetBit on area 3 at the parsed bit
                 // address, and through the codec as the text "TRUE".
                 MbValueCodec.Write(mem, switchAddr, MbDataType.Bool, 16, false, "TRUE", null);
-                if (!mem.GetBit(3, switchAddr.BitAddress)) throw new Exception("通过字内位地址设置 BOOL [TRUE] 失败");
+                if (!mem.GetBit(PlcMemory.AreaHolding, switchAddr.BitAddress)) throw new Exception("通过字内位地址设置 BOOL [TRUE] 失败");
                 var readSwitch = MbValueCodec.Read(mem, switchAddr, MbDataType.Bool, 16, false, null);
                 if (readSwitch != "TRUE") throw new Exception("BOOL 位读取未返回 [TRUE]：" + readSwitch);
                 // D100 is cleared to 0 and then the bit is set again. Bit 3 alone gives 1 << 3 =
@@ -458,7 +458,7 @@ namespace zenrelin.ModbusSimulator
                 // missed.
                 MbValueCodec.Write(mem, MbAddress.Parse("D100"), MbDataType.Word, 16, false, "0", null);
                 MbValueCodec.Write(mem, switchAddr, MbDataType.Bool, 16, false, "TRUE", null);
-                var word = mem.GetWord(3, 100);
+                var word = mem.GetWord(PlcMemory.AreaHolding, 100);
                 if (word != 8) throw new Exception("位写入破坏了同一 16 位字的其他位：" + word);
                 return "字内位地址读写正确，不影响同字其他位";
             });
@@ -471,7 +471,7 @@ namespace zenrelin.ModbusSimulator
                 // 4660 = 16#1234. Big-endian storage puts 16#12 in byte 0 and 16#34 in byte 1 of
                 // the area-3 snapshot, where D0 begins.
                 MbValueCodec.Write(mem, intAddr, MbDataType.Word, 16, false, "4660", null);
-                var raw = mem.Snapshot(3, 0);
+                var raw = mem.Snapshot(PlcMemory.AreaHolding, 0);
                 if (raw[0] != 0x12 || raw[1] != 0x34) throw new Exception("WORD 未按大端序写入：" + raw[0].ToString("X2") + " " + raw[1].ToString("X2"));
                 if (MbValueCodec.Read(mem, intAddr, MbDataType.Word, 16, false, null) != "4660") throw new Exception("WORD 读取不正确");
 
@@ -479,7 +479,7 @@ namespace zenrelin.ModbusSimulator
                 // bytes 1, 2, 3, 4 are expected in order at 20..23: high word first, with each
                 // word big-endian.
                 MbValueCodec.Write(mem, MbAddress.Parse("D10"), MbDataType.DInt, 16, false, "16909060", null);
-                raw = mem.Snapshot(3, 0);
+                raw = mem.Snapshot(PlcMemory.AreaHolding, 0);
                 if (raw[20] != 1 || raw[21] != 2 || raw[22] != 3 || raw[23] != 4)
                     throw new Exception("双字端序计算不正确");
                 if (MbValueCodec.Read(mem, MbAddress.Parse("D10"), MbDataType.DInt, 16, false, null) != "16909060")
@@ -488,7 +488,7 @@ namespace zenrelin.ModbusSimulator
                 // REAL is checked only by a round-trip through GetFloat within 0.0001, not by its
                 // raw byte order.
                 MbValueCodec.Write(mem, MbAddress.Parse("D20"), MbDataType.Real, 16, false, "12.5", null);
-                var f = mem.GetFloat(3, 20);
+                var f = mem.GetFloat(PlcMemory.AreaHolding, 20);
                 if (Math.Abs(f - 12.5f) > 0.0001f) throw new Exception("REAL 写入后读取不正确：" + f);
                 return "WORD / DINT / REAL 端序与往返读写正确";
             });
@@ -502,7 +502,7 @@ namespace zenrelin.ModbusSimulator
                 var bytes = new byte[8];
                 // Reads 8 * 8 = 64 bits from D2280's bit address into 8 bytes, which the test
                 // expects to be big-endian.
-                mem.Read(3, 0, lrealAddr.BitAddress, 8 * 8, bytes);
+                mem.Read(PlcMemory.AreaHolding, 0, lrealAddr.BitAddress, 8 * 8, bytes);
                 var reversed = new byte[8];
                 for (var i = 0; i < 8; i++) reversed[i] = bytes[7 - i];
                 var d = BitConverter.ToDouble(reversed, 0);
@@ -528,7 +528,7 @@ namespace zenrelin.ModbusSimulator
                 // With the wide flag set, D50 starts at byte 100 and each character is expected as
                 // two bytes, low byte first: 'A', 0, 'B', 0.
                 MbValueCodec.Write(mem, MbAddress.Parse("D50"), MbDataType.String, 8, true, "AB", null);
-                var raw = mem.Snapshot(3, 0);
+                var raw = mem.Snapshot(PlcMemory.AreaHolding, 0);
                 if (raw[100] != 'A' || raw[101] != 0 || raw[102] != 'B' || raw[103] != 0) throw new Exception("WSTRING 写入顺序不正确");
                 var wback = MbValueCodec.Read(mem, MbAddress.Parse("D50"), MbDataType.String, 8, true, null);
                 if (wback != "AB") throw new Exception("WSTRING 往返失败：" + wback);
@@ -556,17 +556,17 @@ namespace zenrelin.ModbusSimulator
                 // Writes word 0 of area 3 and bit 0 of area 2, then checks that word 0 of area 4
                 // and bit 0 of area 1 stay untouched. This shows each area index addresses
                 // separate storage.
-                mem.SetWord(3, 0, 4660);
-                mem.SetBit(2, 0, true);
-                if (mem.GetWord(4, 0) != 0) throw new Exception("写保持寄存器不应影响输入寄存器");
-                if (!mem.GetBit(2, 0)) throw new Exception("离散输入位写入失败");
-                if (mem.GetBit(1, 0)) throw new Exception("写离散输入不应影响线圈");
+                mem.SetWord(PlcMemory.AreaHolding, 0, 4660);
+                mem.SetBit(PlcMemory.AreaDiscrete, 0, true);
+                if (mem.GetWord(PlcMemory.AreaInput, 0) != 0) throw new Exception("写保持寄存器不应影响输入寄存器");
+                if (!mem.GetBit(PlcMemory.AreaDiscrete, 0)) throw new Exception("离散输入位写入失败");
+                if (mem.GetBit(PlcMemory.AreaCoil, 0)) throw new Exception("写离散输入不应影响线圈");
                 // The server must hold the very PlcMemory instance passed in (ReferenceEquals), so
                 // its write of 22136 is visible through the original reference.
                 var server = new MbDeviceServer(mem);
                 if (!ReferenceEquals(server.Memory, mem)) throw new Exception("服务端没有使用传入的内存");
-                server.Memory.SetWord(3, 0, 22136);
-                if (mem.GetWord(3, 0) != 22136) throw new Exception("服务端写入没有反映到共享内存");
+                server.Memory.SetWord(PlcMemory.AreaHolding, 0, 22136);
+                if (mem.GetWord(PlcMemory.AreaHolding, 0) != 22136) throw new Exception("服务端写入没有反映到共享内存");
                 return "各区独立，服务端与界面共享同一内存";
             });
 
