@@ -87,7 +87,7 @@ namespace zenrelin.ModbusSimulator
             byte[] pdu = new byte[1 + (param == null ? 0 : param.Length)];
             pdu[0] = func;
             if (param != null) Array.Copy(param, 0, pdu, 1, param.Length);
-            byte[] f = new byte[7 + pdu.Length];
+            byte[] f = new byte[MbProtocol.MbapHeaderLength + pdu.Length];
             f[0] = (byte)(tx >> 8); f[1] = (byte)(tx & 0xFF);
             f[2] = 0; f[3] = 0;
             // The MBAP length counts the unit id plus the PDU: function 3 with four parameter
@@ -96,10 +96,10 @@ namespace zenrelin.ModbusSimulator
             f[4] = (byte)(len >> 8); f[5] = (byte)(len & 0xFF);
             // The unit id is always 1, the same value that ServerNodeFromHandshake returns.
             f[6] = 1;
-            Array.Copy(pdu, 0, f, 7, pdu.Length);
+            Array.Copy(pdu, 0, f, MbProtocol.MbapHeaderLength, pdu.Length);
             _tcpStream.Write(f, 0, f.Length);
             _tcpStream.Flush();
-            byte[] head = ReadFull(_tcpStream, 7);
+            byte[] head = ReadFull(_tcpStream, MbProtocol.MbapHeaderLength);
             if (head == null) throw new Exception("读 MBAP 头失败。");
             // Subtracting one removes the unit id already read with the header, which leaves the
             // size of the PDU.
@@ -113,9 +113,9 @@ namespace zenrelin.ModbusSimulator
             r.Func = pb[0];
             r.Data = new byte[pb.Length - 1];
             Array.Copy(pb, 1, r.Data, 0, r.Data.Length);
-            r.Raw = new byte[7 + pb.Length];
-            Array.Copy(head, 0, r.Raw, 0, 7);
-            Array.Copy(pb, 0, r.Raw, 7, pb.Length);
+            r.Raw = new byte[MbProtocol.MbapHeaderLength + pb.Length];
+            Array.Copy(head, 0, r.Raw, 0, MbProtocol.MbapHeaderLength);
+            Array.Copy(pb, 0, r.Raw, MbProtocol.MbapHeaderLength, pb.Length);
             return r;
         }
 
