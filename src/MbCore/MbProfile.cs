@@ -111,8 +111,8 @@ namespace zenrelin.MbCore
             {
                 // A device keeps its own capacity when that is smaller: a 1000-point device gets
                 // 1000 under Standard (4096) and 512 under Compact.
-                limits[(int)d.WordCode] = System.Math.Min(d.Capacity, cap);
-                limits[(int)d.BitCode] = System.Math.Min(d.Capacity, cap);
+                limits[d.WordCode] = Math.Min(d.Capacity, cap);
+                limits[d.BitCode] = Math.Min(d.Capacity, cap);
             }
 
             return limits;
